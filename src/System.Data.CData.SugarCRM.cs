@@ -16,6 +16,7 @@ using System.Net.NetworkInformation;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using CData.Sql;
+using EvdeFen.Sql;
 namespace MetadataCache
 {
     /// <summary>
