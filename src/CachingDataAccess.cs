@@ -13,6 +13,7 @@
 using System;
 using IDataAccess = EvdeFen.Sql.IDataAccess;
 using EvdeFen.Sql;
+using Pid = MetadataCache.DataAccessProvider;
 
 namespace MetadataCache {
     internal partial class CachingDataAccess : IDataAccess, IDataNode {
@@ -442,22 +443,21 @@ namespace MetadataCache {
         }
 
         /// <summary>
-        /// Forwards to next but does not pass its result back; this method returns null in every
-        /// case.
+        /// Forwards to next and passes its result back; without next it returns null.
         /// </summary>
         public IResultSet PrepareQuery(SQLQuery query) {
             if (next != null) {
-                next.PrepareQuery(query);
+                return next.PrepareQuery(query);
             }
             return null;
         }
 
         /// <summary>
-        /// Like PrepareQuery, it forwards the call and returns null whatever next produced.
+        /// Like PrepareQuery, it forwards the call and returns what next produced.
         /// </summary>
         public IResultSet ExecuteQuery(SQLQuery query, QueryParameterCollection qic, int queryTimeout) {
             if (next != null) {
-                next.ExecuteQuery(query, qic, queryTimeout);
+                return next.ExecuteQuery(query, qic, queryTimeout);
             }
             return null;
         }

@@ -32,7 +32,7 @@ namespace MetadataCache
         static public IDataAccess CreateDataAccess(DataAccessOptions dataAccessOption)
         {
             IDataAccess connection = new SugarCrmConnectionFactory(null);
-            IDataAccess cached = new CachingDataAccess(connection);
+            IDataAccess cached = new CachingDataAccess((IDataConnection)connection, connection);
             if (dataAccessOption == DataAccessOptions.EnhancedQuery)
             {
                 IDataAccess logged = new LoggingDataAccess(cached);

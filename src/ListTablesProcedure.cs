@@ -1,3 +1,5 @@
+using EvdeFen.Sql;
+
 namespace MetadataCache
 {
     class ListTablesProcedure: ProcedureBase, IProcedure

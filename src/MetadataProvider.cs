@@ -12,6 +12,7 @@
 using System;
 using System.Collections.Generic;
 using EvdeFen.Sql;
+using Pid = MetadataCache.DataAccessProvider;
 
 namespace MetadataCache
 {

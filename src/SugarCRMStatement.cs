@@ -15,6 +15,7 @@ namespace MetadataCache {
 using EvdeFen;
 using EvdeFen.Sql;
 using System;
+using Pid = MetadataCache.DataAccessProvider;
 
 /// <summary>
 /// Fills a fresh cU during Execute and returns its rows from GetResults, so GetResults only has
@@ -321,7 +322,7 @@ semaphore.Release(1);
 }
 /// <summary>
 /// Removes every semaphore whose key starts with the user connection followed by a colon, without
-/// releasing it, and resets slot tables whose keys match the same prefix. A later AcquireIterator
+/// releasing it, and resets the slot table of that user connection. A later AcquireIterator
 /// on a removed key creates a fresh semaphore with a full count.
 /// </summary>
 public static void ReleaseAllIterators(IDataConnection connection)  { 
@@ -344,7 +345,7 @@ IteratorSlots slots;
 while(keys.BP())
 {
 key = (string)keys.Bd();
-if(key.StartsWith(userConnection+":"))
+if(key == userConnection)
 {
 slots = iteratorSlots.x(key);
 slots.Reset();
@@ -630,7 +631,7 @@ return current;
 /// is a Ut. Returns null when there is no data access or no such ancestor.
 /// </summary>
 public Ut GetParentStatement()  { 
-EvdeFen.Sql.IDataNode node = GetDataAccess();
+EvdeFen.Sql.IDataNode node = GetDataAccess() as EvdeFen.Sql.IDataNode;
 if(node != null)
 {
 while(node.GetParent() != null)

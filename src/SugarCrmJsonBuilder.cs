@@ -58,8 +58,8 @@ namespace MetadataCache
                     rValue = criteria.GetRight();
                 }
                 else if (criteria.GetRight() is SqlGeneralColumn &&
-                    (criteria.GetRight() is SqlValueExpression ||
-                        criteria.GetRight() is SqlExpressionList)
+                    (criteria.GetLeft() is SqlValueExpression ||
+                        criteria.GetLeft() is SqlExpressionList)
                         )
                 {
                     lColumn = (SqlColumn)criteria.GetRight();

@@ -62,6 +62,7 @@ static class Program
         listener.Start();
         Console.CancelKeyPress += (s, e) => { try { listener.Stop(); } catch { } Environment.Exit(0); };
         Console.WriteLine("listening on " + port);
+        Console.Out.Flush();
         while (listener.IsListening)
         {
             HttpListenerContext ctx;
@@ -89,6 +90,8 @@ static class Program
     {
         int status = 200;
         JToken result;
+        Console.WriteLine(ctx.Request.HttpMethod + " " + ctx.Request.RawUrl);
+        Console.Out.Flush();
         try
         {
             string body;
@@ -253,11 +256,19 @@ static class Program
             fields = list.Select(x => x.Trim()).Where(x => x != "").Select(x => mod.FieldName(x, false)).Where(x => x != null).Distinct().ToList();
         }
         var all = rows.ToList();
-        int offset = Math.Max(0, (int?)body["offset"] ?? 0);
-        int max = (int?)body["max_num"] ?? 20;
+        int offset = Math.Max(0, Int(body, "offset", 0));
+        int max = Int(body, "max_num", 20);
         var page = all.Skip(offset).Take(max < 0 ? int.MaxValue : max).ToList();
         int next = offset + page.Count < all.Count ? offset + page.Count : -1;
         return new JObject { ["next_offset"] = next, ["records"] = new JArray(page.Select(r => Output(mod, r, fields))) };
+    }
+
+    static int Int(JObject body, string name, int fallback)
+    {
+        var t = body[name];
+        if (t == null || t.Type == JTokenType.Null) return fallback;
+        if (int.TryParse(Str(t), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n)) return n;
+        throw new ApiError(422, "invalid_parameter", name + " must be an integer");
     }
 
     // Checks field names and operators up front so errors are raised even when no record is examined.

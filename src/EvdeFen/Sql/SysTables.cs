@@ -1,0 +1,519 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace EvdeFen.Sql
+{
+    internal enum ResultInfo { None, Partial, Full }
+
+    internal partial interface IQueryEvaluationResult
+    {
+        ResultInfo GetResultInfo();
+    }
+
+    internal partial interface IQueryEvaluation
+    {
+        IQueryEvaluationResult CanExecute(SQLQuery query);
+    }
+
+    internal partial class Ln : IQueryEvaluationResult
+    {
+        private readonly ResultInfo info;
+        public Ln(ResultInfo info) { this.info = info; }
+        public ResultInfo GetResultInfo() { return info; }
+    }
+
+    /// <summary>Query behaviour flags: bit 2 asks for the column layout only.</summary>
+    internal static partial class WQ
+    {
+        public static bool Y(int behavior) { return (behavior & 2) != 0; }
+    }
+
+    internal static partial class Oh
+    {
+        public static Exception Q(int status, string message) { return new MetadataCache.CrmRequestException(status, "", message); }
+    }
+
+    /// <summary>Finds the column a name refers to among the bound tables.</summary>
+    internal abstract partial class WW
+    {
+        public abstract ColumnInfo Resolve(string table, string column);
+    }
+
+    internal partial class iO : WW
+    {
+        private readonly ConnectionWrapper connection;
+        private EntryMap<string, TableMetadata> tables = new EntryMap<string, TableMetadata>();
+        private SqlParser query;
+
+        public iO(ConnectionWrapper connection) { this.connection = connection; }
+
+        public void M(SqlParser query, EntryMap<string, TableMetadata> tables)
+        {
+            this.query = query;
+            this.tables = tables ?? new EntryMap<string, TableMetadata>();
+        }
+
+        public override ColumnInfo Resolve(string table, string column)
+        {
+            yGV keys = tables.Y();
+            while (keys.BP())
+            {
+                string key = (string)keys.Bd();
+                if (table != null && tables.ContainsKey(table.ToLower()) && key != table.ToLower()) continue;
+                foreach (ColumnInfo info in tables.Get(key).r())
+                    if (string.Equals(info.GetColumnName(), column, StringComparison.OrdinalIgnoreCase)) return info;
+            }
+            return null;
+        }
+    }
+
+    /// <summary>One output column of a bound statement: its name and the row field it reads, or its expression.</summary>
+    internal sealed class BoundColumn
+    {
+        public string Name;
+        public string Field;
+        public SqlExpression Expression;
+        public ColumnInfo Info;
+    }
+
+    /// <summary>
+    /// Binds a statement on a metadata table: expands *, checks that every column named in the
+    /// select list, the WHERE and the ORDER BY exists, and records the output columns for ks.
+    /// </summary>
+    internal partial class LQ : SqlVisitor
+    {
+        private static readonly ConditionalWeakTable<SqlStatement, List<BoundColumn>> bound = new ConditionalWeakTable<SqlStatement, List<BoundColumn>>();
+        private readonly ConnectionWrapper connection;
+        private readonly WW resolver;
+        private readonly string catalog, schema, table;
+        private readonly EntryMap<string, TableMetadata> tables;
+        private List<BoundColumn> columns;
+
+        public LQ(ConnectionWrapper connection, WW resolver, string catalog, string schema, string table, EntryMap<string, TableMetadata> tables)
+        {
+            this.connection = connection;
+            this.resolver = resolver;
+            this.catalog = catalog;
+            this.schema = schema;
+            this.table = table;
+            this.tables = tables;
+        }
+
+        public static List<BoundColumn> Bound(SqlStatement statement)
+        {
+            List<BoundColumn> list;
+            return statement != null && bound.TryGetValue(statement, out list) ? list : null;
+        }
+
+        public override void VisitStatement(SqlStatement statement)
+        {
+            columns = new List<BoundColumn>();
+            bound.Remove(statement);
+            bound.Add(statement, columns);
+            if (statement.GetColumns().Count == 0) AddAll();
+        }
+
+        public override void VisitColumn(SqlColumn column)
+        {
+            if (column.IsWildcard()) { AddAll(); return; }
+            if (column is SqlGeneralColumn)
+            {
+                ColumnInfo info = Find(column.GetColumnName());
+                columns.Add(new BoundColumn { Name = column.GetAlias(), Field = info.GetColumnName(), Info = info });
+            }
+            else
+            {
+                CheckExpression(column is SqlFormulaColumn ? ((SqlFormulaColumn)column).GetExpression() : column);
+                columns.Add(new BoundColumn { Name = column.GetAlias(), Expression = column });
+            }
+        }
+
+        public override void VisitCriteria(SqlCriteria criteria)
+        {
+            CheckExpression(criteria.GetLeft());
+            CheckExpression(criteria.GetRight());
+        }
+
+        public override void VisitOrderBy(SqlOrderSpec order)
+        {
+            SqlExpression expr = order.GetExpression();
+            if (!(expr is SqlGeneralColumn)) return;
+            string name = ((SqlGeneralColumn)expr).GetColumnName();
+            foreach (BoundColumn c in columns)
+                if (string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)) return;
+            order.Resolve(Find(name).GetColumnName());
+        }
+
+        private void CheckExpression(SqlExpression expr)
+        {
+            if (expr is SqlGeneralColumn)
+            {
+                string name = ((SqlGeneralColumn)expr).GetColumnName();
+                foreach (BoundColumn c in columns)
+                    if (string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)) return;
+                Find(name);
+            }
+            else if (expr is SqlExpressionList)
+                foreach (SqlExpression item in ((SqlExpressionList)expr).GetExprList()) CheckExpression(item);
+            else if (expr is SqlCriteria)
+            {
+                CheckExpression(((SqlCriteria)expr).GetLeft());
+                CheckExpression(((SqlCriteria)expr).GetRight());
+            }
+            else if (expr is SqlCondition)
+            {
+                CheckExpression(((SqlCondition)expr).GetLeft());
+                CheckExpression(((SqlCondition)expr).GetRight());
+            }
+        }
+
+        private ColumnInfo Find(string name)
+        {
+            ColumnInfo info = resolver.Resolve(table, name);
+            if (info == null) throw new ParseException("", cM.b("The column [{0}] does not exist in the table [{1}].", name, table));
+            return info;
+        }
+
+        private void AddAll()
+        {
+            TableMetadata metadata = table == null ? null : tables.Get(table.ToLower());
+            if (metadata == null) return;
+            foreach (ColumnInfo info in metadata.r())
+                columns.Add(new BoundColumn { Name = info.GetColumnName(), Field = info.GetColumnName(), Info = info });
+        }
+    }
+
+    /// <summary>Connection property rows: one FieldInfo per property, with the fields named in f.</summary>
+    internal partial class ab
+    {
+        public static readonly string[] f = { "Name", "ShortDescription", "Type", "Values", "Default", "Category", "Required", "Value", "IsSessionProperty", "PropertyName" };
+        private readonly StringList<FieldInfo> rows = new StringList<FieldInfo>();
+
+        public int s() { return rows.b(); }
+        public FieldInfo h(int index) { return rows.id(index); }
+
+        public void b(string[] values, string[] names)
+        {
+            FieldInfo row = hV.E();
+            for (int i = 0; i < names.Length && i < values.Length; i++) row.iq(names[i], values[i]);
+            rows.Add(row);
+        }
+
+        public void t()
+        {
+            List<FieldInfo> sorted = new List<FieldInfo>(rows);
+            sorted.Sort((x, y) => string.Compare(x.BX("Name"), y.BX("Name"), StringComparison.OrdinalIgnoreCase));
+            for (int i = 0; i < sorted.Count; i++) rows.N(i, sorted[i]);
+        }
+
+        public StringList<FieldInfo> b() { return rows; }
+    }
+
+    /// <summary>What this provider declares about itself: its connection properties, SQL capabilities and operators.</summary>
+    internal static partial class fOO
+    {
+        public static readonly string C = "SugarCRM";
+
+        private static readonly string[][] properties =
+        {
+            new[] { "URL", "The address of the CRM server; requests go to {URL}/rest/v10/.", "string", "", "", "Connection", "true" },
+            new[] { "User", "The user name used to log in.", "string", "", "", "Authentication", "true" },
+            new[] { "Password", "The password used to log in.", "string", "", "", "Authentication", "true" },
+            new[] { "ClientId", "The OAuth client id sent with the login.", "string", "", "sugar", "Authentication", "false" },
+            new[] { "ClientSecret", "The OAuth client secret sent with the login.", "string", "", "", "Authentication", "false" },
+            new[] { "Platform", "The platform name sent with the login.", "string", "", "base", "Authentication", "false" },
+            new[] { "Timeout", "Seconds to wait for a server answer.", "int", "", "60", "Connection", "false" },
+            new[] { "PageSize", "Records asked for in one page.", "int", "", "200", "Miscellaneous", "false" },
+            new[] { "StreamResults", "Whether rows are handed on while pages still arrive.", "bool", "true,false", "false", "Miscellaneous", "false" },
+            new[] { "MaxThreads", "Pages fetched at the same time.", "int", "", "1", "Miscellaneous", "false" },
+            new[] { "PseudoColumns", "Pseudo columns reported as table columns, as Table=Column pairs.", "string", "", "", "Miscellaneous", "false" },
+            new[] { "Location", "The folder that holds schema files.", "string", "", "", "Caching", "false" },
+            new[] { "Culture", "The culture used to read numbers and dates.", "string", "", "", "Miscellaneous", "false" },
+            new[] { "Logfile", "The file that receives the log.", "string", "", "", "Logging", "false" },
+            new[] { "Verbosity", "How much the log records, from 1 to 5.", "string", "1,2,3,4,5", "1", "Logging", "false" },
+        };
+
+        private static readonly HashSet<string> capabilities = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "count" };
+        private static readonly string[] operators = { "=", "!=", "<>", "<", "<=", ">", ">=", "LIKE", "NOT LIKE", "IN", "NOT IN", "IS NULL", "IS NOT NULL", "AND", "OR" };
+
+        public static ab M()
+        {
+            ab rows = new ab();
+            foreach (string[] p in properties)
+                rows.b(new[] { p[0], p[1], p[2], p[3], p[4], p[5], p[6], p[4], "False", p[0] }, ab.f);
+            return rows;
+        }
+
+        public static string M(string key)
+        {
+            if (string.Equals(key, "DataSyncVer", StringComparison.OrdinalIgnoreCase)) return typeof(fOO).Assembly.GetName().Version.ToString();
+            if (string.Equals(key, "DataSyncCat", StringComparison.OrdinalIgnoreCase)) return "CRM";
+            return null;
+        }
+
+        public static bool x(string capability) { return capability != null && capabilities.Contains(capability); }
+
+        public static string[] N() { return (string[])operators.Clone(); }
+    }
+
+    /// <summary>This machine's id as a node of the provider.</summary>
+    internal static partial class Pcs
+    {
+        public static string w() { return Environment.MachineName; }
+    }
+
+    /// <summary>Row helpers: an empty row and a copy of a row.</summary>
+    internal static partial class hV
+    {
+        public static FieldInfo E() { return new FieldInfo(); }
+
+        public static FieldInfo p(FieldInfo source)
+        {
+            FieldInfo copy = new FieldInfo();
+            foreach (string name in source.Names()) copy.iq(name, source.BX(name));
+            return copy;
+        }
+    }
+
+    /// <summary>SQL LIKE match of a value against a pattern.</summary>
+    internal static partial class VG
+    {
+        public static bool G(string value, string pattern) { return value != null && pattern != null && SqlCriteria.Like(value, pattern); }
+    }
+
+    /// <summary>A pseudo column allowed for a table.</summary>
+    internal partial class LZ
+    {
+        public string Table;
+        public string Column;
+        public LZ(string table, string column) { Table = table; Column = column; }
+    }
+
+    /// <summary>A column list that knows which columns are keys and which refer to another table.</summary>
+    internal partial class Ld : TableMetadata
+    {
+        public Ld(ColumnInfo[] columns) : base(columns) { }
+        public bool YR(int index) { return Y(index).GetIsKey(); }
+        public bool c(int index) { return !StringHelper.kI(Y(index).GetReference()); }
+    }
+
+    /// <summary>A listing of metadata items that can be narrowed by a LIKE pattern on a named field and sorted.</summary>
+    internal abstract partial class MetadataListing<T>
+    {
+        protected List<T> items;
+        protected MetadataListing(IEnumerable<T> items) { this.items = new List<T>(items ?? new T[0]); }
+        protected abstract string Field(T item, string name);
+
+        public int s() { return items.Count; }
+
+        /// <summary>Keeps the items whose field matches: mode 5 is a LIKE pattern, any other mode an exact, case-blind match.</summary>
+        public void p(int mode, string pattern, string field)
+        {
+            items = items.FindAll(item =>
+            {
+                string value = Field(item, field);
+                return mode == 5 ? VG.G(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
+            });
+        }
+    }
+
+    internal partial class hc : MetadataListing<TableInfo>
+    {
+        public hc(IEnumerable<TableInfo> items) : base(items) { }
+        public TableInfo A(int index) { return items[index]; }
+        public void t() { items.Sort((x, y) => string.Compare(x.GetTableName(), y.GetTableName(), StringComparison.OrdinalIgnoreCase)); }
+
+        protected override string Field(TableInfo item, string name)
+        {
+            if (string.Equals(name, "SchemaName", StringComparison.OrdinalIgnoreCase)) return item.GetSchemaName();
+            if (string.Equals(name, "CatalogName", StringComparison.OrdinalIgnoreCase)) return item.GetCatalogName();
+            return item.GetTableName();
+        }
+    }
+
+    internal partial class ij : MetadataListing<IndexInfo>
+    {
+        public ij(IEnumerable<IndexInfo> items) : base(items) { }
+        public IndexInfo x(int index) { return items[index]; }
+
+        protected override string Field(IndexInfo item, string name)
+        {
+            if (string.Equals(name, "SchemaName", StringComparison.OrdinalIgnoreCase)) return item.GetSchemaName();
+            if (string.Equals(name, "ColumnName", StringComparison.OrdinalIgnoreCase)) return item.GetColumnName();
+            return item.GetTableName();
+        }
+    }
+
+    internal partial class hd : MetadataListing<SpInfo>
+    {
+        public hd(IEnumerable<SpInfo> items) : base(items) { }
+        public SpInfo u(int index) { return items[index]; }
+
+        protected override string Field(SpInfo item, string name)
+        {
+            if (string.Equals(name, "SchemaName", StringComparison.OrdinalIgnoreCase)) return item.GetSchemaName();
+            return item.GetProcedureName();
+        }
+    }
+
+    internal partial class hO : MetadataListing<SpParameterInfo>
+    {
+        public hO(IEnumerable<SpParameterInfo> items) : base(items) { }
+        public SpParameterInfo D(int index) { return items[index]; }
+
+        protected override string Field(SpParameterInfo item, string name)
+        {
+            if (string.Equals(name, "SchemaName", StringComparison.OrdinalIgnoreCase)) return item.GetSchemaName();
+            if (string.Equals(name, "ColumnName", StringComparison.OrdinalIgnoreCase)) return item.GetParameterName();
+            return item.GetProcedureName();
+        }
+    }
+
+    /// <summary>The outcome of the last write on a connection: the table, the per-record results, the batch and the statement.</summary>
+    internal partial class La
+    {
+        private readonly SqlTable table;
+        private readonly StringList<FieldInfo> results;
+        private readonly string batch;
+        private readonly SqlParser parser;
+
+        public La(SqlTable table, StringList<FieldInfo> results, string batch, SqlParser parser)
+        {
+            this.table = table;
+            this.results = results;
+            this.batch = batch;
+            this.parser = parser;
+        }
+
+        public SqlTable D() { return table; }
+        public StringList<FieldInfo> c() { return results; }
+        public string E() { return batch; }
+        public SqlParser N() { return parser; }
+    }
+
+    /// <summary>Named in-memory result tables kept for a connection, such as LastResultInfo.</summary>
+    internal partial class Uh
+    {
+        private static readonly ConditionalWeakTable<ConnectionWrapper, EntryMap<string, IResultSet>> sources = new ConditionalWeakTable<ConnectionWrapper, EntryMap<string, IResultSet>>();
+        private readonly EntryMap<string, IResultSet> tables;
+
+        public Uh(ConnectionWrapper connection) { tables = sources.GetValue(connection, c => new EntryMap<string, IResultSet>()); }
+
+        public void Put(string name, IResultSet result) { lock (tables) tables.Put(name.ToLower(), result); }
+
+        public IResultSet I(string name)
+        {
+            IResultSet result;
+            lock (tables) result = name == null ? null : tables.Get(name.ToLower());
+            if (result == null) throw new ParseException("", cM.b("The table [{0}] does not exist.", name));
+            return result;
+        }
+    }
+
+    /// <summary>A point in time that formats itself with a Java-style pattern, in UTC.</summary>
+    internal partial class xT
+    {
+        private readonly DateTime value;
+        public xT(DateTime value) { this.value = value; }
+        public DateTime Value { get { return value; } }
+
+        public string Z(string format)
+        {
+            DateTime utc = value.ToUniversalTime();
+            return utc.ToString(format.EndsWith("Z") ? format.Substring(0, format.Length - 1) : format, System.Globalization.CultureInfo.InvariantCulture) + (format.EndsWith("Z") ? "+0000" : "");
+        }
+    }
+
+    /// <summary>Statistics of one query: id, connection id, SQL text, running flag, start time and affected rows.</summary>
+    internal partial class xk
+    {
+        public string e;
+        public string W;
+        public string C;
+        public bool aza;
+        public xT ayz;
+        public long G;
+    }
+
+    /// <summary>The process-wide record of queries run, kept for sys_querystats (the latest 1000).</summary>
+    internal static partial class xG
+    {
+        private static readonly List<xk> stats = new List<xk>();
+
+        public static xk Start(string connectionId, string queryId, string sql)
+        {
+            xk stat = new xk { e = queryId ?? Guid.NewGuid().ToString("N"), W = connectionId, C = sql, aza = true, ayz = new xT(DateTime.Now) };
+            lock (stats)
+            {
+                stats.Add(stat);
+                if (stats.Count > 1000) stats.RemoveAt(0);
+            }
+            return stat;
+        }
+
+        public static void End(xk stat, long affectedRows)
+        {
+            lock (stats) { stat.G = affectedRows; stat.aza = false; }
+        }
+
+        public static xk[] L(string connectionId, string queryId)
+        {
+            lock (stats)
+                return stats.FindAll(s => (connectionId == null || string.Equals(s.W, connectionId, StringComparison.OrdinalIgnoreCase))
+                    && (queryId == null || string.Equals(s.e, queryId, StringComparison.OrdinalIgnoreCase))).ToArray();
+        }
+    }
+
+    /// <summary>The sync status records kept under a connection's key, read one at a time.</summary>
+    internal partial class xh
+    {
+        public sealed class Record
+        {
+            public string Query, Source, Destination, Other, Info, Status;
+            public xT LastModTime, LastRunTime;
+            public long AffectedRows;
+        }
+
+        private static readonly EntryMap<string, List<Record>> records = new EntryMap<string, List<Record>>();
+        private List<Record> selected = new List<Record>();
+        private readonly List<Record> all;
+        private int position = -1;
+
+        private xh(List<Record> all) { this.all = all; }
+
+        public static xh u(ConnectionWrapper connection, string key)
+        {
+            lock (records) return new xh(new List<Record>(records.Get(key ?? "") ?? new List<Record>()));
+        }
+
+        public static void Add(string key, Record record)
+        {
+            lock (records)
+            {
+                List<Record> list = records.Get(key ?? "");
+                if (list == null) records.Put(key ?? "", list = new List<Record>());
+                list.RemoveAll(r => string.Equals(r.Query, record.Query, StringComparison.OrdinalIgnoreCase));
+                list.Add(record);
+            }
+        }
+
+        public void I(string query)
+        {
+            selected = all.FindAll(r => query == null || string.Equals(r.Query, query, StringComparison.OrdinalIgnoreCase));
+            position = -1;
+        }
+
+        public bool x() { return ++position < selected.Count; }
+        private Record R { get { return selected[position]; } }
+        public string L() { return R.Query; }
+        public string w() { return R.Source; }
+        public string D() { return R.Destination; }
+        public string o() { return R.Other; }
+        public xT M() { return R.LastModTime; }
+        public xT Q() { return R.LastRunTime; }
+        public long Y() { return R.AffectedRows; }
+        public string E() { return R.Info; }
+        public string h() { return R.Status; }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using EvdeFen.Sql;
+
+namespace MetadataCache
+{
+    internal partial interface IProcedureContext
+    {
+        /// <summary>The input item: the item a sub-procedure was called with, else the call's input values as text.</summary>
+        FieldInfo JC();
+
+        /// <summary>A named value (or a connection property), null when absent.</summary>
+        object Jz(string name);
+
+        /// <summary>A named value as text, "" when absent.</summary>
+        string Ja(string name);
+
+        /// <summary>Sets a field of the row being built.</summary>
+        void FX(string name, string value);
+
+        /// <summary>Emits the row being built and starts a new one.</summary>
+        void Bn();
+
+        /// <summary>Runs a procedure on this context with item as its input.</summary>
+        void FJ(IProcedure procedure, FieldInfo item);
+    }
+
+    internal partial class ProcedureContext
+    {
+        private static readonly HashSet<string> fixedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            { "connection", "statement", "dataaccess", "query", "parameters", "behavior", "queryid", "logger" };
+        private FieldInfo inputItem;
+        private FieldInfo outputRow;
+
+        public FieldInfo JC()
+        {
+            if (inputItem != null) return inputItem;
+            FieldInfo item = new FieldInfo();
+            foreach (KeyValuePair<string, object> value in Values)
+                if (!fixedNames.Contains(value.Key)) item.iq(value.Key, Text(value.Value));
+            return item;
+        }
+
+        public object Jz(string name) { return Value(name); }
+
+        public string Ja(string name) { return Text(Value(name)) ?? ""; }
+
+        public void FX(string name, string value)
+        {
+            if (outputRow == null) outputRow = new FieldInfo();
+            outputRow.iq(name, value);
+        }
+
+        public void Bn()
+        {
+            Rows.Add(outputRow ?? new FieldInfo());
+            outputRow = null;
+        }
+
+        public void FJ(IProcedure procedure, FieldInfo item)
+        {
+            FieldInfo saved = inputItem;
+            inputItem = item;
+            try { procedure.Execute(this); }
+            finally { inputItem = saved; }
+        }
+
+        /// <summary>A header of the request, else the named value of that name, as text; null when neither.</summary>
+        internal string Argument(string name)
+        {
+            string header;
+            if (Headers.TryGetValue(name, out header) && header != null) return header;
+            return Text(Value(name));
+        }
+
+        private static string Text(object value)
+        {
+            if (value == null) return null;
+            if (value is bool) return (bool)value ? "true" : "false";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+    }
+}
