@@ -8,16 +8,18 @@ static class Program
     {
         if (args.Length < 4)
         {
-            Console.Error.WriteLine("usage: Example URL USER PASSWORD [--enhanced] [--nocache] COMMAND...");
+            Console.Error.WriteLine("usage: Example URL USER PASSWORD [--enhanced] [--nocache] [--set NAME=VALUE]... COMMAND...");
             Console.Error.WriteLine("  COMMAND: an SQL statement, \"tables\", \"columns TABLE\" or \"dialects SELECT...\"");
             return 2;
         }
         int next = 3;
+        System.Collections.Generic.List<string> settings = new System.Collections.Generic.List<string>();
         DataAccessOptions option = DataAccessOptions.Default;
         for (; next < args.Length && args[next].StartsWith("--"); next++)
         {
             if (args[next] == "--enhanced") option = DataAccessOptions.EnhancedQuery;
             if (args[next] == "--nocache") DataAccessProvider.optionBuilder.Config(DbOptions.CacheMetadataTables, false);
+            if (args[next] == "--set") settings.Add(args[++next]);
         }
         IDataAccess chain = DataAccessProvider.CreateDataAccess(option);
         IDataAccess bottom = chain;
@@ -26,6 +28,7 @@ static class Program
         connection.SetConnectionProperty("URL", args[0]);
         connection.SetConnectionProperty("User", args[1]);
         connection.SetConnectionProperty("Password", args[2]);
+        foreach (string setting in settings) connection.SetConnectionProperty(setting.Substring(0, setting.IndexOf('=')), setting.Substring(setting.IndexOf('=') + 1));
         try
         {
             chain.Connect();

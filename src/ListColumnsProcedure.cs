@@ -58,13 +58,11 @@ namespace MetadataCache
 
         void PrepareSchema(TableInfo[] metaData)
         {
-            bool found = false;
             for (int i = 0; i < metaData.Length; i++)
             {
                 string tableName = metaData[i].GetTableName();
                 if (tableName != null && tableName.ToLower().Equals(this.tableName))
                 {
-                    found = true;
                     MetadataBuilder ad = new MetadataBuilder(this.context);
                     StringList<string> exclusions = new StringList<string>();
                     FieldSettings bodyObject = new FieldSettings();
@@ -194,7 +192,6 @@ namespace MetadataCache
                     }
                 }
             }
-            if (!found) throw new ParseException("SugarCRMError", "Failed to get metadata for [" + this.tableName + "]");
         }
     }
 }

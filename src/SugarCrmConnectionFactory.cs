@@ -249,8 +249,16 @@ namespace MetadataCache
             JObject modules;
             TableInfo table = FindTable(catalog, schema, tableName, out modules);
             List<ColumnInfo> columns = new List<ColumnInfo>();
+            Dictionary<string, string> references = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (JProperty field in Fields(modules, table).Children<JProperty>())
+                if ((string)field.Value["type"] == "relate" && field.Value["id_name"] != null && field.Value["module"] != null)
+                    references[(string)field.Value["id_name"]] = (string)field.Value["module"] + ".id";
             foreach (JToken field in Fields(modules, table).Children<JProperty>())
-                columns.Add(Column(table, ((JProperty)field).Value));
+            {
+                string reference;
+                references.TryGetValue((string)((JProperty)field).Value["name"] ?? "", out reference);
+                columns.Add(Column(table, ((JProperty)field).Value, columns.Count + 1, reference));
+            }
             return columns.ToArray();
         }
 
@@ -293,7 +301,7 @@ namespace MetadataCache
         /// Type codes and sizes follow the field types as ListColumns maps them; the id field is the
         /// key, a required field is not nullable.
         /// </summary>
-        private static ColumnInfo Column(TableInfo table, JToken field)
+        private static ColumnInfo Column(TableInfo table, JToken field, int ordinal, string reference)
         {
             string name = (string)field["name"];
             string type = ((string)field["type"] ?? "varchar").ToLowerInvariant();
@@ -313,7 +321,7 @@ namespace MetadataCache
             }
             if (string.Equals(name, "team_name", StringComparison.OrdinalIgnoreCase) || string.Equals(name, "email", StringComparison.OrdinalIgnoreCase)) { code = 16; size = 1000; }
             return new ColumnInfo(table.GetCatalogName(), table.GetSchemaName(), table.GetTableName(), name, code, TypeConverter.s(code), size, precision, scale,
-                !((bool?)field["required"] ?? false), string.Equals(name, "id", StringComparison.OrdinalIgnoreCase), (bool?)field["readonly"] ?? false, (string)field["comment"]);
+                !((bool?)field["required"] ?? false), string.Equals(name, "id", StringComparison.OrdinalIgnoreCase), (bool?)field["readonly"] ?? false, (string)field["comment"], ordinal, null, reference);
         }
 
         /// <summary>

@@ -136,12 +136,12 @@ namespace EvdeFen.Sql
         public static int ParseInt(string value, int defaultValue) { return v(value, defaultValue); }
 
         /// <summary>
-        /// True when the value holds a LIKE wildcard (% or _). Otherwise false, and the builder,
-        /// when given, is left holding the value as an exact name.
+        /// True when the value is null or holds a LIKE wildcard (% or _). Otherwise false, and the
+        /// builder, when given, is left holding the value as an exact name.
         /// </summary>
         public static bool Eb(string value, JsonWriter builder)
         {
-            if (value == null) return false;
+            if (value == null) return true;
             if (value.IndexOf('%') >= 0 || value.IndexOf('_') >= 0) return true;
             if (builder != null)
             {

@@ -72,13 +72,13 @@ namespace EvdeFen.Sql
 
     public class ColumnInfo
     {
-        private readonly string catalog, schema, table, name, dataTypeName, description;
+        private readonly string catalog, schema, table, name, dataTypeName, description, reference;
         private readonly int dataType, size, precision, scale, ordinal;
         private readonly bool isNullable, isKey, isReadonly;
         private readonly FieldSettings extra;
 
         public ColumnInfo(string catalog, string schema, string table, string name, int dataType, string dataTypeName, int size, int precision, int scale,
-            bool isNullable, bool isKey, bool isReadonly, string description, int ordinal = -1, FieldSettings extra = null)
+            bool isNullable, bool isKey, bool isReadonly, string description, int ordinal = -1, FieldSettings extra = null, string reference = null)
         {
             this.catalog = catalog;
             this.schema = schema;
@@ -95,6 +95,7 @@ namespace EvdeFen.Sql
             this.description = description;
             this.ordinal = ordinal;
             this.extra = extra ?? new FieldSettings();
+            this.reference = reference;
         }
 
         public string GetCatalogName() { return catalog; }
@@ -114,7 +115,7 @@ namespace EvdeFen.Sql
         public bool GetIsAutoIncrement() { return false; }
         public bool GetIsDbGenerated() { return false; }
         public bool GetIsHidden() { return false; }
-        public string GetReference() { return null; }
+        public string GetReference() { return reference; }
         public string GetExtraInfo(string name) { return extra.Y(name) as string; }
     }
 

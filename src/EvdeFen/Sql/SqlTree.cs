@@ -166,7 +166,7 @@ namespace EvdeFen.Sql
 
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters)
         {
-            if (row == null) throw new ParseException("Evaluate", "Column [" + name + "] has no value outside a row.");
+            if (row == null) throw new UnknownValueException(name);
             return new SqlValue(row(name));
         }
     }
@@ -181,9 +181,24 @@ namespace EvdeFen.Sql
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters) { return expr.Evaluate(row, parameters); }
     }
 
+    internal sealed class UnknownValueException : ParseException
+    {
+        public UnknownValueException(string column) : base("Evaluate", "Column [" + column + "] has no value outside a row.") { }
+    }
+
     public abstract partial class SqlConditionNode : SqlExpression
     {
         public abstract bool IsTrue(Func<string, object> row, QueryParameterCollection parameters);
+
+        /// <summary>Outside a row: false only when no row can satisfy the condition, else true.</summary>
+        public new object Evaluate() { return Decide() != false; }
+
+        /// <summary>The outcome that holds for every row, or null when it depends on the row.</summary>
+        internal virtual bool? Decide()
+        {
+            try { return IsTrue(null, null); }
+            catch (UnknownValueException) { return null; }
+        }
 
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters)
         {
@@ -204,6 +219,13 @@ namespace EvdeFen.Sql
         public SqlLogicalOperator GetLogicOp() { return op; }
         public SqlConditionNode GetLeft() { return left; }
         public SqlConditionNode GetRight() { return right; }
+
+        internal override bool? Decide()
+        {
+            bool? l = left.Decide(), r = right.Decide();
+            if (op == SqlLogicalOperator.And) return l == false || r == false ? false : l == true && r == true ? true : (bool?)null;
+            return l == true || r == true ? true : l == false && r == false ? false : (bool?)null;
+        }
 
         public override bool IsTrue(Func<string, object> row, QueryParameterCollection parameters)
         {
