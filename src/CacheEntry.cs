@@ -116,7 +116,7 @@ namespace MetadataCache
 
         public string[] GetCatalogs()
         {
-            lock (sync) return Tree().GetDatabaseNames(0);
+            lock (sync) return Fresh().GetDatabaseNames(0);
         }
 
         public void SetCatalogs(string[] catalogs)
@@ -282,7 +282,10 @@ namespace MetadataCache
         }
 
         /// <summary>The catalog tree, replaced by an empty one once its lifetime has passed.</summary>
-        private ServerCache Tree()
+        private ServerCache Tree() { return server; }
+
+        /// <summary>The tree for a read: one past its lifetime is dropped first. Stores never expire it, so what a miss stores stays for the next read.</summary>
+        private ServerCache Fresh()
         {
             if (Expired(serverLoaded, lifetime))
             {
@@ -325,6 +328,7 @@ namespace MetadataCache
         private T[] Collect<T>(string catalog, string schema, Func<string, string, StringList<T>> query)
         {
             List<DatabaseCache> databases = new List<DatabaseCache>();
+            Fresh();
             if (catalog == null)
             {
                 if (Tree().loadState != 3) return null;

@@ -331,14 +331,23 @@ namespace MetadataCache
         public IResultSet ExecuteQuery(SQLQuery query, QueryParameterCollection qic, int queryTimeout)
         {
             string table = TableName(query);
-            if (table != null && table.StartsWith("sys_", StringComparison.OrdinalIgnoreCase))
+            query.GetQuery().SetParameters(qic);
+            xk stat = xG.Start(ConnectionId, query.GetQueryId(), query.GetSql());
+            try
             {
-                MetadataProvider provider = new MetadataProvider();
-                provider.SetConnection(this);
-                provider.SetParent(v() as IDataNode);
-                return provider.ExecuteQuery(query, qic, queryTimeout);
+                if (table != null && table.StartsWith("sys_", StringComparison.OrdinalIgnoreCase))
+                {
+                    MetadataProvider provider = new MetadataProvider();
+                    provider.SetConnection(this);
+                    provider.SetParent(v() as IDataNode);
+                    return provider.ExecuteQuery(query, qic, queryTimeout);
+                }
+                return ModuleQuery.Execute(this, v(), query, qic);
             }
-            return ModuleQuery.Execute(this, v(), query, qic);
+            finally
+            {
+                xG.End(stat, -1);
+            }
         }
 
         private static string TableName(SQLQuery query) { return query.GetQuery().GetTableName(); }

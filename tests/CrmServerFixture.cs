@@ -26,12 +26,18 @@ public sealed class CrmServerFixture : IDisposable
         string data = Path.Combine(root, "stubs/CrmServer/data.json");
         process = Process.Start(new ProcessStartInfo("mono", "stubs/CrmServer/bin/Release/net48/CrmServer.exe " + port + " " + data)
         {
-            WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true
+            WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
         });
-        string line = process.StandardOutput.ReadLine();
-        Assert.StartsWith("listening", line);
-        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (Requests) Requests.Add(e.Data); };
+        var listening = new System.Threading.ManualResetEvent(false);
+        process.OutputDataReceived += (s, e) =>
+        {
+            if (e.Data == null) return;
+            if (e.Data.StartsWith("listening")) listening.Set();
+            else lock (Requests) Requests.Add(e.Data);
+        };
         process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        if (!listening.WaitOne(30000)) { Dispose(); throw new InvalidOperationException("The CRM server stand-in did not start."); }
     }
 
     public int CountRequests(string prefix)

@@ -166,7 +166,7 @@ namespace EvdeFen.Sql
 
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters)
         {
-            if (row == null) throw new UnknownValueException(name);
+            if (row == null) throw new ParseException("Evaluate", "Column [" + name + "] has no value outside a row.");
             return new SqlValue(row(name));
         }
     }
@@ -181,11 +181,6 @@ namespace EvdeFen.Sql
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters) { return expr.Evaluate(row, parameters); }
     }
 
-    internal sealed class UnknownValueException : ParseException
-    {
-        public UnknownValueException(string column) : base("Evaluate", "Column [" + column + "] has no value outside a row.") { }
-    }
-
     public abstract partial class SqlConditionNode : SqlExpression
     {
         public abstract bool IsTrue(Func<string, object> row, QueryParameterCollection parameters);
@@ -193,11 +188,11 @@ namespace EvdeFen.Sql
         /// <summary>Outside a row: false only when no row can satisfy the condition, else true.</summary>
         public new object Evaluate() { return Decide() != false; }
 
-        /// <summary>The outcome that holds for every row, or null when it depends on the row.</summary>
+        /// <summary>The outcome that holds for every row, or null when it depends on the row or on values only a row's evaluation binds.</summary>
         internal virtual bool? Decide()
         {
             try { return IsTrue(null, null); }
-            catch (UnknownValueException) { return null; }
+            catch (ParseException) { return null; }
         }
 
         public override SqlValue Evaluate(Func<string, object> row, QueryParameterCollection parameters)
