@@ -48,6 +48,14 @@ public class ModuleQueryTests
     }
 
     [Fact]
+    public void PagedReadReturnsItsPermitAfterTheResults()
+    {
+        IDataAccess chain = Connected("PageSize", "10", "MaxThreads", "1");
+        var query = new SQLQuery("SELECT name FROM Accounts");
+        for (int i = 0; i < 2; i++) Assert.Equal(25, CrmServerFixture.Rows(chain.ExecuteQuery(query, new QueryParameterCollection(), 0)).Count);
+    }
+
+    [Fact]
     public void InsertUpdateDeleteAndTheDeletedRead()
     {
         IDataAccess chain = Connected();
