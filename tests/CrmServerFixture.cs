@@ -58,6 +58,22 @@ public sealed class CrmServerFixture : IDisposable
         return chain;
     }
 
+    /// <summary>A connected chain whose connection has the given name, value pairs set.</summary>
+    public IDataAccess Connected(params string[] properties)
+    {
+        IDataAccess chain = Chain();
+        IDataAccess bottom = chain;
+        while (bottom.GetNext() != null) bottom = bottom.GetNext();
+        for (int i = 0; i < properties.Length; i += 2) ((ConnectionWrapper)bottom).SetConnectionProperty(properties[i], properties[i + 1]);
+        chain.Connect();
+        return chain;
+    }
+
+    public static List<string[]> Query(IDataAccess chain, string sql, QueryParameterCollection parameters = null)
+    {
+        return Rows(chain.ExecuteQuery(new SQLQuery(sql), parameters ?? new QueryParameterCollection(), 0));
+    }
+
     public static List<string[]> Rows(IResultSet result)
     {
         var rows = new List<string[]>();

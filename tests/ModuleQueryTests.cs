@@ -1,4 +1,5 @@
 using System;
+using static CrmServerFixture;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,44 +14,29 @@ public class ModuleQueryTests
 
     public ModuleQueryTests(CrmServerFixture crm) { this.crm = crm; }
 
-    IDataAccess Connected(params string[] properties)
-    {
-        IDataAccess chain = crm.Chain();
-        IDataAccess bottom = chain;
-        while (bottom.GetNext() != null) bottom = bottom.GetNext();
-        for (int i = 0; i < properties.Length; i += 2) ((ConnectionWrapper)bottom).SetConnectionProperty(properties[i], properties[i + 1]);
-        chain.Connect();
-        return chain;
-    }
-
-    static List<string[]> Query(IDataAccess chain, string sql)
-    {
-        return CrmServerFixture.Rows(chain.ExecuteQuery(new SQLQuery(sql), new QueryParameterCollection(), 0));
-    }
-
     [Fact]
     public void WhereBecomesTheServersFilter()
     {
-        var rows = Query(Connected(), "SELECT Id, Name FROM Accounts WHERE Name LIKE 'A%' AND Industry = 'Energy'");
+        var rows = Query(crm.Connected(), "SELECT Id, Name FROM Accounts WHERE Name LIKE 'A%' AND Industry = 'Energy'");
         Assert.Equal(new[] { "Alpha Energy", "Aurora Power" }, rows.Select(r => r[1]));
     }
 
     [Fact]
     public void PagedAndStreamedReadsReturnEveryRowInOrder()
     {
-        string[] direct = Query(Connected(), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]).ToArray();
+        string[] direct = Query(crm.Connected(), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]).ToArray();
         Assert.Equal(25, direct.Length);
         int before = crm.CountRequests("POST /rest/v10/Accounts/filter");
-        Assert.Equal(direct, Query(Connected("PageSize", "4"), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]));
+        Assert.Equal(direct, Query(crm.Connected("PageSize", "4"), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]));
         Assert.True(crm.CountRequests("POST /rest/v10/Accounts/filter") - before >= 7);
-        Assert.Equal(direct, Query(Connected("PageSize", "4", "StreamResults", "true"), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]));
-        Assert.Equal(direct.Skip(3).Take(2), Query(Connected(), "SELECT name FROM Accounts ORDER BY name LIMIT 2 OFFSET 3").Select(r => r[0]));
+        Assert.Equal(direct, Query(crm.Connected("PageSize", "4", "StreamResults", "true"), "SELECT name FROM Accounts ORDER BY name").Select(r => r[0]));
+        Assert.Equal(direct.Skip(3).Take(2), Query(crm.Connected(), "SELECT name FROM Accounts ORDER BY name LIMIT 2 OFFSET 3").Select(r => r[0]));
     }
 
     [Fact]
     public void PagedReadReturnsItsPermitAfterTheResults()
     {
-        IDataAccess chain = Connected("PageSize", "10", "MaxThreads", "1");
+        IDataAccess chain = crm.Connected("PageSize", "10", "MaxThreads", "1");
         var query = new SQLQuery("SELECT name FROM Accounts");
         for (int i = 0; i < 2; i++) Assert.Equal(25, CrmServerFixture.Rows(chain.ExecuteQuery(query, new QueryParameterCollection(), 0)).Count);
     }
@@ -58,7 +44,7 @@ public class ModuleQueryTests
     [Fact]
     public void InsertUpdateDeleteAndTheDeletedRead()
     {
-        IDataAccess chain = Connected();
+        IDataAccess chain = crm.Connected();
         string id = Query(chain, "INSERT INTO Leads (last_name, status) VALUES ('Zed', 'New')").Single()[0];
         Assert.Equal("New", Query(chain, "SELECT status FROM Leads WHERE last_name = 'Zed'").Single()[0]);
         Query(chain, "UPDATE Leads SET status = 'Dead' WHERE Id = '" + id + "'");
@@ -72,7 +58,7 @@ public class ModuleQueryTests
     [Fact]
     public void UnknownColumnsAndTablesAreErrors()
     {
-        IDataAccess chain = Connected();
+        IDataAccess chain = crm.Connected();
         Assert.Contains("'Nope'", Assert.ThrowsAny<Exception>(() => Query(chain, "SELECT Nope FROM Leads")).Message);
         Assert.ThrowsAny<Exception>(() => Query(chain, "SELECT * FROM Nowhere"));
     }

@@ -14,8 +14,7 @@ public class ProcedureTests
     public ProcedureTests(CrmServerFixture crm)
     {
         this.crm = crm;
-        chain = crm.Chain();
-        chain.Connect();
+        chain = crm.Connected();
     }
 
     IResultSet Exec(IDataAccess access, string sql) { return access.ExecuteQuery(new SQLQuery(sql), new QueryParameterCollection(), 0); }

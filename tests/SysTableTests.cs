@@ -14,14 +14,10 @@ public class SysTableTests
     public SysTableTests(CrmServerFixture crm)
     {
         this.crm = crm;
-        chain = crm.Chain();
-        chain.Connect();
+        chain = crm.Connected();
     }
 
-    List<string[]> Query(string sql, QueryParameterCollection parameters = null)
-    {
-        return CrmServerFixture.Rows(chain.ExecuteQuery(new SQLQuery(sql), parameters ?? new QueryParameterCollection(), 0));
-    }
+    List<string[]> Query(string sql, QueryParameterCollection parameters = null) { return CrmServerFixture.Query(chain, sql, parameters); }
 
     string[] Column(string sql) { return Query(sql).Select(r => r[0]).ToArray(); }
 

@@ -230,6 +230,23 @@ namespace EvdeFen.Sql
             }
         }
 
+        /// <summary>Row text converted to a type code (16 text, 3 bool, 11 int, 1 long, 7 decimal, 8 double, 5/6 date); null stays null.</summary>
+        internal static object Value(string text, int type)
+        {
+            if (text == null) return null;
+            CultureInfo inv = CultureInfo.InvariantCulture;
+            switch (type)
+            {
+                case 3: return text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
+                case 11: return int.Parse(text, inv);
+                case 1: return long.Parse(text, inv);
+                case 7: return decimal.Parse(text, NumberStyles.Float, inv);
+                case 8: return double.Parse(text, NumberStyles.Float, inv);
+                case 5: case 6: return DateTimeOffset.Parse(text, inv).DateTime;
+                default: return text;
+            }
+        }
+
         internal static int Code(string typeName)
         {
             switch ((typeName ?? "").ToLowerInvariant())

@@ -90,18 +90,7 @@ namespace EvdeFen.Sql
         {
             if (position < 0 || position >= rows.b()) throw new InvalidOperationException("No current row.");
             string text = rows.id(position).BX(fields[index]);
-            if (text == null) return null;
-            CultureInfo inv = CultureInfo.InvariantCulture;
-            switch (type)
-            {
-                case 3: return bool.Parse(text);
-                case 11: return int.Parse(text, inv);
-                case 1: return long.Parse(text, inv);
-                case 7: return decimal.Parse(text, NumberStyles.Float, inv);
-                case 8: return double.Parse(text, NumberStyles.Float, inv);
-                case 5: case 6: return DateTimeOffset.Parse(text, inv).DateTime;
-                default: return text;
-            }
+            return TypeConverter.Value(text, type);
         }
 
         public void Close() { position = rows.b(); }

@@ -89,18 +89,7 @@ namespace EvdeFen.Sql
             FieldInfo row = rows.id(position);
             string text = column.Field != null || column.Expression == null ? row.BX(column.Field ?? column.Name)
                 : column.Expression.Evaluate(name => Lookup(row, name), null).GetValueAsString(null);
-            if (text == null) return null;
-            CultureInfo inv = CultureInfo.InvariantCulture;
-            switch (type)
-            {
-                case 3: return text == "1" || string.Equals(text, "true", StringComparison.OrdinalIgnoreCase);
-                case 11: return int.Parse(text, inv);
-                case 1: return long.Parse(text, inv);
-                case 7: return decimal.Parse(text, NumberStyles.Float, inv);
-                case 8: return double.Parse(text, NumberStyles.Float, inv);
-                case 5: case 6: return DateTimeOffset.Parse(text, inv).DateTime;
-                default: return text;
-            }
+            return TypeConverter.Value(text, type);
         }
 
         public void Close() { position = rows.b(); }
