@@ -1898,7 +1898,7 @@ namespace MetadataCache
     /// Walks the IDataAccess chain from iDataConnection.v() through GetNext until it reaches null.
     /// It returns true if any link is a LoggingDataAccess.
     /// </summary>
-    private static bool SupportsEnhancedSql(ConnectionWrapper iDataConnection)
+    internal static bool SupportsEnhancedSql(ConnectionWrapper iDataConnection)
     {
       bool flag = false;
       IDataAccess iDataAccess = iDataConnection.v();

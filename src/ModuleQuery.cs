@@ -37,10 +37,10 @@ namespace MetadataCache
                 SugarCrmJsonBuilder builder = new SugarCrmJsonBuilder(new TableMetadata(columns), connection.GetConnectionProperty("Culture"));
                 if (kind == 0 || kind == 4)
                 {
-                    string filter = builder.BuildFilter(parser, false);
-                    if (!string.IsNullOrEmpty(filter)) headers.A("filter", JObject.Parse("{" + filter + "}")["filter"].ToString(Newtonsoft.Json.Formatting.None));
+                    string filter = builder.BuildFilter(parser, MetadataProvider.SupportsEnhancedSql(connection));
+                    if (!string.IsNullOrEmpty(filter)) headers.A("filter", SugarCrmConnectionFactory.Json("{" + filter + "}")["filter"].ToString(Newtonsoft.Json.Formatting.None));
                     resultColumns = SelectedColumns(parser, columns, table);
-                    if (resultColumns.Length < columns.Length)
+                    if (resultColumns.Length < columns.Length && parser.GetSelect().GetCriteria() == null)
                     {
                         List<string> names = new List<string>();
                         foreach (ColumnInfo column in resultColumns) names.Add(column.GetColumnName());
@@ -61,7 +61,22 @@ namespace MetadataCache
             StringList<FieldInfo> rows = run.GetResults();
             if (!ReferenceEquals(state, connection.StateMessage) && connection.StateCode == 2)
                 throw new ParseException("InvalidObjectName", connection.StateMessage);
+            if (kind == 0 || kind == 4) rows = Matching(rows, parser.GetSelect().GetCriteria(), parameters);
             return Result(resultColumns, rows);
+        }
+
+        /// <summary>
+        /// The rows that meet the whole WHERE. The server's filter carries only what
+        /// SugarCrmJsonBuilder can send (it leaves out &lt;&gt;, and in enhanced mode what it cannot
+        /// map), so the rest is applied here.
+        /// </summary>
+        private static StringList<FieldInfo> Matching(StringList<FieldInfo> rows, SqlConditionNode where, QueryParameterCollection parameters)
+        {
+            if (where == null) return rows;
+            StringList<FieldInfo> kept = new StringList<FieldInfo>();
+            foreach (FieldInfo row in rows)
+                if (where.IsTrue(name => row.BX(name), parameters)) kept.Add(row);
+            return kept;
         }
 
         private static xj Choose(ConnectionWrapper connection, QueryExecutionContext context, QueryRequest request, SqlParser parser, int kind)
@@ -162,7 +177,7 @@ namespace MetadataCache
         {
             json = (json ?? "").Trim();
             if (!json.StartsWith("{")) json = "{" + json + "}";
-            return JObject.Parse(json).ToString(Newtonsoft.Json.Formatting.None);
+            return SugarCrmConnectionFactory.Json(json).ToString(Newtonsoft.Json.Formatting.None);
         }
 
         private static ColumnInfo Find(ColumnInfo[] columns, string name)

@@ -57,7 +57,7 @@ namespace MetadataCache
         public void G(string json)
         {
             if (string.IsNullOrEmpty(json)) return;
-            JToken root = JToken.Parse(json);
+            JToken root = SugarCrmConnectionFactory.Json(json);
             if (!perElement) { Add(root, "/json"); return; }
             if (root is JObject)
                 foreach (JProperty element in ((JObject)root).Properties()) Add(element.Value, "/json/" + element.Name);
@@ -180,7 +180,7 @@ namespace MetadataCache
         {
             JObject body = new JObject();
             string filter = c.Argument("filter");
-            body["filter"] = string.IsNullOrEmpty(filter) ? new JArray() : JToken.Parse(filter);
+            body["filter"] = string.IsNullOrEmpty(filter) ? new JArray() : SugarCrmConnectionFactory.Json(filter);
             int offset = Number(c.Argument("offset"), 0);
             string maxNum = c.Argument("max_num");
             if (!string.IsNullOrEmpty(maxNum)) body["max_num"] = Number(maxNum, 20);
@@ -209,7 +209,7 @@ namespace MetadataCache
         private static JObject Values(ProcedureContext c)
         {
             string values = c.Argument("values");
-            return string.IsNullOrEmpty(values) ? new JObject() : JObject.Parse(values);
+            return string.IsNullOrEmpty(values) ? new JObject() : (JObject)SugarCrmConnectionFactory.Json(values);
         }
 
         private static string Id(ProcedureContext c)

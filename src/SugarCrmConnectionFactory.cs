@@ -132,8 +132,7 @@ namespace MetadataCache
                 JToken json = null;
                 try
                 {
-                    using (JsonTextReader reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
-                        if (text.Trim().Length > 0) json = JToken.ReadFrom(reader);
+                    if (text.Trim().Length > 0) json = Json(text);
                 }
                 catch (JsonException) { }
                 if (status >= 200 && status < 300) return json;
@@ -174,6 +173,13 @@ namespace MetadataCache
             node.SetState((int)MetadataKind.GetViews, 3);
             node.SetState((int)MetadataKind.GetProcedures, 3);
             return tree;
+        }
+
+        /// <summary>Parses JSON with dates left as the text they were written in.</summary>
+        internal static JToken Json(string text)
+        {
+            using (JsonTextReader reader = new JsonTextReader(new StringReader(text)) { DateParseHandling = DateParseHandling.None })
+                return JToken.ReadFrom(reader);
         }
 
         private static T[] Array<T>(StringList<T> list) { return list == null ? new T[0] : list.v(); }
