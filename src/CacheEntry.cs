@@ -125,7 +125,7 @@ namespace MetadataCache
             {
                 List<string> missing = new List<string>();
                 foreach (string name in catalogs ?? new string[0])
-                    if (!Tree().databases.ContainsKey(Key(name))) missing.Add(name);
+                    if (!server.databases.ContainsKey(Key(name))) missing.Add(name);
                 server.Load(missing.ToArray());
                 Touch();
             }
@@ -140,7 +140,6 @@ namespace MetadataCache
         {
             lock (sync)
             {
-                Tree();
                 foreach (SchemaInfo schema in schemas ?? new SchemaInfo[0])
                 {
                     DatabaseCache db = server.GetOrAddDatabase(schema.GetCatalogName() ?? catalog ?? catalogName);
@@ -196,7 +195,7 @@ namespace MetadataCache
         /// <summary>The catalog list is complete after the catalogs were stored.</summary>
         public void TransitionTo(CacheScope scope)
         {
-            lock (sync) if (scope.Catalog == ScopeLevel.INVALID) Tree().loadState = 3;
+            lock (sync) if (scope.Catalog == ScopeLevel.INVALID) server.loadState = 3;
         }
 
         /// <summary>
@@ -282,8 +281,6 @@ namespace MetadataCache
         }
 
         /// <summary>The catalog tree, replaced by an empty one once its lifetime has passed.</summary>
-        private ServerCache Tree() { return server; }
-
         /// <summary>The tree for a read: one past its lifetime is dropped first. Stores never expire it, so what a miss stores stays for the next read.</summary>
         private ServerCache Fresh()
         {
@@ -302,7 +299,7 @@ namespace MetadataCache
 
         private SchemaNode Node(string catalog, string schema)
         {
-            return Tree().GetOrAddDatabase(catalog ?? catalogName).GetOrAddSchema(schema ?? schemaName);
+            return server.GetOrAddDatabase(catalog ?? catalogName).GetOrAddSchema(schema ?? schemaName);
         }
 
         private List<DatabaseCache> Databases(string catalog, CacheScope scope)
@@ -310,10 +307,10 @@ namespace MetadataCache
             List<DatabaseCache> result = new List<DatabaseCache>();
             if (scope.Catalog == ScopeLevel.INVALID || catalog == null)
             {
-                Tree().loadState = 3;
+                server.loadState = 3;
                 result.AddRange(server.GetDatabases());
             }
-            else if (Tree().databases.ContainsKey(Key(catalog)))
+            else if (server.databases.ContainsKey(Key(catalog)))
             {
                 result.Add(server.databases.x(Key(catalog)));
             }
@@ -331,10 +328,10 @@ namespace MetadataCache
             Fresh();
             if (catalog == null)
             {
-                if (Tree().loadState != 3) return null;
+                if (server.loadState != 3) return null;
                 databases.AddRange(server.GetDatabases());
             }
-            else if (Tree().databases.ContainsKey(Key(catalog)))
+            else if (server.databases.ContainsKey(Key(catalog)))
             {
                 databases.Add(server.databases.x(Key(catalog)));
             }
@@ -358,7 +355,8 @@ namespace MetadataCache
             return result.v();
         }
 
-        private static TableInfo[] OfType(TableInfo[] tables, string tableType)
+        /// <summary>The tables whose type is one of tableType's comma-separated types; all when tableType is null.</summary>
+        internal static TableInfo[] OfType(TableInfo[] tables, string tableType)
         {
             if (tables == null || tableType == null) return tables;
             List<TableInfo> result = new List<TableInfo>();

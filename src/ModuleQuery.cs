@@ -34,19 +34,20 @@ namespace MetadataCache
             {
                 EnsureSchema(context, table);
                 headers.A("table", ModuleName(dataAccess, table));
-                SugarCrmJsonBuilder builder = new SugarCrmJsonBuilder(new TableMetadata(columns), connection.GetConnectionProperty("Culture"));
+                TableMetadata metadata = new TableMetadata(columns);
+                SugarCrmJsonBuilder builder = new SugarCrmJsonBuilder(metadata, connection.GetConnectionProperty("Culture"));
                 if (kind == 0 || kind == 4)
                 {
                     string filter = builder.BuildFilter(parser, MetadataProvider.SupportsEnhancedSql(connection));
                     if (!string.IsNullOrEmpty(filter)) headers.A("filter", SugarCrmConnectionFactory.Json("{" + filter + "}")["filter"].ToString(Newtonsoft.Json.Formatting.None));
-                    resultColumns = SelectedColumns(parser, columns, table);
+                    resultColumns = SelectedColumns(parser, metadata, table);
                     if (resultColumns.Length < columns.Length && parser.GetSelect().GetCriteria() == null)
                     {
                         List<string> names = new List<string>();
                         foreach (ColumnInfo column in resultColumns) names.Add(column.GetColumnName());
                         headers.A("fields", string.Join(",", names.ToArray()));
                     }
-                    if (HasOrderBy(parser)) headers.A("order_by", builder.BuildOrderBy(parser));
+                    if (parser.GetSelect().GetOrderBy().Count > 0) headers.A("order_by", builder.BuildOrderBy(parser));
                 }
                 else
                 {
@@ -138,24 +139,18 @@ namespace MetadataCache
         }
 
         /// <summary>The module columns the select list names, all for *; a name the module lacks is an error.</summary>
-        private static ColumnInfo[] SelectedColumns(SqlParser parser, ColumnInfo[] columns, string table)
+        private static ColumnInfo[] SelectedColumns(SqlParser parser, TableMetadata columns, string table)
         {
             List<ColumnInfo> selected = new List<ColumnInfo>();
             foreach (SqlColumn column in parser.GetSelect().GetColumns())
             {
                 string name = column.GetColumnName();
-                if (name == "*") return columns;
-                ColumnInfo found = Find(columns, name);
+                if (name == "*") return columns.r();
+                ColumnInfo found = columns.w(name);
                 if (found == null) throw new ParseException("ColumnNotFound", "Column '" + name + "' does not exist in table '" + table + "'.");
                 selected.Add(found);
             }
-            return selected.Count == 0 ? columns : selected.ToArray();
-        }
-
-        private static bool HasOrderBy(SqlParser parser)
-        {
-            foreach (SqlOrderSpec spec in parser.GetSelect().GetOrderBy()) return true;
-            return false;
+            return selected.Count == 0 ? columns.r() : selected.ToArray();
         }
 
         private static void Limits(SqlParser parser, out int limit, out int offset)
@@ -180,13 +175,6 @@ namespace MetadataCache
             return SugarCrmConnectionFactory.Json(json).ToString(Newtonsoft.Json.Formatting.None);
         }
 
-        private static ColumnInfo Find(ColumnInfo[] columns, string name)
-        {
-            foreach (ColumnInfo column in columns)
-                if (string.Equals(column.GetColumnName(), name, StringComparison.OrdinalIgnoreCase)) return column;
-            return null;
-        }
-
         /// <summary>The rows as a result set; each column reads the row field of the same name, case aside.</summary>
         internal static IResultSet Result(ColumnInfo[] columns, StringList<FieldInfo> rows)
         {
@@ -196,7 +184,7 @@ namespace MetadataCache
             foreach (FieldInfo row in rows)
             {
                 FieldInfo copy = new FieldInfo();
-                foreach (string name in FieldNames(row))
+                foreach (string name in row.Names())
                     for (int i = 0; i < fields.Length; i++)
                         if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.iq(fields[i], row.BX(name));
                 matched.Add(copy);
@@ -204,16 +192,10 @@ namespace MetadataCache
             return new cU(columns, fields, matched);
         }
 
-        /// <summary>The field names a row carries, in the order set; FieldInfo (core) must offer Names().</summary>
-        private static IEnumerable<string> FieldNames(FieldInfo row) { return row.Names(); }
-
         /// <summary>A text column for each field name the rows carry, in the order first met.</summary>
         internal static ColumnInfo[] RowColumns(string table, StringList<FieldInfo> rows)
         {
-            List<string> names = new List<string>();
-            foreach (FieldInfo row in rows)
-                foreach (string name in FieldNames(row))
-                    if (!names.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase))) names.Add(name);
+            List<string> names = hV.Names(rows);
             ColumnInfo[] columns = new ColumnInfo[names.Count];
             for (int i = 0; i < columns.Length; i++)
                 columns[i] = new ColumnInfo(null, null, table, names[i], 16, TypeConverter.s(16), 2000, 0, 0, true, false, true, null);

@@ -25,7 +25,6 @@ namespace MetadataCache
         {
             if (value == null || value.Type == JTokenType.Null) return null;
             if (value.Type == JTokenType.Boolean) return (bool)value ? "true" : "false";
-            if (value.Type == JTokenType.Date) return value.ToString(Formatting.None).Trim('"');
             if (value is JValue) return Convert.ToString(((JValue)value).Value, CultureInfo.InvariantCulture);
             return value.ToString(Formatting.None);
         }
@@ -258,9 +257,9 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Builds the schema of the named table from the server's metadata, as JSON {table, operation,
-    /// columns}, and stores it in the schema store under the table's file name; with FileName it
-    /// is also written to that file.
+    /// Builds the schema of the named table from the chain's metadata (cached where the chain
+    /// caches), as JSON {table, operation, columns}, and stores it in the schema store under the
+    /// table's file name; with FileName it is also written to that file.
     /// </summary>
     internal partial class CreateSchemaProcedure : ProcedureBase, IProcedure
     {
@@ -269,12 +268,13 @@ namespace MetadataCache
             x(h);
             string tableName = h.Ja("tableName");
             ConnectionWrapper c = (ConnectionWrapper)h.Jz("connection");
+            IDataAccess metadata = c.v();
             TableInfo table = null;
-            foreach (TableInfo info in c.GetTables(null, null, null))
+            foreach (TableInfo info in metadata.GetTables(null, null, null))
                 if (string.Equals(info.GetTableName(), tableName, StringComparison.OrdinalIgnoreCase)) table = info;
             if (table == null) throw new ParseException("SugarCRMError", "Failed to get metadata for [" + tableName + "]");
             JArray columns = new JArray();
-            foreach (ColumnInfo column in c.GetColumns(null, null, table.GetTableName()))
+            foreach (ColumnInfo column in metadata.GetColumns(null, null, table.GetTableName()))
                 columns.Add(new JObject
                 {
                     ["name"] = column.GetColumnName(),

@@ -231,10 +231,7 @@ namespace MetadataCache
         public override TableInfo[] GetTables(string catalog, string schema, string tableType)
         {
             JObject modules;
-            List<TableInfo> result = new List<TableInfo>();
-            foreach (TableInfo table in Array(LoadCatalog(out modules).GetTables(catalog, schema, null, 0)))
-                if (tableType == null || System.Array.Exists(tableType.Split(','), t => string.Equals(t.Trim(), table.GetTableType(), StringComparison.OrdinalIgnoreCase))) result.Add(table);
-            return result.ToArray();
+            return CacheEntry.OfType(Array(LoadCatalog(out modules).GetTables(catalog, schema, null, 0)), tableType);
         }
 
         public TableInfo[] GetViews(string catalog, string schema, string tableType)
@@ -259,11 +256,11 @@ namespace MetadataCache
             foreach (JProperty field in Fields(modules, table).Children<JProperty>())
                 if ((string)field.Value["type"] == "relate" && field.Value["id_name"] != null && field.Value["module"] != null)
                     references[(string)field.Value["id_name"]] = (string)field.Value["module"] + ".id";
-            foreach (JToken field in Fields(modules, table).Children<JProperty>())
+            foreach (JProperty field in Fields(modules, table).Children<JProperty>())
             {
                 string reference;
-                references.TryGetValue((string)((JProperty)field).Value["name"] ?? "", out reference);
-                columns.Add(Column(table, ((JProperty)field).Value, columns.Count + 1, reference));
+                references.TryGetValue((string)field.Value["name"] ?? "", out reference);
+                columns.Add(Column(table, field.Value, columns.Count + 1, reference));
             }
             return columns.ToArray();
         }

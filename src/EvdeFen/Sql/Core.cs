@@ -209,7 +209,7 @@ namespace EvdeFen.Sql
 
     public static class ExceptionHelper
     {
-        public static string r(Exception ex) { return ex.Message; }
+        public static string r(Exception ex) { return StringHelper.Pk(ex); }
     }
 
     public static class TypeConverter

@@ -51,7 +51,7 @@ namespace EvdeFen.Sql
     {
         public static string x(string format, params object[] args)
         {
-            return string.Format(CultureInfo.InvariantCulture, format, args);
+            return cM.b(format, args);
         }
     }
 
@@ -211,19 +211,10 @@ namespace EvdeFen.Sql
     /// <summary>The procedure engine: it hands out procedure contexts and registers their handlers.</summary>
     internal sealed partial class Pca
     {
-        public ProcedureContext N;
-        private readonly string libraryPath;
-        private readonly LU settings;
+        public ProcedureContext N = new ProcedureContext();
 
-        public Pca(object host, string libraryPath, LU settings)
-        {
-            this.libraryPath = libraryPath;
-            this.settings = settings ?? LW.v();
-            N = new ProcedureContext();
-        }
-
-        public string LibraryPath { get { return libraryPath; } }
-        public LU Settings { get { return settings; } }
+        /// <summary>Procedures are this assembly's types, so the library folder and the settings are not read.</summary>
+        public Pca(object host, string libraryPath, LU settings) { }
 
         /// <summary>The context prepared with the engine.</summary>
         public IProcedureContext t() { return N ?? new ProcedureContext(); }

@@ -148,15 +148,12 @@ namespace EvdeFen.Sql
             return index < 0 ? null : columns[index];
         }
 
-        /// <summary>Keeps the columns whose field matches: mode 5 is a LIKE pattern, any other mode an exact, case-blind match.</summary>
+        /// <summary>Keeps the columns whose SchemaName, TableName or ColumnName field matches the pattern by VG.Matches.</summary>
         public void p(int mode, string pattern, string field)
         {
-            columns = Array.FindAll(columns, c =>
-            {
-                string value = string.Equals(field, "SchemaName", StringComparison.OrdinalIgnoreCase) ? c.GetSchemaName()
-                    : string.Equals(field, "TableName", StringComparison.OrdinalIgnoreCase) ? c.GetTableName() : c.GetColumnName();
-                return mode == 5 ? VG.G(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
-            });
+            columns = Array.FindAll(columns, c => VG.Matches(mode,
+                string.Equals(field, "SchemaName", StringComparison.OrdinalIgnoreCase) ? c.GetSchemaName()
+                    : string.Equals(field, "TableName", StringComparison.OrdinalIgnoreCase) ? c.GetTableName() : c.GetColumnName(), pattern));
         }
     }
 

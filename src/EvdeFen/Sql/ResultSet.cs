@@ -103,11 +103,7 @@ namespace EvdeFen.Sql
 
         private static List<BoundColumn> RowColumns(StringList<FieldInfo> rows)
         {
-            List<BoundColumn> list = new List<BoundColumn>();
-            foreach (FieldInfo row in rows)
-                foreach (string name in row.Names())
-                    if (!list.Exists(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))) list.Add(new BoundColumn { Name = name, Field = name });
-            return list;
+            return hV.Names(rows).ConvertAll(name => new BoundColumn { Name = name, Field = name });
         }
 
         private static List<FieldInfo> StableSort(List<FieldInfo> items, Comparison<FieldInfo> compare)

@@ -271,8 +271,18 @@ namespace EvdeFen.Sql
         public static FieldInfo p(FieldInfo source)
         {
             FieldInfo copy = new FieldInfo();
-            foreach (string name in source.Names()) copy.iq(name, source.BX(name));
+            StringHelper.yT(source, copy, true);
             return copy;
+        }
+
+        /// <summary>The field names the rows carry, each once (case aside), in the order first met.</summary>
+        public static List<string> Names(StringList<FieldInfo> rows)
+        {
+            List<string> names = new List<string>();
+            foreach (FieldInfo row in rows)
+                foreach (string name in row.Names())
+                    if (!names.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase))) names.Add(name);
+            return names;
         }
     }
 
@@ -280,6 +290,12 @@ namespace EvdeFen.Sql
     internal static partial class VG
     {
         public static bool G(string value, string pattern) { return value != null && pattern != null && SqlCriteria.Like(value, pattern); }
+
+        /// <summary>The narrowing rule of the listings' p: mode 5 is a LIKE pattern, any other mode an exact, case-blind match.</summary>
+        public static bool Matches(int mode, string value, string pattern)
+        {
+            return mode == 5 ? G(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
+        }
     }
 
     /// <summary>A pseudo column allowed for a table.</summary>
@@ -307,14 +323,10 @@ namespace EvdeFen.Sql
 
         public int s() { return items.Count; }
 
-        /// <summary>Keeps the items whose field matches: mode 5 is a LIKE pattern, any other mode an exact, case-blind match.</summary>
+        /// <summary>Keeps the items whose field matches the pattern by VG.Matches.</summary>
         public void p(int mode, string pattern, string field)
         {
-            items = items.FindAll(item =>
-            {
-                string value = Field(item, field);
-                return mode == 5 ? VG.G(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
-            });
+            items = items.FindAll(item => VG.Matches(mode, Field(item, field), pattern));
         }
     }
 
