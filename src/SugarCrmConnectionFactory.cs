@@ -194,7 +194,7 @@ namespace MetadataCache
 
         private static readonly Regex InfoTag = new Regex(@"<rsb:info\b(?:\s+desc\s*=\s*(['""])(?<desc>.*?)\1|[^>])*>", RegexOptions.Singleline);
         private static readonly Regex InputTag = new Regex(@"<input\b(?<attrs>[^>]*?)/?>", RegexOptions.Singleline);
-        private static readonly Regex Attribute = new Regex(@"(?<name>[\w:]+)\s*=\s*(['""])(?<value>.*?)\2", RegexOptions.Singleline);
+        private static readonly Regex Attribute = new Regex(@"(?<name>[\w:]+)\s*=\s*(['""])(?<value>.*?)\1", RegexOptions.Singleline);
 
         private static string Description(Type type)
         {

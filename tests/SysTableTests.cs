@@ -61,7 +61,7 @@ public class SysTableTests
             Assert.Contains(name, procedures);
         Assert.Equal(new[] { "ListTables" }, Column("SELECT ProcedureName FROM sys_procedures WHERE ProcedureName = 'listtables'"));
         Assert.All(Column("SELECT ProcedureName FROM sys_procedureparameters WHERE ProcedureName = 'CreateSchema'"), n => Assert.Equal("CreateSchema", n));
-        Assert.NotEmpty(Column("SELECT ColumnName FROM sys_procedureparameters WHERE ProcedureName = 'CreateSchema'"));
+        Assert.Equal(new[] { "TableName", "FileName" }, Column("SELECT ColumnName FROM sys_procedureparameters WHERE ProcedureName = 'CreateSchema'"));
         Assert.Equal(new[] { "Contacts|PK_Contacts|id|True" }, Query("SELECT TableName, IndexName, ColumnName, IsPrimary FROM sys_indexes WHERE TableName = 'Contacts'").Select(r => string.Join("|", r)));
     }
 
