@@ -1895,7 +1895,7 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Walks the IDataAccess chain from iDataConnection.v() through GetNext until it reaches null.
+    /// Walks the IDataAccess chain from iDataConnection.v() through GetNext until it reaches null or GetNext throws.
     /// It returns true if any link is a LoggingDataAccess.
     /// </summary>
     internal static bool SupportsEnhancedSql(ConnectionWrapper iDataConnection)
@@ -1912,6 +1912,7 @@ namespace MetadataCache
         }
         catch (Exception)
         {
+          iDataAccess = null;
         }
       }
       return flag;

@@ -62,21 +62,21 @@ namespace MetadataCache
             StringList<FieldInfo> rows = run.GetResults();
             if (!ReferenceEquals(state, connection.StateMessage) && connection.StateCode == 2)
                 throw new ParseException("InvalidObjectName", connection.StateMessage);
-            if (kind == 0 || kind == 4) rows = Matching(rows, parser.GetSelect().GetCriteria(), parameters);
+            if (kind == 0 || kind == 4) rows = Matching(rows, parser.GetSelect().GetCriteria(), parameters, new TableMetadata(columns ?? new ColumnInfo[0]));
             return Result(resultColumns, rows);
         }
 
         /// <summary>
         /// The rows that meet the whole WHERE. The server's filter carries only what
         /// SugarCrmJsonBuilder can send (it leaves out &lt;&gt;, and in enhanced mode what it cannot
-        /// map), so the rest is applied here.
+        /// map), so the rest is applied here. A date column's value is compared as a date.
         /// </summary>
-        private static StringList<FieldInfo> Matching(StringList<FieldInfo> rows, SqlConditionNode where, QueryParameterCollection parameters)
+        private static StringList<FieldInfo> Matching(StringList<FieldInfo> rows, SqlConditionNode where, QueryParameterCollection parameters, TableMetadata metadata)
         {
             if (where == null) return rows;
             StringList<FieldInfo> kept = new StringList<FieldInfo>();
             foreach (FieldInfo row in rows)
-                if (where.IsTrue(name => row.BX(name), parameters)) kept.Add(row);
+                if (where.IsTrue(name => metadata.w(name)?.GetDataType() == 5 ? TypeConverter.Value(row.BX(name), 5) : row.BX(name), parameters)) kept.Add(row);
             return kept;
         }
 

@@ -97,8 +97,8 @@ parser.BF(baseStatement);
 }
 /// <summary>
 /// Reads rows through a ycZ path while limiting concurrency: Execute takes a semaphore permit and
-/// an iterator slot before anything else, and the finally block in GetResults is the only place
-/// both are given back.
+/// an iterator slot before anything else; both are given back by the finally block in GetResults,
+/// or by Execute itself when it throws after taking them.
 /// </summary>
 internal sealed class PagedQuery : xj {
 private GW pageSource;
@@ -124,6 +124,8 @@ headers = new FieldSettings();
 // Taken first and may block for up to 120 seconds. The slot number is written into headers under
 // iterator@key, and those headers are then passed to every ycZ.M call below.
 iteratorKey = AcquireIterator(X, queryId, headers);
+try
+{
 IProcedure procedure = s();
 fOc schema = W.GetSchema();
 IProcedureContext procedureContext = W.CreateRequest(f, null);
@@ -172,6 +174,10 @@ if(pageSource is Ga)
 {
 resultPath.u((Ga)pageSource);
 }
+}
+} catch (Exception) {
+ReleaseIterator(X,queryId,iteratorKey);
+throw;
 }
 }
 /// <summary>

@@ -122,7 +122,7 @@ namespace MetadataCache
                         }
 
                         // If it is a date, format properly.
-                        if (queryColl.w(columnName).GetDataType() == 5)
+                        if (queryColl.w(columnName)?.GetDataType() == 5)
                         {
                             evald = ageDateTimeFiltersForAPI(evald, 6);
                         }
@@ -148,6 +148,12 @@ namespace MetadataCache
                         throw new ParseException("", ExceptionHelper.r(e));
                     }
                     value = d.GetValueAsString("");
+
+                    // If it is a date, format properly; LIKE patterns are left as written.
+                    if (queryColl.w(columnName)?.GetDataType() == 5 && !StringHelper.kI(value) && !op.Equals("LIKE"))
+                    {
+                        value = ageDateTimeFiltersForAPI(value, 6);
+                    }
 
                     if (op.Equals("="))
                     {

@@ -10,6 +10,7 @@ public class SqlRulesTests
         new ColumnInfo("CRM", "SugarCRM", "Accounts", "name", 16, "string", 150, 0, 0, false, false, false, null),
         new ColumnInfo("CRM", "SugarCRM", "Accounts", "employees", 11, "int", 255, 0, 0, true, false, false, null),
         new ColumnInfo("CRM", "SugarCRM", "Accounts", "industry", 16, "string", 100, 0, 0, true, false, false, null),
+        new ColumnInfo("CRM", "SugarCRM", "Accounts", "founded", 5, "date", 10, 0, 0, true, false, false, null),
     };
 
     static string Filter(string where)
@@ -47,6 +48,7 @@ public class SqlRulesTests
     [InlineData("industry IS NOT NULL", "\"industry\":{\"$not_null\":\"\"}")]
     [InlineData("industry IN ('Energy', 'Retail')", "\"industry\":{\"$in\":[\"Energy\",\"Retail\"]}")]
     [InlineData("'Acme' = name", "\"name\":{\"$equals\":\"Acme\"}")]
+    [InlineData("founded > '1/25/2020'", "\"founded\":{\"$gt\":\"2020-01-25\"}")]
     public void EachOperatorMapsToItsFilter(string where, string expected)
     {
         Assert.Contains(expected, Filter(where));
