@@ -30,11 +30,11 @@ namespace MetadataCache
             FieldSettings headers = new FieldSettings();
             ColumnInfo[] resultColumns = columns ?? new ColumnInfo[0];
             object source = table;
+            TableMetadata metadata = new TableMetadata(resultColumns);
             if (columns != null)
             {
                 EnsureSchema(context, table);
                 headers.A("table", ModuleName(dataAccess, table));
-                TableMetadata metadata = new TableMetadata(columns);
                 SugarCrmJsonBuilder builder = new SugarCrmJsonBuilder(metadata, connection.GetConnectionProperty("Culture"));
                 if (kind == 0 || kind == 4)
                 {
@@ -62,7 +62,7 @@ namespace MetadataCache
             StringList<FieldInfo> rows = run.GetResults();
             if (!ReferenceEquals(state, connection.StateMessage) && connection.StateCode == 2)
                 throw new ParseException("InvalidObjectName", connection.StateMessage);
-            if (kind == 0 || kind == 4) rows = Matching(rows, parser.GetSelect().GetCriteria(), parameters, new TableMetadata(columns ?? new ColumnInfo[0]));
+            if (kind == 0 || kind == 4) rows = Matching(rows, parser.GetSelect().GetCriteria(), parameters, metadata);
             return Result(resultColumns, rows);
         }
 
