@@ -70,7 +70,7 @@ namespace MetadataCache
         {
             string shortName = name.Substring(name.LastIndexOf('.') + 1);
             Type match = null;
-            yGV keys = DataAccessProvider.procedureTypes.Y();
+            KeyEnumerator keys = DataAccessProvider.procedureTypes.Y();
             while (keys.BP())
             {
                 string key = (string)keys.Bd();

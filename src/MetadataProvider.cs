@@ -104,7 +104,7 @@ namespace MetadataCache
     /// <summary>
     /// Answers ResultInfo.Partial for every query without looking at the query.
     /// </summary>
-    public IQueryEvaluationResult CanExecute(SQLQuery sQLQuery) => (IQueryEvaluationResult) new Ln(ResultInfo.Partial);
+    public IQueryEvaluationResult CanExecute(SQLQuery sQLQuery) => new EvaluationResult(ResultInfo.Partial);
 
     public IDataConnection GetConnection() => (IDataConnection) this.connection;
 
@@ -155,22 +155,22 @@ namespace MetadataCache
       else if (StringHelper.Qn("sys_information", table))
         metadata = this.GetInformationMetadata();
       else
-        throw new ParseException("", cM.b("The table [{0}] does not exist.", (object) table));
+        throw new ParseException("", Messages.Format("The table [{0}] does not exist.", table));
       return metadata.r();
     }
 
     /// <summary>
     /// Builds the whole result in memory. It checks the statement, binds the FROM table's columns,
     /// reads filter values from the criteria, picks a row builder by table name and wraps the rows
-    /// in a ks. If no branch matches the table name, or the criteria rule the query out, rows stays
+    /// in a StatementResultSet. If no branch matches the table name, or the criteria rule the query out, rows stays
     /// null. An empty row list is then used, so the caller still gets the column layout with zero
     /// rows.
     /// </summary>
     public override IResultSet ExecuteQuery(SQLQuery sQLQuery, QueryParameterCollection queryParameterCollection, int num)
     {
       // Anything other than a SELECT, such as an UPDATE aimed at sys_tables, is rejected here with
-      // the error built by Oh.Q. This happens before any call reaches the connection.
-      SqlQueryStatement sqlQueryStatement = sQLQuery.GetQuery().GetSelect() != null ? sQLQuery.GetQuery().GetSelect() : throw Oh.Q(400, cM.b("Only SELECT queries can be executed on metadata tables.", new object[0]));
+      // the error built by RequestError.Create. This happens before any call reaches the connection.
+      SqlQueryStatement sqlQueryStatement = sQLQuery.GetQuery().GetSelect() != null ? sQLQuery.GetQuery().GetSelect() : throw RequestError.Create(400, Messages.Format("Only SELECT queries can be executed on metadata tables.", new object[0]));
       SqlTable table = sqlQueryStatement.GetTable();
       // Holds at most one entry: the bound table's columns, keyed by the lowercased table name.
       EntryMap<string, TableMetadata> tableMap = new EntryMap<string, TableMetadata>();
@@ -181,21 +181,21 @@ namespace MetadataCache
       {
         ColumnInfo[] columns = this.GetColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
         // The column list is registered under the lowercased statement table name, so SYS_Tables
-        // is stored as sys_tables. This happens before the resolver and the LQ visitor receive
+        // is stored as sys_tables. This happens before the resolver and the MetadataBinder visitor receive
         // tableMap.
         if (!StringHelper.kI(sqlQueryStatement.GetTableName()))
           tableMap.w(sqlQueryStatement.GetTableName().ToLower(), new TableMetadata(columns));
         // The resolver is built on the same connection and is given the whole query and the map
-        // before the statement accepts the LQ visitor. The visitor therefore works with a resolver
+        // before the statement accepts the MetadataBinder visitor. The visitor therefore works with a resolver
         // that has already seen the map.
-        iO resolver = new iO(this.connection);
+        TableColumnResolver resolver = new TableColumnResolver(this.connection);
         resolver.M(sQLQuery.GetQuery(), tableMap);
-        sqlQueryStatement.Accept(new LQ(this.connection, (WW) resolver, table.GetCatalog(), table.GetSchema(), table.GetName(), tableMap));
+        sqlQueryStatement.Accept(new MetadataBinder(this.connection, resolver, table.GetCatalog(), table.GetSchema(), table.GetName(), tableMap));
       }
-      // When WQ.Y accepts num, an empty ks is returned straight after binding. No criteria are
+      // When QueryBehavior.SchemaOnly accepts num, an empty StatementResultSet is returned straight after binding. No criteria are
       // read and no row data is requested from the connection.
-      if (WQ.Y(num))
-        return (IResultSet) new ks(new StringList<FieldInfo>(), (SqlStatement) sqlQueryStatement, (IDataConnection) this.connection, this.FindParentNode());
+      if (QueryBehavior.SchemaOnly(num))
+        return new StatementResultSet(new StringList<FieldInfo>(), sqlQueryStatement, this.connection, this.FindParentNode());
       // The three exact names start null and are filled below, either from an exact lookup or from
       // the pattern lookups.
       string columnName = (string) null;
@@ -233,7 +233,7 @@ namespace MetadataCache
       // returns false gives the column layout with zero rows, and the connection is never asked
       // for data.
       object obj = sqlQueryStatement.GetCriteria() == null ? (object) null : sqlQueryStatement.GetCriteria().Evaluate();
-      // Stays null for any table name that matches no branch below; the ks built at the end turns
+      // Stays null for any table name that matches no branch below; the StatementResultSet built at the end turns
       // null into an empty list.
       StringList<FieldInfo> rows = (StringList<FieldInfo>) null;
       if (sqlQueryStatement.GetCriteria() == null || !(obj == null) && !obj.Equals((object) false))
@@ -308,18 +308,18 @@ namespace MetadataCache
         }
         else if (StringHelper.Qn("sys_connection_props", sqlQueryStatement.GetTableName()) || StringHelper.Qn("sys_connection_properties", sqlQueryStatement.GetTableName()))
         {
-          // Starts from the property rows given by fOO.M() and the names the connection lists,
+          // Starts from the property rows given by ProviderInfo.ConnectionProperties() and the names the connection lists,
           // then overlays current values and adds session rows.
-          ab propertyRows = fOO.M();
+          PropertyRows propertyRows = ProviderInfo.ConnectionProperties();
           StringList<string> propertyNames = this.connection.ListConnectionPropertyNames();
           for (int index = 0; index < propertyRows.s(); ++index)
           {
             FieldInfo propertyRow = propertyRows.h(index);
             // A row gets the connection's current Value only when the connection lists its
             // PropertyName and that name is none of RTK, OAuthClientId or OAuthClientSecret as
-            // judged by yGt.N. Rows for those three names keep the Value they came with.
+            // judged by Names.AreEqual. Rows for those three names keep the Value they came with.
             string propertyName = StringHelper.kg(propertyRow.BX("PropertyName"));
-            if (!yGt.N(propertyName, "RTK") && !yGt.N(propertyName, "OAuthClientId") && !yGt.N(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
+            if (!Names.AreEqual(propertyName, "RTK") && !Names.AreEqual(propertyName, "OAuthClientId") && !Names.AreEqual(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
               propertyRows.h(index).iq("Value", this.connection.GetConnectionProperty(propertyName));
           }
           // Each listed name whose lowercase form starts with _persist_ and contains rtk,
@@ -333,7 +333,7 @@ namespace MetadataCache
               // The ten values, in order: the lowercase name, a fixed description, the type
               // string, two empty strings, the category Session, false, the value read from the
               // connection under the lowercase name, True, and the lowercase name again. They are
-              // handed to b together with ab.f.
+              // handed to b together with PropertyRows.Fields.
               StringList<string> sessionRow = new StringList<string>();
               sessionRow.Add(lower);
               sessionRow.Add("This is a session property, used to save information about this connection.");
@@ -345,7 +345,7 @@ namespace MetadataCache
               sessionRow.Add(this.connection.GetConnectionProperty(lower));
               sessionRow.Add("True");
               sessionRow.Add(lower);
-              propertyRows.b(sessionRow.v(), ab.f);
+              propertyRows.b(sessionRow.v(), PropertyRows.Fields);
             }
           }
           // t() and b() on propertyRows run after all session rows are appended. The rows returned
@@ -376,9 +376,9 @@ namespace MetadataCache
         else if (StringHelper.Qn("sys_information", sqlQueryStatement.GetTableName()))
           rows = this.GetInformationRows();
       }
-      // A null rows becomes an empty list, so every path reaching here returns a ks over the
-      // statement, the connection and the nearest Ut ancestor.
-      ks resultSet = new ks(rows == null ? new StringList<FieldInfo>() : rows, (SqlStatement) sqlQueryStatement, (IDataConnection) this.connection, this.FindParentNode());
+      // A null rows becomes an empty list, so every path reaching here returns a StatementResultSet over the
+      // statement, the connection and the nearest StatementNode ancestor.
+      StatementResultSet resultSet = new StatementResultSet(rows == null ? new StringList<FieldInfo>() : rows, sqlQueryStatement, this.connection, this.FindParentNode());
       // Every result built here gets v(-1) before it is returned; the early empty result above
       // does not.
       resultSet.v(-1);
@@ -406,7 +406,7 @@ namespace MetadataCache
       {
         foreach (string str in stringArray)
         {
-          FieldInfo empty = hV.E();
+          FieldInfo empty = RowHelper.NewRow();
           empty.iq("CatalogName", str);
           rows.Add(empty);
         }
@@ -435,7 +435,7 @@ namespace MetadataCache
       {
         foreach (SchemaInfo schemaInfo in schemaInfoArray)
         {
-          FieldInfo empty = hV.E();
+          FieldInfo empty = RowHelper.NewRow();
           empty.iq("CatalogName", schemaInfo.GetCatalogName());
           empty.iq("SchemaName", schemaInfo.GetSchemaName());
           objList.Add(empty);
@@ -451,7 +451,7 @@ namespace MetadataCache
     /// </summary>
     private StringList<FieldInfo> GetTableRows(string catalog, string schema, string table, StringList<MetadataProvider.ColumnMapping> mappings)
     {
-      hc tables = this.connection.D(catalog, schema, table);
+      TableListing tables = this.connection.D(catalog, schema, table);
       // A pattern is applied only when Eb, called with no builder, holds and the field is
       // non-null. The same test guards every pattern filter in the builders below.
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
@@ -463,7 +463,7 @@ namespace MetadataCache
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < tables.s(); ++i)
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         TableInfo tableInfo = tables.A(i);
         empty.iq("CatalogName", tableInfo.GetCatalogName());
         empty.iq("SchemaName", tableInfo.GetSchemaName());
@@ -497,7 +497,7 @@ namespace MetadataCache
     /// </summary>
     private StringList<FieldInfo> GetIdentityRows()
     {
-      La lastResult = this.connection.x();
+      LastResult lastResult = this.connection.x();
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       if (lastResult != null)
       {
@@ -529,7 +529,7 @@ namespace MetadataCache
             while (enumerator.MoveNext())
             {
               FieldInfo current = enumerator.get_Current();
-              FieldInfo empty = hV.E();
+              FieldInfo empty = RowHelper.NewRow();
               empty.iq("Id", current.BX(StringHelper.kI(keyColumn) ? "Id" : keyColumn));
               empty.iq("Batch", batch);
               empty.iq("Operation", operation);
@@ -554,7 +554,7 @@ namespace MetadataCache
         {
           // Fallback path: the LastResultInfo source is read through connection.j(). If opening it
           // or reading its metadata throws, the empty list is returned instead of an error.
-          Uh resultSource = this.connection.j();
+          NamedResults resultSource = this.connection.j();
           IResultSet resultSet;
           TableMetadata metadata;
           try
@@ -576,7 +576,7 @@ namespace MetadataCache
             int idIndex = StringHelper.kI(keyColumn) ? -1 : metadata.f(keyColumn, (string) null);
             while (resultSet.Next())
             {
-              FieldInfo empty = hV.E();
+              FieldInfo empty = RowHelper.NewRow();
               if (idIndex > -1)
                 empty.iq("Id", (string) resultSet.GetValue(idIndex, 16));
               empty.iq("Batch", batch);
@@ -622,7 +622,7 @@ namespace MetadataCache
     {
       this.EnsureCatalog(catalog);
       this.EnsureSchema(schema);
-      ij indexes = this.connection.Q(catalog, schema, table);
+      IndexListing indexes = this.connection.Q(catalog, schema, table);
       StringList<FieldInfo> rows = new StringList<FieldInfo>();
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
         indexes.p(5, this.schemaFilter, "SchemaName");
@@ -631,7 +631,7 @@ namespace MetadataCache
       for (int i = 0; i < indexes.s(); ++i)
       {
         IndexInfo indexInfo = indexes.x(i);
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         empty.iq("CatalogName", indexInfo.GetCatalogName());
         empty.iq("SchemaName", indexInfo.GetSchemaName());
         empty.iq("TableName", indexInfo.GetTableName());
@@ -682,7 +682,7 @@ namespace MetadataCache
     /// </summary>
     private StringList<FieldInfo> GetViewRows(string catalog, string schema, string table, StringList<MetadataProvider.ColumnMapping> mappings)
     {
-      hc views = this.connection.N(catalog, schema, table);
+      TableListing views = this.connection.N(catalog, schema, table);
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
         views.p(5, this.schemaFilter, "SchemaName");
       if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
@@ -690,7 +690,7 @@ namespace MetadataCache
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < views.s(); ++i)
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         TableInfo tableInfo = views.A(i);
         empty.iq("CatalogName", tableInfo.GetCatalogName());
         empty.iq("SchemaName", tableInfo.GetSchemaName());
@@ -721,7 +721,7 @@ namespace MetadataCache
     /// </summary>
     private StringList<FieldInfo> GetTablesAndViewsRows(string catalog, string schema, string table)
     {
-      hc tables = this.connection.s(catalog, schema, table, false);
+      TableListing tables = this.connection.s(catalog, schema, table, false);
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
         tables.p(5, this.schemaFilter, "SchemaName");
       if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
@@ -735,7 +735,7 @@ namespace MetadataCache
       StringList<FieldInfo> rows = new StringList<FieldInfo>();
       for (int i = 0; i < tables.s(); ++i)
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         TableInfo tableInfo = tables.A(i);
         if (!seenTables.Contains(tableInfo))
         {
@@ -810,13 +810,13 @@ namespace MetadataCache
       // The PseudoColumns connection property is read once per call and handed to TypeConverter.h
       // together with the exact table name, which may be null.
       string connectionProperty = this.connection.GetConnectionProperty("PseudoColumns");
-      StringList<LZ> pseudoColumns = TypeConverter.h(connectionProperty, table);
+      StringList<PseudoColumn> pseudoColumns = TypeConverter.h(connectionProperty, table);
       // One output list for every mode. In modes 2 and 4 a single column can add several rows to
       // it.
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int index = 0; index < metadata.s(); ++index)
       {
-        FieldInfo objM = hV.E();
+        FieldInfo objM = RowHelper.NewRow();
         ColumnInfo columnInfo = metadata.Y(index);
         // Pseudo-column rule. With pseudoColumnsOnly, only columns whose IsPseudoColumn extra info
         // QQ accepts are kept. Otherwise those columns survive only when TypeConverter.L accepts
@@ -830,13 +830,13 @@ namespace MetadataCache
         else if (flag && !TypeConverter.L(pseudoColumns, columnInfo.GetColumnName()))
           continue;
         // Mode 3 drops columns that YR rejects, and mode 4 drops those that c rejects. Both casts
-        // metadata to Ld to make these calls.
+        // metadata to KeyedTableMetadata to make these calls.
         if (mode == 3)
         {
-          if (!((Ld) (object) metadata).YR(index))
+          if (!((KeyedTableMetadata) metadata).YR(index))
             continue;
         }
-        else if (mode == 4 && !((Ld) (object) metadata).c(index))
+        else if (mode == 4 && !((KeyedTableMetadata) metadata).c(index))
           continue;
         // A null column keeps every remaining column. An exact ColumnName is compared with
         // StringHelper.Qn against metadata.b(index), after the pattern filter has already run.
@@ -907,11 +907,11 @@ namespace MetadataCache
               SqlExpression expr;
               try
               {
-                expr = tV.h(new SqlTokenizer(sqlText), (SqlStatement) new SqlSelectStatement((Dialect) null));
+                expr = ExpressionParser.Parse(new SqlTokenizer(sqlText), new SqlSelectStatement(null));
               }
               catch (Exception)
               {
-                throw new ParseException("ParseReference", cM.b("Reference value is invalid.", new object[0]));
+                throw new ParseException("ParseReference", Messages.Format("Reference value is invalid.", new object[0]));
               }
               SqlExpressionList sqlExpressionList = (SqlExpressionList) null;
               if (expr is SqlExpressionList)
@@ -923,11 +923,11 @@ namespace MetadataCache
                 });
               foreach (SqlExpression rawExpr in sqlExpressionList.GetExprList())
               {
-                // Each element yields one foreign-key row, started from hV.p(objM). An element
+                // Each element yields one foreign-key row, started from RowHelper.Copy(objM). An element
                 // such as FK_X = Accounts.Id takes its left column name as the key name and its
                 // right column as the target. A bare Accounts.Id supplies only the target. A
                 // target column without a table throws.
-                FieldInfo fkRow = hV.p(objM);
+                FieldInfo fkRow = RowHelper.Copy(objM);
                 string refCat = "";
                 string refSch = "";
                 string refTbl = "";
@@ -946,7 +946,7 @@ namespace MetadataCache
                     SqlGeneralColumn sqlGeneralColumn = (SqlGeneralColumn) right;
                     SqlTable refTable = sqlGeneralColumn.GetTable();
                     if (refTable == null)
-                      throw new ParseException("ParseReference", cM.b("Reference value is invalid.", new object[0]));
+                      throw new ParseException("ParseReference", Messages.Format("Reference value is invalid.", new object[0]));
                     refCat = refTable.GetCatalog();
                     refSch = refTable.GetSchema();
                     refTbl = sqlGeneralColumn.GetTableName();
@@ -957,7 +957,7 @@ namespace MetadataCache
                 {
                   SqlTable refTable = ((SqlGeneralColumn) rawExpr).GetTable();
                   if (refTable == null)
-                    throw new ParseException("ParseReference", cM.b("Reference value is invalid.", new object[0]));
+                    throw new ParseException("ParseReference", Messages.Format("Reference value is invalid.", new object[0]));
                   refCat = refTable.GetCatalog();
                   refSch = refTable.GetSchema();
                   refTbl = ((SqlGeneralColumn) rawExpr).GetTableName();
@@ -999,7 +999,7 @@ namespace MetadataCache
     /// </summary>
     private StringList<FieldInfo> GetProcedureRows(string catalog, string schema, string procedure)
     {
-      hd sps = this.connection.M(catalog, schema, procedure, false);
+      ProcedureListing sps = this.connection.M(catalog, schema, procedure, false);
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
         sps.p(5, this.schemaFilter, "SchemaName");
       // procedureFilter came from an exact lookup in ExecuteQuery, but it goes through the same Eb
@@ -1009,7 +1009,7 @@ namespace MetadataCache
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < sps.s(); ++i)
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         SpInfo spInfo = sps.u(i);
         empty.iq("CatalogName", spInfo.GetCatalogName());
         empty.iq("SchemaName", spInfo.GetSchemaName());
@@ -1030,7 +1030,7 @@ namespace MetadataCache
     {
       this.EnsureCatalog(catalog);
       this.EnsureSchema(schema);
-      hO sPs = this.connection.x(catalog, schema, procedure);
+      ProcedureParameterListing sPs = this.connection.x(catalog, schema, procedure);
       if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
         sPs.p(5, this.schemaFilter, "SchemaName");
       if (StringHelper.Eb(this.procedureFilter, (JsonWriter) null) && this.procedureFilter != null)
@@ -1040,7 +1040,7 @@ namespace MetadataCache
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < sPs.s(); ++i)
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         SpParameterInfo spParameterInfo = sPs.D(i);
         empty.iq("CatalogName", spParameterInfo.GetCatalogName());
         empty.iq("SchemaName", spParameterInfo.GetSchemaName());
@@ -1065,30 +1065,30 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Asks xG.L for entries by session id and query id, either of which may be null, and maps each
+    /// Asks QueryStatsLog.Find for entries by session id and query id, either of which may be null, and maps each
     /// entry through CreateQueryStatsRow in the order returned.
     /// </summary>
     private StringList<FieldInfo> GetQueryStatsRows(string sessionId, string queryId)
     {
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
-      xk[] stats = xG.L(sessionId, queryId);
-      foreach (xk stats1 in stats)
+      QueryStats[] stats = QueryStatsLog.Find(sessionId, queryId);
+      foreach (QueryStats stats1 in stats)
         objList.Add(MetadataProvider.CreateQueryStatsRow(stats1));
       return objList;
     }
 
     /// <summary>
-    /// Gets an xh from xh.u using the connection and its Ch() value, and passes the Query value to
+    /// Gets a SyncStatus from SyncStatus.Open using the connection and its Ch() value, and passes the Query value to
     /// I. One row is then built for each time x() returns true.
     /// </summary>
     private StringList<FieldInfo> GetSyncStatusRows(string sql)
     {
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
-      xh syncStatus = xh.u(this.connection, this.connection.Ch());
+      SyncStatus syncStatus = SyncStatus.Open(this.connection, this.connection.Ch());
       syncStatus.I(sql);
       while (syncStatus.x())
       {
-        FieldInfo empty = hV.E();
+        FieldInfo empty = RowHelper.NewRow();
         empty.iq("Query", syncStatus.L());
         empty.iq("Source", syncStatus.w());
         empty.iq("Destination", syncStatus.D());
@@ -1114,9 +1114,9 @@ namespace MetadataCache
     /// Builds one sys_querystats row. StartTime is produced by Z with the pattern yyyy-MM-dd
     /// HH:mm:ss and stays null when ayz is null. IsRunning is lowercase text derived from aza.
     /// </summary>
-    private static FieldInfo CreateQueryStatsRow(xk stats)
+    private static FieldInfo CreateQueryStatsRow(QueryStats stats)
     {
-      FieldInfo empty = hV.E();
+      FieldInfo empty = RowHelper.NewRow();
       empty.iq("Id", stats.e);
       empty.iq("ConnectionId", stats.W);
       empty.iq("Sql", stats.C);
@@ -1649,7 +1649,7 @@ namespace MetadataCache
           sqlTokenizer.EnsureNextToken("=");
           string targetName = sqlTokenizer.NextToken().Value;
           if (!sqlTokenizer.EOF())
-            throw new ParseException("ParseReference", cM.b("CustomizedSysTableOrViewColumns value is invalid.", new object[0]));
+            throw new ParseException("ParseReference", Messages.Format("CustomizedSysTableOrViewColumns value is invalid.", new object[0]));
           if (!StringHelper.kI(sourceName) && !StringHelper.kI(targetName))
             mappings.Add(new MetadataProvider.ColumnMapping(sourceName, targetName));
         }
@@ -1663,8 +1663,8 @@ namespace MetadataCache
 
     /// <summary>
     /// Keeps rows whose value in the named column is non-null and matches. For LIKE, chosen by
-    /// yGt.N on the operator, VG.G is called with the value passed through StringHelper.kV. For =,
-    /// yGt.N compares the strings. Any other operator, such as &lt;&gt;, matches nothing and gives
+    /// Names.AreEqual on the operator, PatternMatch.Like is called with the value passed through StringHelper.kV. For =,
+    /// Names.AreEqual compares the strings. Any other operator, such as &lt;&gt;, matches nothing and gives
     /// an empty result.
     /// </summary>
     private static StringList<FieldInfo> FilterRows(string columnName, string operatorName, string value, StringList<FieldInfo> source)
@@ -1680,10 +1680,10 @@ namespace MetadataCache
           if (str != null)
           {
             bool flag = false;
-            if (yGt.N(operatorName, "LIKE"))
-              flag = VG.G(str, StringHelper.kV(value));
+            if (Names.AreEqual(operatorName, "LIKE"))
+              flag = PatternMatch.Like(str, StringHelper.kV(value));
             else if (operatorName.Equals("="))
-              flag = yGt.N(str, value);
+              flag = Names.AreEqual(str, value);
             if (flag)
               objList.Add(current);
           }
@@ -1747,17 +1747,17 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Returns exactly one row. It holds the fixed Version string, the data source from fOO.C, the
-    /// node id from Pcs.w(), the file path of the executing assembly and the runtime version from
+    /// Returns exactly one row. It holds the fixed Version string, the data source from ProviderInfo.ProductName, the
+    /// node id from NodeInfo.Id(), the file path of the executing assembly and the runtime version from
     /// Environment.Version.
     /// </summary>
     private StringList<FieldInfo> GetInformationRows()
     {
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
-      FieldInfo empty = hV.E();
+      FieldInfo empty = RowHelper.NewRow();
       empty.iq("Version", "18.0.6883.0");
-      empty.iq("Datasource", fOO.C);
-      empty.iq("NodeId", Pcs.w());
+      empty.iq("Datasource", ProviderInfo.ProductName);
+      empty.iq("NodeId", NodeInfo.Id());
       empty.iq("Location", System.Reflection.Assembly.GetExecutingAssembly().Location);
       empty.iq("Environment", Environment.Version.ToString());
       objList.Add(empty);
@@ -1765,7 +1765,7 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Builds a fixed sequence of NAME/VALUE rows from capability checks, options and fOO values.
+    /// Builds a fixed sequence of NAME/VALUE rows from capability checks, options and ProviderInfo values.
     /// Every row is present except DIALECT, which appears only when the Dialect option holds a
     /// non-null value that is not a Dialect object; that value is then cast to string.
     /// </summary>
@@ -1840,8 +1840,8 @@ namespace MetadataCache
       objList.Add(MetadataProvider.CreateSqlInfoRow("KEY_PROPERTIES", Pid.optionBuilder.GetConfigAsString(DbOptions.KeyProperties, (string) null)));
       objList.Add(MetadataProvider.CreateSqlInfoRow("SUPPORTS_MULTIPLE_SCHEMAS", Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas, false) ? "YES" : "NO"));
       objList.Add(MetadataProvider.CreateSqlInfoRow("SUPPORTS_MULTIPLE_CATALOGS", Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleCatalogs, false) ? "YES" : "NO"));
-      objList.Add(MetadataProvider.CreateSqlInfoRow("DATASYNCVERSION", fOO.M("DataSyncVer")));
-      objList.Add(MetadataProvider.CreateSqlInfoRow("DATASYNCCATEGORY", fOO.M("DataSyncCat")));
+      objList.Add(MetadataProvider.CreateSqlInfoRow("DATASYNCVERSION", ProviderInfo.Value("DataSyncVer")));
+      objList.Add(MetadataProvider.CreateSqlInfoRow("DATASYNCCATEGORY", ProviderInfo.Value("DataSyncCat")));
       // SUPPORTSENHANCEDSQL is lowercase true or false, unlike the YES/NO rows.
       objList.Add(MetadataProvider.CreateSqlInfoRow("SUPPORTSENHANCEDSQL", MetadataProvider.SupportsEnhancedSql(dataConnection) ? "true" : "false"));
       return objList;
@@ -1985,7 +1985,7 @@ namespace MetadataCache
     /// </summary>
     private static FieldInfo CreateSqlInfoRow(string name, string value)
     {
-      FieldInfo empty = hV.E();
+      FieldInfo empty = RowHelper.NewRow();
       empty.iq("NAME", name);
       empty.iq("VALUE", value);
       return empty;
@@ -1996,13 +1996,13 @@ namespace MetadataCache
     /// </summary>
     private static FieldInfo CreateOptionRow(string name, string value)
     {
-      FieldInfo empty = hV.E();
+      FieldInfo empty = RowHelper.NewRow();
       empty.iq("Name", name);
       empty.iq("Value", value);
       return empty;
     }
 
-    private static bool HasCapability(string capability) => fOO.x(capability);
+    private static bool HasCapability(string capability) => ProviderInfo.Supports(capability);
 
     /// <summary>
     /// A blank tableType falls back to the entry's own type. The default is false for VIEW and true
@@ -2021,7 +2021,7 @@ namespace MetadataCache
       return StringHelper.QQ(tableInfo.GetExtraInfo("IsUpdateable"), flag) ? "true" : "false";
     }
 
-    private static string[] GetSupportedOperators() => fOO.N();
+    private static string[] GetSupportedOperators() => ProviderInfo.Operators();
 
     /// <summary>
     /// Joins FK, the source catalog and schema, the source table and column, REF, then the
@@ -2189,7 +2189,7 @@ namespace MetadataCache
     private string GetCriteriaValue(SqlQueryStatement statement, string name, QueryParameterCollection parameters) => this.FindCriteriaValue(statement, name, parameters, false);
 
     /// <summary>
-    /// Finds the select-list column whose alias or column name matches name through yGt.N. It then
+    /// Finds the select-list column whose alias or column name matches name through Names.AreEqual. It then
     /// looks up the criteria under that column name and, if nothing is found and the alias differs,
     /// under the alias. With SELECT TableName AS tn, a request for TableName tries TableName, then
     /// tn. With no matching column, only name itself is tried.
@@ -2203,7 +2203,7 @@ namespace MetadataCache
         while (enumerator.MoveNext())
         {
           SqlColumn current = enumerator.Current;
-          if (yGt.N(name, current.GetAlias()) || yGt.N(name, current.GetColumnName()))
+          if (Names.AreEqual(name, current.GetAlias()) || Names.AreEqual(name, current.GetColumnName()))
           {
             sqlNamedExpression = current.GetColumnName();
             index = current.GetAlias();
@@ -2215,7 +2215,7 @@ namespace MetadataCache
       string str2;
       // The second lookup runs only after the first returned null, so a value under the column
       // name always wins over one under the alias.
-      if (str1 == null && !yGt.N(sqlNamedExpression, index))
+      if (str1 == null && !Names.AreEqual(sqlNamedExpression, index))
         str2 = this.ResolveCriteriaValue(statement, index, parameters, allowPattern);
       else
         str2 = str1;
@@ -2224,9 +2224,9 @@ namespace MetadataCache
 
     /// <summary>
     /// DataTypeMapper.c picks the criteria expression for name, with allowPattern passed through.
-    /// No match gives null. When tV.I accepts the expression, it is treated as a parameter
+    /// No match gives null. When ExpressionParser.IsParameter accepts the expression, it is treated as a parameter
     /// reference and its value comes from the parameter collection; a missing parameter raises the
-    /// Oh.Q error. Otherwise the expression is evaluated, and a NULL value gives null.
+    /// RequestError.Create error. Otherwise the expression is evaluated, and a NULL value gives null.
     /// </summary>
     private string ResolveCriteriaValue(
       SqlQueryStatement statement,
@@ -2242,11 +2242,11 @@ namespace MetadataCache
       }
       else
       {
-        if (tV.I(matchedExpression))
+        if (ExpressionParser.IsParameter(matchedExpression))
         {
           QueryParameter queryParameter = DataTypeMapper.K(parameters, ((SqlValueExpression) matchedExpression).GetParameterName());
           if (queryParameter == null)
-            throw Oh.Q(400, cM.b("Parameter {0} was not found in the parameter collection.", (object) ((SqlValueExpression) matchedExpression).GetParameterName()));
+            throw RequestError.Create(400, Messages.Format("Parameter {0} was not found in the parameter collection.", ((SqlValueExpression) matchedExpression).GetParameterName()));
           str = queryParameter.GetValueAsString();
         }
         else
@@ -2289,18 +2289,18 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Starts from this node's parent, not the node itself, and climbs until it reaches a Ut. It
+    /// Starts from this node's parent, not the node itself, and climbs until it reaches a StatementNode. It
     /// returns null when no ancestor is one.
     /// </summary>
-    private Ut FindParentNode()
+    private StatementNode FindParentNode()
     {
       IDataNode iDataNode = (IDataNode) this;
       do
       {
         iDataNode = iDataNode.GetParent();
       }
-      while (iDataNode != null && !(iDataNode is Ut));
-      return (Ut) iDataNode;
+      while (iDataNode != null && !(iDataNode is StatementNode));
+      return (StatementNode) iDataNode;
     }
 
     /// <summary>

@@ -55,8 +55,8 @@ namespace MetadataCache
                     if (kind == 2 || kind == 3) headers.A("id", RecordId(parser, parameters, table));
                 }
             }
-            QueryRequest request = new QueryRequest(query, parameters, 0, source, kind, cd.Table, headers);
-            xj run = Choose(connection, context, request, parser, kind);
+            QueryRequest request = new QueryRequest(query, parameters, 0, source, kind, SourceKind.Table, headers);
+            QueryBase run = Choose(connection, context, request, parser, kind);
             string state = connection.StateMessage;
             run.Execute();
             StringList<FieldInfo> rows = run.GetResults();
@@ -80,19 +80,19 @@ namespace MetadataCache
             return kept;
         }
 
-        private static xj Choose(ConnectionWrapper connection, QueryExecutionContext context, QueryRequest request, SqlParser parser, int kind)
+        private static QueryBase Choose(ConnectionWrapper connection, QueryExecutionContext context, QueryRequest request, SqlParser parser, int kind)
         {
             if (kind != 0 && kind != 4) return new DirectQuery(context, request);
             int pageSize, limit, offset;
             if (!int.TryParse(connection.GetConnectionProperty("PageSize"), NumberStyles.Integer, CultureInfo.InvariantCulture, out pageSize) || pageSize < 0) pageSize = 0;
             Limits(parser, out limit, out offset);
             if (connection.GetConnectionProperty("StreamResults", false))
-                return new StreamQuery(context, request, new GW(pageSize > 0 ? pageSize : LW.v().PageSize, limit));
+                return new StreamQuery(context, request, new PageSource(pageSize > 0 ? pageSize : EngineDefaults.Settings().PageSize, limit));
             if (pageSize > 0 || limit >= 0 || offset > 0)
             {
                 if (connection.GetConnectionProperty("_userconnection") == null)
                     connection.SetConnectionProperty("_userconnection", Guid.NewGuid().ToString("N"));
-                return new PagedQuery(context, request, new Ga(pageSize > 0 ? pageSize : (limit > 0 ? limit : LW.v().PageSize), limit, offset));
+                return new PagedQuery(context, request, new OffsetPageSource(pageSize > 0 ? pageSize : (limit > 0 ? limit : EngineDefaults.Settings().PageSize), limit, offset));
             }
             return new DirectQuery(context, request);
         }
@@ -122,7 +122,7 @@ namespace MetadataCache
         /// <summary>Creates the module's schema with CreateSchema when the schema store lacks it.</summary>
         private static void EnsureSchema(QueryExecutionContext context, string table)
         {
-            IProcedureContext procedureContext = context.CreateRequest(new QueryRequest(null, null, 0, null, -1, cd.Script, null), null);
+            IProcedureContext procedureContext = context.CreateRequest(new QueryRequest(null, null, 0, null, -1, SourceKind.Script, null), null);
             if (context.GetSchema().h(StringHelper.E(procedureContext, table)) != null) return;
             ((ProcedureContext)procedureContext).Values["tableName"] = table;
             procedureContext.JP(new CreateSchemaProcedure());
@@ -189,13 +189,13 @@ namespace MetadataCache
                         if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.iq(fields[i], row.BX(name));
                 matched.Add(copy);
             }
-            return new cU(columns, fields, matched);
+            return new RowResultSet(columns, fields, matched);
         }
 
         /// <summary>A text column for each field name the rows carry, in the order first met.</summary>
         internal static ColumnInfo[] RowColumns(string table, StringList<FieldInfo> rows)
         {
-            List<string> names = hV.Names(rows);
+            List<string> names = RowHelper.Names(rows);
             ColumnInfo[] columns = new ColumnInfo[names.Count];
             for (int i = 0; i < columns.Length; i++)
                 columns[i] = new ColumnInfo(null, null, table, names[i], 16, TypeConverter.s(16), 2000, 0, 0, true, false, true, null);
@@ -209,7 +209,7 @@ namespace MetadataCache
         public static IResultSet Run(Type procedureType, ConnectionWrapper connection, IDataAccess dataAccess, SQLQuery query, QueryParameterCollection parameters)
         {
             QueryExecutionContext context = new QueryExecutionContext(connection, dataAccess);
-            DirectQuery run = new DirectQuery(context, new QueryRequest(query, parameters, 0, procedureType, -1, cd.Script, null));
+            DirectQuery run = new DirectQuery(context, new QueryRequest(query, parameters, 0, procedureType, -1, SourceKind.Script, null));
             run.Execute();
             StringList<FieldInfo> rows = run.GetResults();
             return ModuleQuery.Result(ModuleQuery.RowColumns(procedureType.Name, rows), rows);

@@ -26,25 +26,25 @@ namespace MetadataCache
     /// procedure sets "next_offset" to the server's next_offset (-1 at the end).
     /// Rows: the rows the procedure emits, in order, keyed by server field name.
     /// </summary>
-    internal partial class ProcedureContext : yWQ, IProcedureContext
+    internal partial class ProcedureContext : StatementContext, IProcedureContext
     {
         public Dictionary<string, object> Values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public List<FieldInfo> Rows = new List<FieldInfo>();
-        internal readonly List<OG> Handlers = new List<OG>();
-        internal yLy Sink;
-        private readonly ycb statement;
+        internal readonly List<ContextHandler> Handlers = new List<ContextHandler>();
+        internal ResultSink Sink;
+        private readonly ProcedureStatement statement;
 
-        public ProcedureContext() { statement = new ycb(this); }
+        public ProcedureContext() { statement = new ProcedureStatement(this); }
 
-        public override ycb L() { return statement; }
+        public override ProcedureStatement L() { return statement; }
 
         /// <summary>A named value, else the first handler that knows the name.</summary>
         public object Value(string name)
         {
             object value;
             if (Values.TryGetValue(name, out value)) return value;
-            foreach (OG handler in Handlers)
+            foreach (ContextHandler handler in Handlers)
             {
                 value = handler.Resolve(name);
                 if (value != null) return value;
@@ -62,7 +62,7 @@ namespace MetadataCache
 
         public void JP(string scriptPath)
         {
-            ycf script = new ycf(scriptPath);
+            SchemaScript script = new SchemaScript(scriptPath);
             script.w();
             script.BF(statement);
         }

@@ -71,7 +71,7 @@ namespace MetadataCache
             JObject item = element as JObject;
             if (item == null) return;
             FieldInfo record = new FieldInfo();
-            yGV keys = body.L();
+            KeyEnumerator keys = body.L();
             while (keys.BP())
             {
                 object key = keys.Bd();

@@ -1,6 +1,6 @@
 /*
- * Runs a query in one of three ways: DirectQuery gathers rows into a cU result set, while
- * PagedQuery and StreamQuery drain them from a ycZ path after setting it up. Each query kind
+ * Runs a query in one of three ways: DirectQuery gathers rows into a RowResultSet, while
+ * PagedQuery and StreamQuery drain them from a ResultPath after setting it up. Each query kind
  * resolves its source in a similar order: a procedure returned by s() first, then a script file,
  * then schema text looked up by file name, and it reports an invalid object name when none of
  * these applies. QueryExecutionContext builds the procedure context for every request. It creates
@@ -18,20 +18,20 @@ using System;
 using Pid = MetadataCache.DataAccessProvider;
 
 /// <summary>
-/// Fills a fresh cU during Execute and returns its rows from GetResults, so GetResults only has
+/// Fills a fresh RowResultSet during Execute and returns its rows from GetResults, so GetResults only has
 /// content after Execute has run.
 /// </summary>
-internal sealed class DirectQuery : xj {
-private cU resultSet;
+internal sealed class DirectQuery : QueryBase {
+private RowResultSet resultSet;
 public DirectQuery(QueryExecutionContext context, QueryRequest request): base(context, request)               { 
                                             }
 public override void Execute() {
 // When s() yields a procedure, it runs through JP on the context bound to resultSet, and no file
 // or schema lookup happens.
 IProcedure procedure = s();
-this.resultSet = new cU();
-fOc schema = this.W.GetSchema();
-// CreateRequest attaches a result set to the statement through a yLy wrapper only when it is
+this.resultSet = new RowResultSet();
+SchemaStore schema = this.W.GetSchema();
+// CreateRequest attaches a result set to the statement through a ResultSink wrapper only when it is
 // non-null; the paged and streamed queries pass null here.
 IProcedureContext procedureContext = this.W.CreateRequest(f, this.resultSet);
 if (procedure != null) {
@@ -62,7 +62,7 @@ objectName = catalog + "." + objectName;
 }
 // Nothing is thrown at this point: the message goes to X.nU with code 2, Execute ends without
 // loading anything, and GetResults still returns a list.
-X.nU((aZ.x("Invalid object name '{0}'.", objectName)), 2);
+X.nU((Messages.Format("Invalid object name '{0}'.", objectName)), 2);
 } else {
 LoadSchema(procedureContext, schemaText, fileName, basePath);
 }
@@ -87,8 +87,8 @@ return results;
 /// Follows the same steps as QueryExecutionContext.LoadSchema, except that A comes from this
 /// query's X rather than from a passed-in connection wrapper.
 /// </summary>
-private void LoadSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath)  { ycf parser = new  ycf(null);
-ycb baseStatement = ((yWQ)procedureContext).L();
+private void LoadSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath)  { SchemaScript parser = new  SchemaScript(null);
+ProcedureStatement baseStatement = ((StatementContext)procedureContext).L();
 baseStatement.vD().N = true;
 baseStatement.vD().A = X.OR();
 parser.p(basePath, fileName, schemaText, null, null);
@@ -96,16 +96,16 @@ parser.BF(baseStatement);
 }
 }
 /// <summary>
-/// Reads rows through a ycZ path while limiting concurrency: Execute takes a semaphore permit and
+/// Reads rows through a ResultPath while limiting concurrency: Execute takes a semaphore permit and
 /// an iterator slot before anything else; both are given back by the finally block in GetResults,
 /// or by Execute itself when it throws after taking them.
 /// </summary>
-internal sealed class PagedQuery : xj {
-private GW pageSource;
-private ycZ resultPath;
+internal sealed class PagedQuery : QueryBase {
+private PageSource pageSource;
+private ResultPath resultPath;
 private string queryId;
 private int iteratorKey;
-public PagedQuery(QueryExecutionContext context, QueryRequest request, GW source) : base(context, request) {
+public PagedQuery(QueryExecutionContext context, QueryRequest request, PageSource source) : base(context, request) {
 pageSource = source;
 // A request without a query gets an empty id, so every such request on one user connection shares
 // a single semaphore key ending in a bare colon.
@@ -122,19 +122,19 @@ if(headers == null)
 headers = new FieldSettings();
 }
 // Taken first and may block for up to 120 seconds. The slot number is written into headers under
-// iterator@key, and those headers are then passed to every ycZ.M call below.
+// iterator@key, and those headers are then passed to every ResultPath.Create call below.
 iteratorKey = AcquireIterator(X, queryId, headers);
 try
 {
 IProcedure procedure = s();
-fOc schema = W.GetSchema();
+SchemaStore schema = W.GetSchema();
 IProcedureContext procedureContext = W.CreateRequest(f, null);
 if(procedure != null)
 {
 resultPath = CreateFromSource(procedureContext,procedure,headers,pageSource);
 }else{
 string sourceName = (string)f.GetSourceData();
-// A context of 0, or a source name accepted by StringHelper.I, is handed to ycZ.M unchanged; only
+// A context of 0, or a source name accepted by StringHelper.I, is handed to ResultPath.Create unchanged; only
 // other names go through the script and schema lookup.
 if(f.GetContext() == 0 ||  StringHelper.I(sourceName))
 {
@@ -158,7 +158,7 @@ string catalog = X.Os();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} X.nU(aZ.x("Invalid object name '{0}'.",objectName),2);
+} X.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
 // Returns with resultPath null, so GetResults yields an empty list but still releases the permit
 // and the slot.
 return;
@@ -170,9 +170,9 @@ if(resultPath != null)
 {
 resultPath.E(1);
 resultPath.p(-1);
-if(pageSource is Ga)
+if(pageSource is OffsetPageSource)
 {
-resultPath.u((Ga)pageSource);
+resultPath.u((OffsetPageSource)pageSource);
 }
 }
 } catch (Exception) {
@@ -200,32 +200,32 @@ ReleaseIterator(X,queryId,iteratorKey);
 }}
 /// <summary>
 /// Builds the path from a script file: the parser is created with scriptPath and w() is called on
-/// it before ycZ.M, and no page source is passed, unlike the schema path and the direct-source
+/// it before ResultPath.Create, and no page source is passed, unlike the schema path and the direct-source
 /// path.
 /// </summary>
-private ycZ CreateFromScript(IProcedureContext procedureContext, string scriptPath, FieldSettings headers)  { 
-yWQ statement = (yWQ)procedureContext;
-ycb baseStatement = statement.L();
-ycf parser = new  ycf(scriptPath);
+private ResultPath CreateFromScript(IProcedureContext procedureContext, string scriptPath, FieldSettings headers)  { 
+StatementContext statement = (StatementContext)procedureContext;
+ProcedureStatement baseStatement = statement.L();
+SchemaScript parser = new  SchemaScript(scriptPath);
 baseStatement.vD().N = true;
 baseStatement.vD().A = X.OR();
 parser.w();
-ycZ path = ycZ.M(statement,parser,(FieldInfo)null,headers,(GW)null,true);
+ResultPath path = ResultPath.Create(statement,parser,null,headers,null,true);
 return path;
 }
-private ycZ CreateFromSource(IProcedureContext procedureContext, object source, FieldSettings headers, GW sourceNode)  { 
-yWQ statement = (yWQ)procedureContext;
-ycZ path = ycZ.M(statement,source,(FieldInfo)null,headers,sourceNode,true);
+private ResultPath CreateFromSource(IProcedureContext procedureContext, object source, FieldSettings headers, PageSource sourceNode)  { 
+StatementContext statement = (StatementContext)procedureContext;
+ResultPath path = ResultPath.Create(statement,source,null,headers,sourceNode,true);
 return path;
 }
-private ycZ CreateFromSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, FieldSettings headers, GW sourceNode)  { 
-yWQ statement = (yWQ)procedureContext;
-ycb baseStatement = statement.L();
-ycf parser = new  ycf(null);
+private ResultPath CreateFromSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, FieldSettings headers, PageSource sourceNode)  { 
+StatementContext statement = (StatementContext)procedureContext;
+ProcedureStatement baseStatement = statement.L();
+SchemaScript parser = new  SchemaScript(null);
 baseStatement.vD().N = true;
 baseStatement.vD().A = X.OR();
 parser.p(basePath,fileName,schemaText,null,null);
-ycZ path = ycZ.M(statement,parser,(FieldInfo)null,headers,sourceNode,true);
+ResultPath path = ResultPath.Create(statement,parser,null,headers,sourceNode,true);
 return path;
 }
 /// <summary>
@@ -253,7 +253,7 @@ System.Threading.Semaphore semaphore = null;
 string userConnection = connection.GetConnectionProperty("_userconnection");
 if( StringHelper.kI(userConnection))
 {
-throw cM.u("rsb:pageresult:acquire page","Unknown connection: _userconnection is not defined",new object[]{});
+throw Messages.ParseError("rsb:pageresult:acquire page","Unknown connection: _userconnection is not defined",new object[]{});
 }
 // Example: user connection "u1" and query id "q9" give the key "u1:q9".
 string semaphoreKey = userConnection+":"+id;
@@ -287,10 +287,10 @@ try
 // register and release while this one blocks.
 if( ! semaphore.WaitOne(120000))
 {
-throw cM.u("rsb:iterator","Timeout when acquiring iterator semaphore.");
+throw Messages.ParseError("rsb:iterator","Timeout when acquiring iterator semaphore.");
 }
 } catch (Exception) {
-throw cM.u("rsb:iterator","Failed to acquire iterator semaphore.");
+throw Messages.ParseError("rsb:iterator","Failed to acquire iterator semaphore.");
 }
 // The slot is taken only after a permit is granted, and its number is stored as text, for example
 // "0" for the lowest free slot.
@@ -334,7 +334,7 @@ semaphore.Release(1);
 public static void ReleaseAllIterators(IDataConnection connection)  { 
 string userConnection = connection.GetConnectionProperty("_userconnection");
 lock(semaphores){
-yGV keys = semaphores.Y();
+KeyEnumerator keys = semaphores.Y();
 string key;
 while(keys.BP())
 {
@@ -345,7 +345,7 @@ semaphores.M(key);
 }}
 }
 lock(iteratorSlots){
-yGV keys = iteratorSlots.Y();
+KeyEnumerator keys = iteratorSlots.Y();
 string key;
 IteratorSlots slots;
 while(keys.BP())
@@ -442,10 +442,10 @@ this.freeSlots =  new StringList<bool>();
 /// Uses the same source resolution and path setup as PagedQuery but takes no semaphore or iterator
 /// slot, so nothing has to be released after GetResults.
 /// </summary>
-internal sealed class StreamQuery : xj {
-private GW pageSource;
-private ycZ resultPath;
-public StreamQuery(QueryExecutionContext context, QueryRequest request, GW source) : base(context, request) {
+internal sealed class StreamQuery : QueryBase {
+private PageSource pageSource;
+private ResultPath resultPath;
+public StreamQuery(QueryExecutionContext context, QueryRequest request, PageSource source) : base(context, request) {
 pageSource = source;
 }
 public override void Execute() {
@@ -455,7 +455,7 @@ if(headers == null)
 headers = new FieldSettings();
 }
 IProcedure procedure = s();
-fOc schema = this.W.GetSchema();
+SchemaStore schema = this.W.GetSchema();
 IProcedureContext procedureContext = this.W.CreateRequest(base.f, null);
 if(procedure != null)
 {
@@ -482,7 +482,7 @@ string catalog = X.Os();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} X.nU(aZ.x("Invalid object name '{0}'.",objectName),2);
+} X.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
 return;
 }else{
 this.resultPath = CreateFromSchema(procedureContext,schemaText,fileName,basePath,headers,pageSource);
@@ -492,9 +492,9 @@ if(this.resultPath != null)
 {
 this.resultPath.E(1);
 this.resultPath.p(-1);
-if(pageSource is Ga)
+if(pageSource is OffsetPageSource)
 {
-this.resultPath.u((Ga)pageSource);
+this.resultPath.u((OffsetPageSource)pageSource);
 }
 }
 }
@@ -509,29 +509,29 @@ rows.Add(this.resultPath.w());
 }
 return rows;
 }
-private ycZ CreateFromScript(IProcedureContext procedureContext, string scriptPath, FieldSettings headers) {
-yWQ statement = (yWQ)procedureContext;
-ycb baseStatement = statement.L();
-ycf parser = new  ycf(scriptPath);
+private ResultPath CreateFromScript(IProcedureContext procedureContext, string scriptPath, FieldSettings headers) {
+StatementContext statement = (StatementContext)procedureContext;
+ProcedureStatement baseStatement = statement.L();
+SchemaScript parser = new  SchemaScript(scriptPath);
 baseStatement.vD().N = true;
 baseStatement.vD().A = X.OR();
 parser.w();
-ycZ path = ycZ.M(statement,parser,(FieldInfo)null,headers,(GW)null,true);
+ResultPath path = ResultPath.Create(statement,parser,null,headers,null,true);
 return path;
 }
-private ycZ CreateFromSource(IProcedureContext procedureContext, object source, FieldSettings headers, GW sourceNode) {
-yWQ statement = (yWQ)procedureContext;
-ycZ path = ycZ.M(statement,source,(FieldInfo)null,headers,sourceNode,true);
+private ResultPath CreateFromSource(IProcedureContext procedureContext, object source, FieldSettings headers, PageSource sourceNode) {
+StatementContext statement = (StatementContext)procedureContext;
+ResultPath path = ResultPath.Create(statement,source,null,headers,sourceNode,true);
 return path;
 }
-private ycZ CreateFromSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, FieldSettings headers, GW sourceNode) {
-yWQ statement = (yWQ)procedureContext;
-ycb baseStatement = statement.L();
-ycf parser = new  ycf(null);
+private ResultPath CreateFromSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, FieldSettings headers, PageSource sourceNode) {
+StatementContext statement = (StatementContext)procedureContext;
+ProcedureStatement baseStatement = statement.L();
+SchemaScript parser = new  SchemaScript(null);
 baseStatement.vD().N = true;
 baseStatement.vD().A = X.OR();
 parser.p(basePath,fileName,schemaText,null,null);
-ycZ path = ycZ.M(statement,parser,(FieldInfo)null,headers,sourceNode,true);
+ResultPath path = ResultPath.Create(statement,parser,null,headers,sourceNode,true);
 return path;
 }
 }
@@ -540,8 +540,8 @@ return path;
 /// check inside the lock, so concurrent first calls create only one of each.
 /// </summary>
 internal class QueryExecutionContext {
-private Pca engine;
-private fOc schema;
+private ProcedureEngine engine;
+private SchemaStore schema;
 private ConnectionWrapper connection;
 private IDataAccess dataAccess;
 private object syncRoot = new object();
@@ -553,7 +553,7 @@ dataAccess = access;
 /// Only the call that creates the engine takes its context from t() and clears the engine's N;
 /// every later call gets its context from D().
 /// </summary>
-public IProcedureContext CreateRequest(QueryRequest request, cU resultSet)  { 
+public IProcedureContext CreateRequest(QueryRequest request, RowResultSet resultSet)  { 
 IProcedureContext procedureContext = null;
 if(this.engine == null)
 {
@@ -569,8 +569,8 @@ this.engine.N = null;
 {
 procedureContext = this.engine.D();
 }
-yWQ statement = (yWQ)procedureContext;
-ycb baseStatement = statement.L();
+StatementContext statement = (StatementContext)procedureContext;
+ProcedureStatement baseStatement = statement.L();
 // The named values set next include a clone of the parsed query, the query id (an empty string
 // when there is no query), and the logger (null when there is no connection).
 baseStatement.P.bha = true;
@@ -585,15 +585,15 @@ baseStatement.v("parameters",request.GetParameters());
 baseStatement.v("behavior",request.GetBehaviorFlags());
 baseStatement.v("queryid",(sqlQuery == null) ? "" : sqlQuery.GetQueryId());
 baseStatement.v("logger",(connection == null)?null:connection.GetLogger());
-// Two handlers are registered through Pca.u in this order: an Ok built on the connection, then a
-// Ud built from the cloned parser, the parameters and the behavior flags.
-OG[] handlers = new OG[2];
-handlers[0] = new Ok(GetConnection());
-handlers[1] = new Ud(parser,request.GetParameters(),request.GetBehaviorFlags());
-Pca.u(baseStatement,handlers);
+// Two handlers are registered through ProcedureEngine.Register in this order: a PropertyHandler built on the connection, then an
+// ArgumentHandler built from the cloned parser, the parameters and the behavior flags.
+ContextHandler[] handlers = new ContextHandler[2];
+handlers[0] = new PropertyHandler(GetConnection());
+handlers[1] = new ArgumentHandler(parser,request.GetParameters(),request.GetBehaviorFlags());
+ProcedureEngine.Register(baseStatement,handlers);
 if(resultSet != null)
 {
-baseStatement.sy(new yLy(resultSet));
+baseStatement.sy(new ResultSink(resultSet));
 }
 FieldSettings headers = request.GetHeaders();
 if(headers == null)
@@ -602,7 +602,7 @@ headers = new FieldSettings();
 }
 // Maps the method kind to a header: 0 is GET, 1 is POST, 2 is MERGE, 3 is DELETE and 4 is
 // GETDELETED. Any other value adds no header, and a null header set is replaced by a new one
-// before ycn.o receives it.
+// before StatementHeaders.Copy receives it.
 switch(request.GetHttpMethodKind())
 {
 case 0:
@@ -621,7 +621,7 @@ case 4:
 headers.A("@x-http-method","GETDELETED");
 break;
 }
-ycn.o(baseStatement,headers);
+StatementHeaders.Copy(baseStatement,headers);
 return procedureContext;
 }
 public IDataAccess GetDataAccess()  { 
@@ -634,18 +634,18 @@ return current;
 }
 /// <summary>
 /// Walks upward from the data access, testing only its ancestors, and returns the nearest one that
-/// is a Ut. Returns null when there is no data access or no such ancestor.
+/// is a StatementNode. Returns null when there is no data access or no such ancestor.
 /// </summary>
-public Ut GetParentStatement()  { 
+public StatementNode GetParentStatement()  { 
 EvdeFen.Sql.IDataNode node = GetDataAccess() as EvdeFen.Sql.IDataNode;
 if(node != null)
 {
 while(node.GetParent() != null)
 {
 node = node.GetParent();
-if(node is Ut)
+if(node is StatementNode)
 {
-return (Ut)node;
+return (StatementNode)node;
 }
 }
 }return null;
@@ -655,7 +655,7 @@ return (Ut)node;
 /// accepts the connection's schema name. The resolved schema is then kept for the life of this
 /// context.
 /// </summary>
-public fOc GetSchema()  { 
+public SchemaStore GetSchema()  { 
 if(this.schema == null)
 {
 lock(syncRoot){
@@ -671,7 +671,7 @@ if( StringHelper.kI(schemaName))
 {
 schemaName = "SugarCRM";
 }}
-this.schema = fOc.L(schemaName);
+this.schema = SchemaStore.Get(schemaName);
 }
 }
 }
@@ -681,9 +681,9 @@ return this.schema;
 /// Uses the same lookup as DirectQuery.Execute but has no procedure branch and reads from the
 /// passed wrapper. It returns null instead of the result set when the object name is invalid.
 /// </summary>
-public cU CreateResultSet(ConnectionWrapper connectionWrapper, QueryRequest request)  { 
-cU result = new cU();
-fOc currentSchema = GetSchema();
+public RowResultSet CreateResultSet(ConnectionWrapper connectionWrapper, QueryRequest request)  { 
+RowResultSet result = new RowResultSet();
+SchemaStore currentSchema = GetSchema();
 IProcedureContext procedureContext = this.CreateRequest(request, result);
 string sourceName = (string)request.GetSourceData();
 string basePath = connectionWrapper.N(connectionWrapper.Oh(),false);
@@ -702,7 +702,7 @@ string catalog = connectionWrapper.Os();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} connectionWrapper.nU(aZ.x("Invalid object name '{0}'.",objectName),2);
+} connectionWrapper.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
 return null;
 }
 LoadSchema(procedureContext,schemaText,fileName,basePath,connectionWrapper);
@@ -710,8 +710,8 @@ LoadSchema(procedureContext,schemaText,fileName,basePath,connectionWrapper);
 return result;
 }
 private static void LoadSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, ConnectionWrapper connectionWrapper)  { 
-ycf parser = new  ycf(null);
-ycb baseStatement = ((yWQ)procedureContext).L();
+SchemaScript parser = new  SchemaScript(null);
+ProcedureStatement baseStatement = ((StatementContext)procedureContext).L();
 baseStatement.vD().N = true;
 baseStatement.vD().A = connectionWrapper.OR();
 parser.p(basePath,fileName,schemaText,null,null);
@@ -720,9 +720,9 @@ parser.BF(baseStatement);
 /// <summary>
 /// Chooses a library folder from the directory derived from OR(): the directory itself when
 /// StringHelper.t with *.dll returns entries, otherwise its bin subfolder under the same test. Any
-/// exception is swallowed and leaves libraryPath null, which Pca then receives.
+/// exception is swallowed and leaves libraryPath null, which ProcedureEngine then receives.
 /// </summary>
-private static Pca CreateEngine(ConnectionWrapper connectionWrapper)  { 
+private static ProcedureEngine CreateEngine(ConnectionWrapper connectionWrapper)  { 
 string libraryPath = null;
 try 
 {
@@ -740,10 +740,10 @@ libraryPath = binDirectory;
 }
 } catch (Exception) {
 }
-return new Pca(null,libraryPath,GetEngineSettings());
+return new ProcedureEngine(null,libraryPath,GetEngineSettings());
 }
-private static LU GetEngineSettings()  { 
-LU settings = LW.v();
+private static EngineSettings GetEngineSettings()  { 
+EngineSettings settings = EngineDefaults.Settings();
 return settings;
 }
 }
@@ -753,9 +753,9 @@ private readonly QueryParameterCollection parameters;
 private readonly int behaviorFlags;
 private readonly object sourceData;
 private readonly int httpMethodKind;
-private readonly cd context;
+private readonly SourceKind context;
 private readonly FieldSettings headers;
-public QueryRequest(SQLQuery query, QueryParameterCollection parameters, int behaviorFlags, object sourceData, int httpMethodKind, cd context, FieldSettings headers)               { 
+public QueryRequest(SQLQuery query, QueryParameterCollection parameters, int behaviorFlags, object sourceData, int httpMethodKind, SourceKind context, FieldSettings headers)               { 
 this.query = query;
 this.parameters = parameters;
 this.behaviorFlags = behaviorFlags;
@@ -784,8 +784,8 @@ public int GetHttpMethodKind()  {
 int value = httpMethodKind;
 return value;
 }
-public cd GetContext()  { 
-cd value = context;
+public SourceKind GetContext()  { 
+SourceKind value = context;
 return value;
 }
 public FieldSettings GetHeaders()  { 
@@ -798,7 +798,7 @@ return value;
 /// missing key gives null and unboxing null throws. Example: with ranks a=2 and b=1, b sorts before
 /// a.
 /// </summary>
-internal sealed class KeyValueComparer : ac<string> {
+internal sealed class KeyValueComparer : FixedOrderComparer<string> {
 private System.Collections.Hashtable order = null;
 public KeyValueComparer(System.Collections.Hashtable keyOrder) : base(new string[0]) {
 foreach(var key in keyOrder.Keys)

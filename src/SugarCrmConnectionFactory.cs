@@ -162,7 +162,7 @@ namespace MetadataCache
                 extra.A("fields", module.Value["fields"]?.ToString(Formatting.None));
                 node.AddTable(new TableInfo(Catalog, Schema, module.Name, "TABLE", null, extra));
             }
-            yGV keys = DataAccessProvider.procedureTypes.Y();
+            KeyEnumerator keys = DataAccessProvider.procedureTypes.Y();
             while (keys.BP())
             {
                 string key = (string)keys.Bd();
@@ -335,7 +335,7 @@ namespace MetadataCache
         {
             string table = TableName(query);
             query.GetQuery().SetParameters(qic);
-            xk stat = xG.Start(ConnectionId, query.GetQueryId(), query.GetSql());
+            QueryStats stat = QueryStatsLog.Start(ConnectionId, query.GetQueryId(), query.GetSql());
             try
             {
                 if (table != null && table.StartsWith("sys_", StringComparison.OrdinalIgnoreCase))
@@ -349,7 +349,7 @@ namespace MetadataCache
             }
             finally
             {
-                xG.End(stat, -1);
+                QueryStatsLog.End(stat, -1);
             }
         }
 

@@ -79,7 +79,7 @@ namespace MetadataCache
                 if (this.loadState == 3)
                 {
                     StringList<string> names = new StringList<string>();
-                    yGV keys = this.databases.Y();
+                    KeyEnumerator keys = this.databases.Y();
                     while (keys.BP())
                     {
                         string key = (string)keys.Bd();
@@ -119,7 +119,7 @@ namespace MetadataCache
         public StringList<DatabaseCache> GetDatabases()
         {
             StringList<DatabaseCache> result = new StringList<DatabaseCache>();
-            yGV keys = this.databases.Y();
+            KeyEnumerator keys = this.databases.Y();
             while (keys.BP())
             {
                 result.Add(this.databases.x((string)keys.Bd()));
@@ -145,7 +145,7 @@ namespace MetadataCache
                 }
                 else
                 {
-                    yGV keys = this.databases.Y();
+                    KeyEnumerator keys = this.databases.Y();
                     while (keys.BP())
                     {
                         string key = (string)keys.Bd();
@@ -199,7 +199,7 @@ namespace MetadataCache
                 {
                     // result is shared by every pass of this loop, so what earlier databases added
                     // also counts in the emptiness test further down.
-                    yGV keys = this.databases.Y();
+                    KeyEnumerator keys = this.databases.Y();
                     while (keys.BP())
                     {
                         string key = (string)keys.Bd();
@@ -329,7 +329,7 @@ namespace MetadataCache
                 }
                 else
                 {
-                    yGV keys = this.databases.Y();
+                    KeyEnumerator keys = this.databases.Y();
                     while (keys.BP())
                     {
                         string key = (string)keys.Bd();
@@ -449,7 +449,7 @@ namespace MetadataCache
                 }
                 else
                 {
-                    yGV keys = this.databases.Y();
+                    KeyEnumerator keys = this.databases.Y();
                     while (keys.BP())
                     {
                         string key = (string)keys.Bd();
@@ -624,7 +624,7 @@ namespace MetadataCache
                 {
                     if (this.loadState == 3)
                     {
-                        yGV keys = this.schemaMap.Y();
+                        KeyEnumerator keys = this.schemaMap.Y();
                         while (keys.BP())
                         {
                             string key = (string)keys.Bd();
@@ -687,7 +687,7 @@ namespace MetadataCache
         public StringList<SchemaNode> GetSchemaNodes()
         {
             StringList<SchemaNode> result = new StringList<SchemaNode>();
-            yGV keys = this.schemaMap.Y();
+            KeyEnumerator keys = this.schemaMap.Y();
             while (keys.BP())
             {
                 result.Add(this.schemaMap.x((string)keys.Bd()));
@@ -763,7 +763,7 @@ namespace MetadataCache
         /// </summary>
         public StringList<TableInfo> FindViews(string name, int flags)
         {
-            yGW entries = FindEntries(name, flags, this.viewState, this.viewMap);
+            EntryList entries = FindEntries(name, flags, this.viewState, this.viewMap);
             if (entries != null)
             {
                 StringList<TableInfo> views = new StringList<TableInfo>();
@@ -802,7 +802,7 @@ namespace MetadataCache
         /// </summary>
         public StringList<TableInfo> FindTables(string name, int flags)
         {
-            yGW entries = FindEntries(name, flags, this.tableState, this.tableMap);
+            EntryList entries = FindEntries(name, flags, this.tableState, this.tableMap);
             if (entries != null)
             {
                 StringList<TableInfo> tables = new StringList<TableInfo>();
@@ -841,7 +841,7 @@ namespace MetadataCache
         /// </summary>
         public StringList<SpInfo> FindProcedures(string name, int flags)
         {
-            yGW entries = FindEntries(name, flags, this.procedureState, this.procedureMap);
+            EntryList entries = FindEntries(name, flags, this.procedureState, this.procedureMap);
             if (entries != null)
             {
                 StringList<SpInfo> procedures = new StringList<SpInfo>();
@@ -894,9 +894,9 @@ namespace MetadataCache
         /// empty collection comes back if it is absent and state is 3, and null otherwise. Example:
         /// "Orders" missing gives null at state 1 and an empty collection at state 3.
         /// </summary>
-        private static yGW FindEntries(string name, int flags, int state, FieldSettings map)
+        private static EntryList FindEntries(string name, int flags, int state, FieldSettings map)
         {
-            yGW found = new yGW();
+            EntryList found = new EntryList();
             if (name == null)
             {
                 if (state != 3)
@@ -905,7 +905,7 @@ namespace MetadataCache
                 }
                 else
                 {
-                    yGV keys = map.L();
+                    KeyEnumerator keys = map.L();
                     while (keys.BP())
                     {
                         object key = keys.Bd();

@@ -50,11 +50,11 @@ namespace EvdeFen.Sql
         T get_Current();
     }
 
-    public sealed class yGV
+    public sealed class KeyEnumerator
     {
         private readonly object[] keys;
         private int position = -1;
-        public yGV(IEnumerable keys)
+        public KeyEnumerator(IEnumerable keys)
         {
             List<object> list = new List<object>();
             foreach (object key in keys) list.Add(key);
@@ -64,7 +64,7 @@ namespace EvdeFen.Sql
         public object Bd() { return keys[position]; }
     }
 
-    public sealed class yGW
+    public sealed class EntryList
     {
         private readonly List<object> items = new List<object>();
         public void Add(object item) { items.Add(item); }
@@ -84,7 +84,7 @@ namespace EvdeFen.Sql
         public void w(K key, V value) { Put(key, value); }
         public void Remove(K key) { if (map.Remove(key)) order.Remove(key); }
         public void M(K key) { Remove(key); }
-        public yGV Y() { return new yGV(order); }
+        public KeyEnumerator Y() { return new KeyEnumerator(order); }
     }
 
     public class FieldSettings
@@ -94,7 +94,7 @@ namespace EvdeFen.Sql
         public void A(object key, object value) { entries.Put(key, value); }
         public void w(object key) { entries.Remove(key); }
         public object Y(object key) { return entries.Get(key); }
-        public yGV L() { return entries.Y(); }
+        public KeyEnumerator L() { return entries.Y(); }
         public bool ContainsKey(object key) { return entries.ContainsKey(key); }
     }
 }

@@ -9,7 +9,7 @@ namespace EvdeFen.Sql
     /// </summary>
     internal abstract partial class ConnectionWrapper
     {
-        private La lastResult;
+        private LastResult lastResult;
         private string connectionId;
 
         public string ConnectionId { get { return connectionId ?? (connectionId = Guid.NewGuid().ToString("N")); } }
@@ -18,56 +18,56 @@ namespace EvdeFen.Sql
 
         public SchemaInfo[] o(string catalog) { return v().GetSchemas(catalog); }
 
-        public hc D(string catalog, string schema, string table) { return new hc(Named(v().GetTables(catalog, schema, null), table)); }
+        public TableListing D(string catalog, string schema, string table) { return new TableListing(Named(v().GetTables(catalog, schema, null), table)); }
 
-        public hc N(string catalog, string schema, string table) { return new hc(Named(v().GetViews(catalog, schema, null), table)); }
+        public TableListing N(string catalog, string schema, string table) { return new TableListing(Named(v().GetViews(catalog, schema, null), table)); }
 
-        public hc s(string catalog, string schema, string table, bool viewsFirst)
+        public TableListing s(string catalog, string schema, string table, bool viewsFirst)
         {
             List<TableInfo> all = new List<TableInfo>();
-            hc tables = D(catalog, schema, table), views = N(catalog, schema, table);
+            TableListing tables = D(catalog, schema, table), views = N(catalog, schema, table);
             for (int i = 0; i < tables.s(); i++) all.Add(tables.A(i));
             for (int i = 0; i < views.s(); i++) all.Insert(viewsFirst ? i : all.Count, views.A(i));
-            return new hc(all);
+            return new TableListing(all);
         }
 
         /// <summary>The columns of the named table, or of every table and view when the name is null.</summary>
-        public TableMetadata w(string catalog, string schema, string table) { return new Ld(Columns(catalog, schema, table)); }
+        public TableMetadata w(string catalog, string schema, string table) { return new KeyedTableMetadata(Columns(catalog, schema, table)); }
 
         /// <summary>The same columns, for the key-column listings.</summary>
-        public TableMetadata o(string catalog, string schema, string table) { return new Ld(Columns(catalog, schema, table)); }
+        public TableMetadata o(string catalog, string schema, string table) { return new KeyedTableMetadata(Columns(catalog, schema, table)); }
 
-        public hd M(string catalog, string schema, string procedure, bool any)
+        public ProcedureListing M(string catalog, string schema, string procedure, bool any)
         {
             List<SpInfo> list = new List<SpInfo>();
             foreach (SpInfo sp in v().GetProcedures(catalog, schema, null) ?? new SpInfo[0])
                 if (procedure == null || string.Equals(sp.GetProcedureName(), procedure, StringComparison.OrdinalIgnoreCase)) list.Add(sp);
-            return new hd(list);
+            return new ProcedureListing(list);
         }
 
-        public ij Q(string catalog, string schema, string table)
+        public IndexListing Q(string catalog, string schema, string table)
         {
             List<IndexInfo> list = new List<IndexInfo>();
-            hc tables = D(catalog, schema, table);
+            TableListing tables = D(catalog, schema, table);
             for (int i = 0; i < tables.s(); i++)
                 list.AddRange(v().GetIndexes(catalog, schema, tables.A(i).GetTableName()) ?? new IndexInfo[0]);
-            return new ij(list);
+            return new IndexListing(list);
         }
 
-        public hO x(string catalog, string schema, string procedure)
+        public ProcedureParameterListing x(string catalog, string schema, string procedure)
         {
             List<SpParameterInfo> list = new List<SpParameterInfo>();
-            hd procedures = M(catalog, schema, procedure, false);
+            ProcedureListing procedures = M(catalog, schema, procedure, false);
             for (int i = 0; i < procedures.s(); i++)
                 list.AddRange(v().GetProcedureParameters(catalog, schema, procedures.u(i).GetProcedureName()) ?? new SpParameterInfo[0]);
-            return new hO(list);
+            return new ProcedureParameterListing(list);
         }
 
-        public La x() { return lastResult; }
+        public LastResult x() { return lastResult; }
 
-        public void SetLastResult(La result) { lastResult = result; }
+        public void SetLastResult(LastResult result) { lastResult = result; }
 
-        public Uh j() { return new Uh(this); }
+        public NamedResults j() { return new NamedResults(this); }
 
         /// <summary>The key under which this connection's sync status is kept: its server address.</summary>
         public string Ch() { return GetConnectionProperty("URL") ?? ""; }
@@ -83,7 +83,7 @@ namespace EvdeFen.Sql
         private ColumnInfo[] Columns(string catalog, string schema, string table)
         {
             List<ColumnInfo> list = new List<ColumnInfo>();
-            hc tables = s(catalog, schema, table, false);
+            TableListing tables = s(catalog, schema, table, false);
             for (int i = 0; i < tables.s(); i++)
             {
                 TableInfo t = tables.A(i);

@@ -158,10 +158,10 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>A statement: the node at the top of a data access chain's parents.</summary>
-    internal partial class Ut : IDataNode
+    internal partial class StatementNode : IDataNode
     {
         private readonly IDataNode parent;
-        public Ut(IDataNode parent) { this.parent = parent; }
+        public StatementNode(IDataNode parent) { this.parent = parent; }
         public IDataNode GetParent() { return parent; }
     }
 

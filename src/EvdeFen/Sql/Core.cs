@@ -108,7 +108,7 @@ namespace EvdeFen.Sql
         public static string kV(string value) { return value ?? ""; }
         public static string Pk(Exception ex) { return ex.Message; }
         public static bool Qn(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
-        public static string EE(string format, string[] args) { return cM.b(format, args); }
+        public static string EE(string format, string[] args) { return Messages.Format(format, args); }
 
         public static string[] Qt(string value, char separator) { return value == null ? new string[0] : value.Split(separator); }
 
@@ -129,7 +129,7 @@ namespace EvdeFen.Sql
             if (kI(value)) return defaultValue;
             int result;
             if (!int.TryParse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
-                throw new ParseException("", cM.b("The value [{0}] is not a valid number.", value));
+                throw new ParseException("", Messages.Format("The value [{0}] is not a valid number.", value));
             return result;
         }
 
@@ -192,19 +192,19 @@ namespace EvdeFen.Sql
         public static string[] t(string directory, string pattern) { return Directory.GetFiles(directory, pattern); }
     }
 
-    public static class yGt
+    public static class Names
     {
-        public static bool N(string a, string b) { return StringHelper.Qn(a, b); }
+        public static bool AreEqual(string a, string b) { return StringHelper.Qn(a, b); }
     }
 
-    public static class cM
+    public static class Messages
     {
-        public static string b(string format, params object[] args)
+        public static string Format(string format, params object[] args)
         {
             return args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args);
         }
 
-        public static ParseException u(string code, string message, params object[] args) { return new ParseException(code, b(message, args)); }
+        public static ParseException ParseError(string code, string message, params object[] args) { return new ParseException(code, Format(message, args)); }
     }
 
     public static class ExceptionHelper
@@ -277,22 +277,22 @@ namespace EvdeFen.Sql
         }
 
         /// <summary>Reads Table=Column pairs, split by commas or semicolons, keeping those for the table (all when it is null).</summary>
-        internal static StringList<LZ> h(string pseudoColumns, string table)
+        internal static StringList<PseudoColumn> h(string pseudoColumns, string table)
         {
-            StringList<LZ> list = new StringList<LZ>();
+            StringList<PseudoColumn> list = new StringList<PseudoColumn>();
             foreach (string pair in (pseudoColumns ?? "").Split(',', ';'))
             {
                 int eq = pair.IndexOf('=');
                 if (eq < 0) continue;
                 string t = pair.Substring(0, eq).Trim(), column = pair.Substring(eq + 1).Trim();
-                if (table == null || t == "*" || StringHelper.Qn(t, table)) list.Add(new LZ(t, column));
+                if (table == null || t == "*" || StringHelper.Qn(t, table)) list.Add(new PseudoColumn(t, column));
             }
             return list;
         }
 
-        internal static bool L(StringList<LZ> pseudoColumns, string column)
+        internal static bool L(StringList<PseudoColumn> pseudoColumns, string column)
         {
-            foreach (LZ entry in pseudoColumns)
+            foreach (PseudoColumn entry in pseudoColumns)
                 if (entry.Column == "*" || StringHelper.Qn(entry.Column, column)) return true;
             return false;
         }

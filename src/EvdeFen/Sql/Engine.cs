@@ -10,13 +10,13 @@ using Newtonsoft.Json.Linq;
 namespace EvdeFen.Sql
 {
     /// <summary>A query run: Execute gathers or prepares the rows, GetResults hands them out.</summary>
-    internal abstract partial class xj
+    internal abstract partial class QueryBase
     {
         protected readonly QueryExecutionContext W;
         protected readonly QueryRequest f;
         protected readonly ConnectionWrapper X;
 
-        protected xj(QueryExecutionContext context, QueryRequest request)
+        protected QueryBase(QueryExecutionContext context, QueryRequest request)
         {
             W = context;
             f = request;
@@ -36,37 +36,29 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>What a request's source data is: 0 a script path or raw source, 1 a table name.</summary>
-    internal enum cd { Script = 0, Table = 1 }
+    internal enum SourceKind { Script = 0, Table = 1 }
 
     /// <summary>Keys in a fixed order kept in R; subclasses say how two keys compare.</summary>
-    internal abstract partial class ac<T> : IComparer<T>
+    internal abstract partial class FixedOrderComparer<T> : IComparer<T>
     {
         protected readonly List<T> R;
-        protected ac(T[] keys) { R = new List<T>(keys); }
+        protected FixedOrderComparer(T[] keys) { R = new List<T>(keys); }
         public abstract int Compare(T left, T right);
         protected internal abstract T TransformKey(T key);
     }
 
-    internal static partial class aZ
-    {
-        public static string x(string format, params object[] args)
-        {
-            return cM.b(format, args);
-        }
-    }
-
     /// <summary>Rows gathered in memory, read as a result set over the given columns.</summary>
-    internal partial class cU : IResultSet
+    internal partial class RowResultSet : IResultSet
     {
         private StringList<FieldInfo> rows = new StringList<FieldInfo>();
         private ColumnInfo[] columns = new ColumnInfo[0];
         private string[] fields = new string[0];
         private int position = -1;
 
-        public cU() { }
+        public RowResultSet() { }
 
         /// <summary>fieldNames[i] is the row field read for columns[i].</summary>
-        public cU(ColumnInfo[] columns, string[] fieldNames, StringList<FieldInfo> rows)
+        public RowResultSet(ColumnInfo[] columns, string[] fieldNames, StringList<FieldInfo> rows)
         {
             this.columns = columns;
             this.fields = fieldNames;
@@ -97,52 +89,52 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>Passes the rows a procedure emits to a result set.</summary>
-    internal sealed partial class yLy
+    internal sealed partial class ResultSink
     {
-        private readonly cU target;
-        public yLy(cU target) { this.target = target; }
+        private readonly RowResultSet target;
+        public ResultSink(RowResultSet target) { this.target = target; }
         public void Add(FieldInfo row) { target.Add(row); }
     }
 
     /// <summary>A procedure context seen as a statement.</summary>
-    internal abstract partial class yWQ
+    internal abstract partial class StatementContext
     {
-        public abstract ycb L();
+        public abstract ProcedureStatement L();
     }
 
-    internal sealed partial class ycbFlags
+    internal sealed partial class ProcedureStatementFlags
     {
         public bool bha;
         public bool G;
     }
 
     /// <summary>Where relative script paths are resolved: N turns it on, A is the file they are relative to.</summary>
-    internal sealed partial class ycbPaths
+    internal sealed partial class ProcedureStatementPaths
     {
         public bool N;
         public string A;
     }
 
     /// <summary>The statement of a procedure context: its named values, flags and result sink.</summary>
-    internal sealed partial class ycb
+    internal sealed partial class ProcedureStatement
     {
         public readonly ProcedureContext Context;
-        public readonly ycbFlags P = new ycbFlags();
-        private readonly ycbPaths paths = new ycbPaths();
+        public readonly ProcedureStatementFlags P = new ProcedureStatementFlags();
+        private readonly ProcedureStatementPaths paths = new ProcedureStatementPaths();
 
-        public ycb(ProcedureContext context) { Context = context; }
+        public ProcedureStatement(ProcedureContext context) { Context = context; }
 
         public void v(string name, object value) { Context.Values[name] = value; }
-        public void sy(yLy sink) { Context.Sink = sink; }
-        public ycbPaths vD() { return paths; }
+        public void sy(ResultSink sink) { Context.Sink = sink; }
+        public ProcedureStatementPaths vD() { return paths; }
     }
 
-    internal static partial class ycn
+    internal static partial class StatementHeaders
     {
         /// <summary>Copies the headers into the context's headers as text.</summary>
-        public static void o(ycb statement, FieldSettings headers)
+        public static void Copy(ProcedureStatement statement, FieldSettings headers)
         {
-            yGV keys = headers.L();
+            KeyEnumerator keys = headers.L();
             while (keys.BP())
             {
                 object key = keys.Bd();
@@ -153,28 +145,28 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>A handler of a procedure context: it may fill named values and answer names the context lacks.</summary>
-    internal abstract partial class OG
+    internal abstract partial class ContextHandler
     {
         internal virtual void Apply(ProcedureContext context) { }
         internal virtual object Resolve(string name) { return null; }
     }
 
     /// <summary>Answers a name with the connection property of that name.</summary>
-    internal sealed partial class Ok : OG
+    internal sealed partial class PropertyHandler : ContextHandler
     {
         private readonly ConnectionWrapper connection;
-        public Ok(ConnectionWrapper connection) { this.connection = connection; }
+        public PropertyHandler(ConnectionWrapper connection) { this.connection = connection; }
         internal override object Resolve(string name) { return connection == null ? null : connection.GetConnectionPropertyValue(name); }
     }
 
     /// <summary>Fills the input values of a call from the statement's arguments and the query parameters (without their @), leaving values already set.</summary>
-    internal sealed partial class Ud : OG
+    internal sealed partial class ArgumentHandler : ContextHandler
     {
         private readonly SqlParser parser;
         private readonly QueryParameterCollection parameters;
         private readonly int behavior;
 
-        public Ud(SqlParser parser, QueryParameterCollection parameters, int behavior)
+        public ArgumentHandler(SqlParser parser, QueryParameterCollection parameters, int behavior)
         {
             this.parser = parser;
             this.parameters = parameters;
@@ -198,32 +190,32 @@ namespace EvdeFen.Sql
         }
     }
 
-    internal partial class LU
+    internal partial class EngineSettings
     {
         public int PageSize;
     }
 
-    internal static partial class LW
+    internal static partial class EngineDefaults
     {
-        public static LU v() { return new LU { PageSize = 100 }; }
+        public static EngineSettings Settings() { return new EngineSettings { PageSize = 100 }; }
     }
 
     /// <summary>The procedure engine: it hands out procedure contexts and registers their handlers.</summary>
-    internal sealed partial class Pca
+    internal sealed partial class ProcedureEngine
     {
         public ProcedureContext N = new ProcedureContext();
 
         /// <summary>Procedures are this assembly's types, so the library folder and the settings are not read.</summary>
-        public Pca(object host, string libraryPath, LU settings) { }
+        public ProcedureEngine(object host, string libraryPath, EngineSettings settings) { }
 
         /// <summary>The context prepared with the engine.</summary>
         public IProcedureContext t() { return N ?? new ProcedureContext(); }
 
         public IProcedureContext D() { return new ProcedureContext(); }
 
-        public static void u(ycb statement, OG[] handlers)
+        public static void Register(ProcedureStatement statement, ContextHandler[] handlers)
         {
-            foreach (OG handler in handlers)
+            foreach (ContextHandler handler in handlers)
             {
                 statement.Context.Handlers.Add(handler);
                 handler.Apply(statement.Context);
@@ -236,20 +228,20 @@ namespace EvdeFen.Sql
     /// is JSON: {"table": module, "operation": procedure name (default ExecuteOperation),
     /// "columns": [...]}; CreateSchema stores it under StringHelper.E(context, table).
     /// </summary>
-    internal sealed partial class fOc
+    internal sealed partial class SchemaStore
     {
-        private static readonly Dictionary<string, fOc> schemas = new Dictionary<string, fOc>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, SchemaStore> schemas = new Dictionary<string, SchemaStore>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly string Name;
 
-        private fOc(string name) { Name = name; }
+        private SchemaStore(string name) { Name = name; }
 
-        public static fOc L(string name)
+        public static SchemaStore Get(string name)
         {
             lock (schemas)
             {
-                fOc schema;
-                if (!schemas.TryGetValue(name, out schema)) schemas[name] = schema = new fOc(name);
+                SchemaStore schema;
+                if (!schemas.TryGetValue(name, out schema)) schemas[name] = schema = new SchemaStore(name);
                 return schema;
             }
         }
@@ -274,13 +266,13 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>A schema or script: it names the module and the procedure that reads and writes it.</summary>
-    internal sealed partial class ycf
+    internal sealed partial class SchemaScript
     {
         private readonly string path;
         private string table;
         private string operation = "ExecuteOperation";
 
-        public ycf(string path) { this.path = path; }
+        public SchemaScript(string path) { this.path = path; }
 
         /// <summary>Loads the script file given to the constructor.</summary>
         public void w() { p(Path.GetDirectoryName(path), Path.GetFileName(path), File.ReadAllText(path), null, null); }
@@ -295,7 +287,7 @@ namespace EvdeFen.Sql
         }
 
         /// <summary>Runs the schema once on the statement; its rows go to the statement's result set.</summary>
-        public void BF(ycb statement) { Run(statement.Context); }
+        public void BF(ProcedureStatement statement) { Run(statement.Context); }
 
         internal void Run(ProcedureContext context)
         {
@@ -307,32 +299,32 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>How rows are fetched: PageSize rows a request (0 all at once), at most Limit rows (-1 no limit).</summary>
-    internal partial class GW
+    internal partial class PageSource
     {
         public readonly int PageSize;
         public readonly int Limit;
-        public GW(int pageSize, int limit) { PageSize = pageSize; Limit = limit; }
+        public PageSource(int pageSize, int limit) { PageSize = pageSize; Limit = limit; }
     }
 
     /// <summary>Pages fetched one at a time as the reader needs them, from Offset on.</summary>
-    internal partial class Ga : GW
+    internal partial class OffsetPageSource : PageSource
     {
         public readonly int Offset;
-        public Ga(int pageSize, int limit, int offset) : base(pageSize, limit) { Offset = offset; }
+        public OffsetPageSource(int pageSize, int limit, int offset) : base(pageSize, limit) { Offset = offset; }
     }
 
     /// <summary>
     /// A row path over a source (a procedure, a schema, or a script path) run on a procedure
-    /// context page by page. With a Ga (u) the next page is read when the reader needs it;
+    /// context page by page. With an OffsetPageSource (u) the next page is read when the reader needs it;
     /// otherwise a background reader streams the rows through a bounded queue.
     /// </summary>
-    internal sealed partial class ycZ
+    internal sealed partial class ResultPath
     {
         private ProcedureContext context;
         private object source;
         private FieldSettings headers;
-        private GW node;
-        private Ga pager;
+        private PageSource node;
+        private OffsetPageSource pager;
         private int mode;
         private int maxRows = -1;
         private readonly Queue<FieldInfo> buffer = new Queue<FieldInfo>();
@@ -343,9 +335,9 @@ namespace EvdeFen.Sql
         private int read;
         private bool finished;
 
-        public static ycZ M(yWQ statement, object source, FieldInfo parent, FieldSettings headers, GW node, bool owns)
+        public static ResultPath Create(StatementContext statement, object source, FieldInfo parent, FieldSettings headers, PageSource node, bool owns)
         {
-            ycZ path = new ycZ();
+            ResultPath path = new ResultPath();
             path.context = statement.L().Context;
             path.source = source;
             path.headers = headers;
@@ -355,7 +347,7 @@ namespace EvdeFen.Sql
 
         public void E(int mode) { this.mode = mode; }
         public void p(int maxRows) { this.maxRows = maxRows; }
-        public void u(Ga pager) { this.pager = pager; nextOffset = pager.Offset; }
+        public void u(OffsetPageSource pager) { this.pager = pager; nextOffset = pager.Offset; }
 
         /// <summary>True when no row is left to read.</summary>
         public bool v()
@@ -428,13 +420,13 @@ namespace EvdeFen.Sql
             lock (context)
             {
                 context.Rows.Clear();
-                if (headers != null) ycn.o(context.L(), headers);
+                if (headers != null) StatementHeaders.Copy(context.L(), headers);
                 context.Headers["offset"] = offset.ToString(CultureInfo.InvariantCulture);
                 if (pageSize > 0) context.Headers["max_num"] = pageSize.ToString(CultureInfo.InvariantCulture);
                 else context.Headers.Remove("max_num");
                 context.Headers.Remove("next_offset");
                 if (source is IProcedure) context.JP((IProcedure)source);
-                else if (source is ycf) ((ycf)source).Run(context);
+                else if (source is SchemaScript) ((SchemaScript)source).Run(context);
                 else context.JP((string)source);
                 List<FieldInfo> rows = new List<FieldInfo>(context.Rows);
                 string nextText;

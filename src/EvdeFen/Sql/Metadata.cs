@@ -148,10 +148,10 @@ namespace EvdeFen.Sql
             return index < 0 ? null : columns[index];
         }
 
-        /// <summary>Keeps the columns whose SchemaName, TableName or ColumnName field matches the pattern by VG.Matches.</summary>
+        /// <summary>Keeps the columns whose SchemaName, TableName or ColumnName field matches the pattern by PatternMatch.Matches.</summary>
         public void p(int mode, string pattern, string field)
         {
-            columns = Array.FindAll(columns, c => VG.Matches(mode,
+            columns = Array.FindAll(columns, c => PatternMatch.Matches(mode,
                 string.Equals(field, "SchemaName", StringComparison.OrdinalIgnoreCase) ? c.GetSchemaName()
                     : string.Equals(field, "TableName", StringComparison.OrdinalIgnoreCase) ? c.GetTableName() : c.GetColumnName(), pattern));
         }

@@ -6,26 +6,26 @@ namespace EvdeFen.Sql
 {
     /// <summary>
     /// An in-memory result over FieldInfo rows. The columns are the statement's bound column list
-    /// (see LQ), or else one text column per field the rows carry. v applies the statement's WHERE,
+    /// (see MetadataBinder), or else one text column per field the rows carry. v applies the statement's WHERE,
     /// ORDER BY, OFFSET and LIMIT to the rows, and a row cap (-1 for none).
     /// </summary>
-    internal partial class ks : IResultSet
+    internal partial class StatementResultSet : IResultSet
     {
         private StringList<FieldInfo> rows;
         private readonly SqlStatement statement;
         private readonly IDataConnection connection;
-        private readonly Ut parent;
+        private readonly StatementNode parent;
         private readonly List<BoundColumn> columns;
         private readonly ColumnInfo[] metadata;
         private int position = -1;
 
-        public ks(StringList<FieldInfo> rows, SqlStatement statement, IDataConnection connection, Ut parent)
+        public StatementResultSet(StringList<FieldInfo> rows, SqlStatement statement, IDataConnection connection, StatementNode parent)
         {
             this.rows = rows ?? new StringList<FieldInfo>();
             this.statement = statement;
             this.connection = connection;
             this.parent = parent;
-            columns = LQ.Bound(statement) ?? RowColumns(this.rows);
+            columns = MetadataBinder.Bound(statement) ?? RowColumns(this.rows);
             metadata = new ColumnInfo[columns.Count];
             string table = statement == null ? null : statement.GetTableName();
             for (int i = 0; i < metadata.Length; i++)
@@ -103,7 +103,7 @@ namespace EvdeFen.Sql
 
         private static List<BoundColumn> RowColumns(StringList<FieldInfo> rows)
         {
-            return hV.Names(rows).ConvertAll(name => new BoundColumn { Name = name, Field = name });
+            return RowHelper.Names(rows).ConvertAll(name => new BoundColumn { Name = name, Field = name });
         }
 
         private static List<FieldInfo> StableSort(List<FieldInfo> items, Comparison<FieldInfo> compare)

@@ -178,16 +178,16 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>Expression parsing on a tokenizer, for callers outside a full statement.</summary>
-    public static partial class tV
+    public static partial class ExpressionParser
     {
         /// <summary>Parses one expression or condition; a parenthesised list of several gives a SqlExpressionList.</summary>
-        public static SqlExpression h(SqlTokenizer tokenizer, SqlStatement statement)
+        public static SqlExpression Parse(SqlTokenizer tokenizer, SqlStatement statement)
         {
             return new SqlParser.Reader(tokenizer, null).Item(true);
         }
 
         /// <summary>True when the expression is a parameter reference such as @name.</summary>
-        public static bool I(SqlExpression expression)
+        public static bool IsParameter(SqlExpression expression)
         {
             return expression is SqlValueExpression && ((SqlValueExpression)expression).IsParameter();
         }

@@ -16,37 +16,37 @@ namespace EvdeFen.Sql
         IQueryEvaluationResult CanExecute(SQLQuery query);
     }
 
-    internal partial class Ln : IQueryEvaluationResult
+    internal partial class EvaluationResult : IQueryEvaluationResult
     {
         private readonly ResultInfo info;
-        public Ln(ResultInfo info) { this.info = info; }
+        public EvaluationResult(ResultInfo info) { this.info = info; }
         public ResultInfo GetResultInfo() { return info; }
     }
 
     /// <summary>Query behaviour flags: bit 2 asks for the column layout only.</summary>
-    internal static partial class WQ
+    internal static partial class QueryBehavior
     {
-        public static bool Y(int behavior) { return (behavior & 2) != 0; }
+        public static bool SchemaOnly(int behavior) { return (behavior & 2) != 0; }
     }
 
-    internal static partial class Oh
+    internal static partial class RequestError
     {
-        public static Exception Q(int status, string message) { return new MetadataCache.CrmRequestException(status, "", message); }
+        public static Exception Create(int status, string message) { return new MetadataCache.CrmRequestException(status, "", message); }
     }
 
     /// <summary>Finds the column a name refers to among the bound tables.</summary>
-    internal abstract partial class WW
+    internal abstract partial class ColumnResolver
     {
         public abstract ColumnInfo Resolve(string table, string column);
     }
 
-    internal partial class iO : WW
+    internal partial class TableColumnResolver : ColumnResolver
     {
         private readonly ConnectionWrapper connection;
         private EntryMap<string, TableMetadata> tables = new EntryMap<string, TableMetadata>();
         private SqlParser query;
 
-        public iO(ConnectionWrapper connection) { this.connection = connection; }
+        public TableColumnResolver(ConnectionWrapper connection) { this.connection = connection; }
 
         public void M(SqlParser query, EntryMap<string, TableMetadata> tables)
         {
@@ -56,7 +56,7 @@ namespace EvdeFen.Sql
 
         public override ColumnInfo Resolve(string table, string column)
         {
-            yGV keys = tables.Y();
+            KeyEnumerator keys = tables.Y();
             while (keys.BP())
             {
                 string key = (string)keys.Bd();
@@ -79,18 +79,18 @@ namespace EvdeFen.Sql
 
     /// <summary>
     /// Binds a statement on a metadata table: expands *, checks that every column named in the
-    /// select list, the WHERE and the ORDER BY exists, and records the output columns for ks.
+    /// select list, the WHERE and the ORDER BY exists, and records the output columns for StatementResultSet.
     /// </summary>
-    internal partial class LQ : SqlVisitor
+    internal partial class MetadataBinder : SqlVisitor
     {
         private static readonly ConditionalWeakTable<SqlStatement, List<BoundColumn>> bound = new ConditionalWeakTable<SqlStatement, List<BoundColumn>>();
         private readonly ConnectionWrapper connection;
-        private readonly WW resolver;
+        private readonly ColumnResolver resolver;
         private readonly string catalog, schema, table;
         private readonly EntryMap<string, TableMetadata> tables;
         private List<BoundColumn> columns;
 
-        public LQ(ConnectionWrapper connection, WW resolver, string catalog, string schema, string table, EntryMap<string, TableMetadata> tables)
+        public MetadataBinder(ConnectionWrapper connection, ColumnResolver resolver, string catalog, string schema, string table, EntryMap<string, TableMetadata> tables)
         {
             this.connection = connection;
             this.resolver = resolver;
@@ -171,7 +171,7 @@ namespace EvdeFen.Sql
         private ColumnInfo Find(string name)
         {
             ColumnInfo info = resolver.Resolve(table, name);
-            if (info == null) throw new ParseException("", cM.b("The column [{0}] does not exist in the table [{1}].", name, table));
+            if (info == null) throw new ParseException("", Messages.Format("The column [{0}] does not exist in the table [{1}].", name, table));
             return info;
         }
 
@@ -184,10 +184,10 @@ namespace EvdeFen.Sql
         }
     }
 
-    /// <summary>Connection property rows: one FieldInfo per property, with the fields named in f.</summary>
-    internal partial class ab
+    /// <summary>Connection property rows: one FieldInfo per property, with the fields named in Fields.</summary>
+    internal partial class PropertyRows
     {
-        public static readonly string[] f = { "Name", "ShortDescription", "Type", "Values", "Default", "Category", "Required", "Value", "IsSessionProperty", "PropertyName" };
+        public static readonly string[] Fields = { "Name", "ShortDescription", "Type", "Values", "Default", "Category", "Required", "Value", "IsSessionProperty", "PropertyName" };
         private readonly StringList<FieldInfo> rows = new StringList<FieldInfo>();
 
         public int s() { return rows.b(); }
@@ -195,7 +195,7 @@ namespace EvdeFen.Sql
 
         public void b(string[] values, string[] names)
         {
-            FieldInfo row = hV.E();
+            FieldInfo row = RowHelper.NewRow();
             for (int i = 0; i < names.Length && i < values.Length; i++) row.iq(names[i], values[i]);
             rows.Add(row);
         }
@@ -211,9 +211,9 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>What this provider declares about itself: its connection properties, SQL capabilities and operators.</summary>
-    internal static partial class fOO
+    internal static partial class ProviderInfo
     {
-        public static readonly string C = "SugarCRM";
+        public static readonly string ProductName = "SugarCRM";
 
         private static readonly string[][] properties =
         {
@@ -237,38 +237,38 @@ namespace EvdeFen.Sql
         private static readonly HashSet<string> capabilities = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "count" };
         private static readonly string[] operators = { "=", "!=", "<>", "<", "<=", ">", ">=", "LIKE", "NOT LIKE", "IN", "NOT IN", "IS NULL", "IS NOT NULL", "AND", "OR" };
 
-        public static ab M()
+        public static PropertyRows ConnectionProperties()
         {
-            ab rows = new ab();
+            PropertyRows rows = new PropertyRows();
             foreach (string[] p in properties)
-                rows.b(new[] { p[0], p[1], p[2], p[3], p[4], p[5], p[6], p[4], "False", p[0] }, ab.f);
+                rows.b(new[] { p[0], p[1], p[2], p[3], p[4], p[5], p[6], p[4], "False", p[0] }, PropertyRows.Fields);
             return rows;
         }
 
-        public static string M(string key)
+        public static string Value(string key)
         {
-            if (string.Equals(key, "DataSyncVer", StringComparison.OrdinalIgnoreCase)) return typeof(fOO).Assembly.GetName().Version.ToString();
+            if (string.Equals(key, "DataSyncVer", StringComparison.OrdinalIgnoreCase)) return typeof(ProviderInfo).Assembly.GetName().Version.ToString();
             if (string.Equals(key, "DataSyncCat", StringComparison.OrdinalIgnoreCase)) return "CRM";
             return null;
         }
 
-        public static bool x(string capability) { return capability != null && capabilities.Contains(capability); }
+        public static bool Supports(string capability) { return capability != null && capabilities.Contains(capability); }
 
-        public static string[] N() { return (string[])operators.Clone(); }
+        public static string[] Operators() { return (string[])operators.Clone(); }
     }
 
     /// <summary>This machine's id as a node of the provider.</summary>
-    internal static partial class Pcs
+    internal static partial class NodeInfo
     {
-        public static string w() { return Environment.MachineName; }
+        public static string Id() { return Environment.MachineName; }
     }
 
     /// <summary>Row helpers: an empty row and a copy of a row.</summary>
-    internal static partial class hV
+    internal static partial class RowHelper
     {
-        public static FieldInfo E() { return new FieldInfo(); }
+        public static FieldInfo NewRow() { return new FieldInfo(); }
 
-        public static FieldInfo p(FieldInfo source)
+        public static FieldInfo Copy(FieldInfo source)
         {
             FieldInfo copy = new FieldInfo();
             StringHelper.yT(source, copy, true);
@@ -287,29 +287,29 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>SQL LIKE match of a value against a pattern.</summary>
-    internal static partial class VG
+    internal static partial class PatternMatch
     {
-        public static bool G(string value, string pattern) { return value != null && pattern != null && SqlCriteria.Like(value, pattern); }
+        public static bool Like(string value, string pattern) { return value != null && pattern != null && SqlCriteria.Like(value, pattern); }
 
         /// <summary>The narrowing rule of the listings' p: mode 5 is a LIKE pattern, any other mode an exact, case-blind match.</summary>
         public static bool Matches(int mode, string value, string pattern)
         {
-            return mode == 5 ? G(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
+            return mode == 5 ? Like(value, pattern) : string.Equals(value, pattern, StringComparison.OrdinalIgnoreCase);
         }
     }
 
     /// <summary>A pseudo column allowed for a table.</summary>
-    internal partial class LZ
+    internal partial class PseudoColumn
     {
         public string Table;
         public string Column;
-        public LZ(string table, string column) { Table = table; Column = column; }
+        public PseudoColumn(string table, string column) { Table = table; Column = column; }
     }
 
     /// <summary>A column list that knows which columns are keys and which refer to another table.</summary>
-    internal partial class Ld : TableMetadata
+    internal partial class KeyedTableMetadata : TableMetadata
     {
-        public Ld(ColumnInfo[] columns) : base(columns) { }
+        public KeyedTableMetadata(ColumnInfo[] columns) : base(columns) { }
         public bool YR(int index) { return Y(index).GetIsKey(); }
         public bool c(int index) { return !StringHelper.kI(Y(index).GetReference()); }
     }
@@ -323,16 +323,16 @@ namespace EvdeFen.Sql
 
         public int s() { return items.Count; }
 
-        /// <summary>Keeps the items whose field matches the pattern by VG.Matches.</summary>
+        /// <summary>Keeps the items whose field matches the pattern by PatternMatch.Matches.</summary>
         public void p(int mode, string pattern, string field)
         {
-            items = items.FindAll(item => VG.Matches(mode, Field(item, field), pattern));
+            items = items.FindAll(item => PatternMatch.Matches(mode, Field(item, field), pattern));
         }
     }
 
-    internal partial class hc : MetadataListing<TableInfo>
+    internal partial class TableListing : MetadataListing<TableInfo>
     {
-        public hc(IEnumerable<TableInfo> items) : base(items) { }
+        public TableListing(IEnumerable<TableInfo> items) : base(items) { }
         public TableInfo A(int index) { return items[index]; }
         public void t() { items.Sort((x, y) => string.Compare(x.GetTableName(), y.GetTableName(), StringComparison.OrdinalIgnoreCase)); }
 
@@ -344,9 +344,9 @@ namespace EvdeFen.Sql
         }
     }
 
-    internal partial class ij : MetadataListing<IndexInfo>
+    internal partial class IndexListing : MetadataListing<IndexInfo>
     {
-        public ij(IEnumerable<IndexInfo> items) : base(items) { }
+        public IndexListing(IEnumerable<IndexInfo> items) : base(items) { }
         public IndexInfo x(int index) { return items[index]; }
 
         protected override string Field(IndexInfo item, string name)
@@ -357,9 +357,9 @@ namespace EvdeFen.Sql
         }
     }
 
-    internal partial class hd : MetadataListing<SpInfo>
+    internal partial class ProcedureListing : MetadataListing<SpInfo>
     {
-        public hd(IEnumerable<SpInfo> items) : base(items) { }
+        public ProcedureListing(IEnumerable<SpInfo> items) : base(items) { }
         public SpInfo u(int index) { return items[index]; }
 
         protected override string Field(SpInfo item, string name)
@@ -369,9 +369,9 @@ namespace EvdeFen.Sql
         }
     }
 
-    internal partial class hO : MetadataListing<SpParameterInfo>
+    internal partial class ProcedureParameterListing : MetadataListing<SpParameterInfo>
     {
-        public hO(IEnumerable<SpParameterInfo> items) : base(items) { }
+        public ProcedureParameterListing(IEnumerable<SpParameterInfo> items) : base(items) { }
         public SpParameterInfo D(int index) { return items[index]; }
 
         protected override string Field(SpParameterInfo item, string name)
@@ -383,14 +383,14 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>The outcome of the last write on a connection: the table, the per-record results, the batch and the statement.</summary>
-    internal partial class La
+    internal partial class LastResult
     {
         private readonly SqlTable table;
         private readonly StringList<FieldInfo> results;
         private readonly string batch;
         private readonly SqlParser parser;
 
-        public La(SqlTable table, StringList<FieldInfo> results, string batch, SqlParser parser)
+        public LastResult(SqlTable table, StringList<FieldInfo> results, string batch, SqlParser parser)
         {
             this.table = table;
             this.results = results;
@@ -405,12 +405,12 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>Named in-memory result tables kept for a connection, such as LastResultInfo.</summary>
-    internal partial class Uh
+    internal partial class NamedResults
     {
         private static readonly ConditionalWeakTable<ConnectionWrapper, EntryMap<string, IResultSet>> sources = new ConditionalWeakTable<ConnectionWrapper, EntryMap<string, IResultSet>>();
         private readonly EntryMap<string, IResultSet> tables;
 
-        public Uh(ConnectionWrapper connection) { tables = sources.GetValue(connection, c => new EntryMap<string, IResultSet>()); }
+        public NamedResults(ConnectionWrapper connection) { tables = sources.GetValue(connection, c => new EntryMap<string, IResultSet>()); }
 
         public void Put(string name, IResultSet result) { lock (tables) tables.Put(name.ToLower(), result); }
 
@@ -418,16 +418,16 @@ namespace EvdeFen.Sql
         {
             IResultSet result;
             lock (tables) result = name == null ? null : tables.Get(name.ToLower());
-            if (result == null) throw new ParseException("", cM.b("The table [{0}] does not exist.", name));
+            if (result == null) throw new ParseException("", Messages.Format("The table [{0}] does not exist.", name));
             return result;
         }
     }
 
     /// <summary>A point in time that formats itself with a Java-style pattern, in UTC.</summary>
-    internal partial class xT
+    internal partial class Timestamp
     {
         private readonly DateTime value;
-        public xT(DateTime value) { this.value = value; }
+        public Timestamp(DateTime value) { this.value = value; }
         public DateTime Value { get { return value; } }
 
         public string Z(string format)
@@ -438,24 +438,24 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>Statistics of one query: id, connection id, SQL text, running flag, start time and affected rows.</summary>
-    internal partial class xk
+    internal partial class QueryStats
     {
         public string e;
         public string W;
         public string C;
         public bool aza;
-        public xT ayz;
+        public Timestamp ayz;
         public long G;
     }
 
     /// <summary>The process-wide record of queries run, kept for sys_querystats (the latest 1000).</summary>
-    internal static partial class xG
+    internal static partial class QueryStatsLog
     {
-        private static readonly List<xk> stats = new List<xk>();
+        private static readonly List<QueryStats> stats = new List<QueryStats>();
 
-        public static xk Start(string connectionId, string queryId, string sql)
+        public static QueryStats Start(string connectionId, string queryId, string sql)
         {
-            xk stat = new xk { e = queryId ?? Guid.NewGuid().ToString("N"), W = connectionId, C = sql, aza = true, ayz = new xT(DateTime.Now) };
+            QueryStats stat = new QueryStats { e = queryId ?? Guid.NewGuid().ToString("N"), W = connectionId, C = sql, aza = true, ayz = new Timestamp(DateTime.Now) };
             lock (stats)
             {
                 stats.Add(stat);
@@ -464,12 +464,12 @@ namespace EvdeFen.Sql
             return stat;
         }
 
-        public static void End(xk stat, long affectedRows)
+        public static void End(QueryStats stat, long affectedRows)
         {
             lock (stats) { stat.G = affectedRows; stat.aza = false; }
         }
 
-        public static xk[] L(string connectionId, string queryId)
+        public static QueryStats[] Find(string connectionId, string queryId)
         {
             lock (stats)
                 return stats.FindAll(s => (connectionId == null || string.Equals(s.W, connectionId, StringComparison.OrdinalIgnoreCase))
@@ -478,12 +478,12 @@ namespace EvdeFen.Sql
     }
 
     /// <summary>The sync status records kept under a connection's key, read one at a time.</summary>
-    internal partial class xh
+    internal partial class SyncStatus
     {
         public sealed class Record
         {
             public string Query, Source, Destination, Other, Info, Status;
-            public xT LastModTime, LastRunTime;
+            public Timestamp LastModTime, LastRunTime;
             public long AffectedRows;
         }
 
@@ -492,11 +492,11 @@ namespace EvdeFen.Sql
         private readonly List<Record> all;
         private int position = -1;
 
-        private xh(List<Record> all) { this.all = all; }
+        private SyncStatus(List<Record> all) { this.all = all; }
 
-        public static xh u(ConnectionWrapper connection, string key)
+        public static SyncStatus Open(ConnectionWrapper connection, string key)
         {
-            lock (records) return new xh(new List<Record>(records.Get(key ?? "") ?? new List<Record>()));
+            lock (records) return new SyncStatus(new List<Record>(records.Get(key ?? "") ?? new List<Record>()));
         }
 
         public static void Add(string key, Record record)
@@ -522,8 +522,8 @@ namespace EvdeFen.Sql
         public string w() { return R.Source; }
         public string D() { return R.Destination; }
         public string o() { return R.Other; }
-        public xT M() { return R.LastModTime; }
-        public xT Q() { return R.LastRunTime; }
+        public Timestamp M() { return R.LastModTime; }
+        public Timestamp Q() { return R.LastRunTime; }
         public long Y() { return R.AffectedRows; }
         public string E() { return R.Info; }
         public string h() { return R.Status; }
