@@ -19,10 +19,10 @@ namespace MetadataCache
             x(this.context);
 
 
-            this.tableName = this.context.Ja("tableName").ToLower();
-            ConnectionWrapper c = (ConnectionWrapper)h.Jz("connection");
+            this.tableName = this.context.GetText("tableName").ToLower();
+            ConnectionWrapper c = (ConnectionWrapper)h.GetValue("connection");
 
-            if (!StringHelper.kI(this.tableName))
+            if (!StringHelper.IsNullOrEmpty(this.tableName))
             {
                 // Asked for a single table.
                 L.iq("tablename", this.tableName);
@@ -83,12 +83,12 @@ namespace MetadataCache
                         while (records.MoveNext())
                         {
                             FieldInfo record = records.Current;
-                            string colName = StringHelper.DD(record.BX("name"));
-                            string typeName = StringHelper.DD(record.BX("datatype")).ToLower();
-                            string desc = StringHelper.DD(record.BX("description"));
-                            bool readOnly = StringHelper.QQ(record.BX("isReadonly"), false);
-                            bool nullable = StringHelper.QQ(record.BX("isNullable"), true);
-                            int colSize = StringHelper.v(record.BX("columnsize"), 255);
+                            string colName = StringHelper.DD(record.Get("name"));
+                            string typeName = StringHelper.DD(record.Get("datatype")).ToLower();
+                            string desc = StringHelper.DD(record.Get("description"));
+                            bool readOnly = StringHelper.ParseBoolean(record.Get("isReadonly"), false);
+                            bool nullable = StringHelper.ParseBoolean(record.Get("isNullable"), true);
+                            int colSize = StringHelper.v(record.Get("columnsize"), 255);
                             int colScale = 0;
                             int colPrec = 0;
                             string relateId = "";
@@ -160,27 +160,27 @@ namespace MetadataCache
                             else if (typeName.Equals("relate"))
                             {
 
-                                relateId = record.BX("id_name");
+                                relateId = record.Get("id_name");
                             }
 
-                            context.FX("columnname", _getCapitalCaseTableName(colName));
-                            context.FX("datatype", TypeConverter.s(colType));
-                            context.FX("systemdatatype", TypeConverter.s(colType));
-                            context.FX("IsKey", (colName.ToLower().Equals("id")) ? "true" : "false");
-                            context.FX("IsNullable", nullable + "");
-                            context.FX("ColumnSize", colSize + "");
-                            context.FX("NumericScale", colScale + "");
-                            context.FX("NumericPrecision", colPrec + "");
-                            context.FX("IsReadOnly", readOnly + "");
-                            context.FX("Description", desc);
-                            context.FX("other:relatedId", relateId + "");
+                            context.SetField("columnname", _getCapitalCaseTableName(colName));
+                            context.SetField("datatype", TypeConverter.s(colType));
+                            context.SetField("systemdatatype", TypeConverter.s(colType));
+                            context.SetField("IsKey", (colName.ToLower().Equals("id")) ? "true" : "false");
+                            context.SetField("IsNullable", nullable + "");
+                            context.SetField("ColumnSize", colSize + "");
+                            context.SetField("NumericScale", colScale + "");
+                            context.SetField("NumericPrecision", colPrec + "");
+                            context.SetField("IsReadOnly", readOnly + "");
+                            context.SetField("Description", desc);
+                            context.SetField("other:relatedId", relateId + "");
 
                             if (isAggregate)
                             {
-                                context.FX("other:aggregate", "true");
+                                context.SetField("other:aggregate", "true");
                             }
 
-                            context.Bn();
+                            context.EmitRow();
                         }
                     }
                     finally

@@ -7,8 +7,8 @@ namespace MetadataCache
         public void Execute(IProcedureContext h)
         {
             x(h);
-            StringHelper.yT(h.JC(), L, false);
-            h.FJ(new ListTablesFieldProcedure(), L);
+            StringHelper.yT(h.InputItem(), L, false);
+            h.Run(new ListTablesFieldProcedure(), L);
         }
 
         public string Description()

@@ -109,7 +109,7 @@ namespace MetadataCache
     public IDataConnection GetConnection() => (IDataConnection) this.connection;
 
     /// <summary>
-    /// Tests the table name against each sys_ name with StringHelper.Qn, in order, and returns the
+    /// Tests the table name against each sys_ name with StringHelper.EqualsIgnoreCase, in order, and returns the
     /// column list of the first match; catalog and schema are not used. sys_connection_props and
     /// sys_connection_properties share one list. Any other name throws a ParseException naming the
     /// table. ExecuteQuery calls this during binding, so an unknown FROM table stops the query
@@ -118,41 +118,41 @@ namespace MetadataCache
     public override ColumnInfo[] GetColumns(string catalog, string schema, string table)
     {
       TableMetadata metadata;
-      if (StringHelper.Qn("sys_catalogs", table))
+      if (StringHelper.EqualsIgnoreCase("sys_catalogs", table))
         metadata = this.GetCatalogsMetadata();
-      else if (StringHelper.Qn("sys_schemas", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_schemas", table))
         metadata = this.GetSchemasMetadata();
-      else if (StringHelper.Qn("sys_tables", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_tables", table))
         metadata = this.GetTablesMetadata();
-      else if (StringHelper.Qn("sys_views", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_views", table))
         metadata = this.GetViewsMetadata();
-      else if (StringHelper.Qn("sys_tablesviews", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_tablesviews", table))
         metadata = this.GetTablesViewsMetadata();
-      else if (StringHelper.Qn("sys_tablecolumns", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_tablecolumns", table))
         metadata = this.GetTableColumnsMetadata();
-      else if (StringHelper.Qn("sys_viewcolumns", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_viewcolumns", table))
         metadata = this.GetViewColumnsMetadata();
-      else if (StringHelper.Qn("sys_procedures", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_procedures", table))
         metadata = this.GetProceduresMetadata();
-      else if (StringHelper.Qn("sys_procedureparameters", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_procedureparameters", table))
         metadata = this.GetProcedureParametersMetadata();
-      else if (StringHelper.Qn("sys_keycolumns", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_keycolumns", table))
         metadata = this.GetKeyColumnsMetadata();
-      else if (StringHelper.Qn("sys_connection_props", table) || StringHelper.Qn("sys_connection_properties", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_connection_props", table) || StringHelper.EqualsIgnoreCase("sys_connection_properties", table))
         metadata = this.GetConnectionPropsMetadata();
-      else if (StringHelper.Qn("sys_sqlinfo", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_sqlinfo", table))
         metadata = this.GetSqlInfoMetadata();
-      else if (StringHelper.Qn("sys_querystats", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_querystats", table))
         metadata = this.GetQueryStatsMetadata();
-      else if (StringHelper.Qn("sys_syncstatus", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_syncstatus", table))
         metadata = this.GetSyncStatusMetadata();
-      else if (StringHelper.Qn("sys_identity", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_identity", table))
         metadata = this.GetIdentityMetadata();
-      else if (StringHelper.Qn("sys_indexes", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_indexes", table))
         metadata = this.GetIndexesMetadata();
-      else if (StringHelper.Qn("sys_options", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_options", table))
         metadata = this.GetOptionsMetadata();
-      else if (StringHelper.Qn("sys_information", table))
+      else if (StringHelper.EqualsIgnoreCase("sys_information", table))
         metadata = this.GetInformationMetadata();
       else
         throw new ParseException("", Messages.Format("The table [{0}] does not exist.", table));
@@ -177,13 +177,13 @@ namespace MetadataCache
       // Binding runs only when the FROM clause names a table. GetColumns runs first: it checks the
       // name, and it fills the static mapping lists that the row branches below read straight from
       // their fields.
-      if (table != null && !StringHelper.kI(table.GetName()))
+      if (table != null && !StringHelper.IsNullOrEmpty(table.GetName()))
       {
         ColumnInfo[] columns = this.GetColumns(table.GetCatalog(), table.GetSchema(), table.GetName());
         // The column list is registered under the lowercased statement table name, so SYS_Tables
         // is stored as sys_tables. This happens before the resolver and the MetadataBinder visitor receive
         // tableMap.
-        if (!StringHelper.kI(sqlQueryStatement.GetTableName()))
+        if (!StringHelper.IsNullOrEmpty(sqlQueryStatement.GetTableName()))
           tableMap.w(sqlQueryStatement.GetTableName().ToLower(), new TableMetadata(columns));
         // The resolver is built on the same connection and is given the whole query and the map
         // before the statement accepts the MetadataBinder visitor. The visitor therefore works with a resolver
@@ -201,33 +201,33 @@ namespace MetadataCache
       string columnName = (string) null;
       string tableName = (string) null;
       string schemaName = (string) null;
-      // IsPseudoColumn is read as an exact value and passed through QQ with false as the fallback.
+      // IsPseudoColumn is read as an exact value and passed through ParseBoolean with false as the fallback.
       // A query without that condition therefore does not restrict the result to pseudo columns.
-      bool pseudoColumnsOnly = StringHelper.QQ(this.GetCriteriaValue(sqlQueryStatement, "IsPseudoColumn", queryParameterCollection), false);
+      bool pseudoColumnsOnly = StringHelper.ParseBoolean(this.GetCriteriaValue(sqlQueryStatement, "IsPseudoColumn", queryParameterCollection), false);
       string catalogName = this.GetCriteriaValue(sqlQueryStatement, "CatalogName", queryParameterCollection);
       // These three lookups allow patterns, and their results stay in the fields for the row
       // builders. The exact names used in the builder calls are derived from them just below.
       this.schemaFilter = this.FindCriteriaValue(sqlQueryStatement, "SchemaName", queryParameterCollection, true);
       this.tableFilter = this.FindCriteriaValue(sqlQueryStatement, "TableName", queryParameterCollection, true);
       this.columnFilter = this.FindCriteriaValue(sqlQueryStatement, "ColumnName", queryParameterCollection, true);
-      // One builder is shared by all three Eb calls below.
+      // One builder is shared by all three IsPattern calls below.
       JsonWriter builder = new JsonWriter();
       // With no pattern value found, the exact SchemaName is read instead. With a pattern value,
-      // Eb decides. True leaves the exact name null, so only the pattern field narrows the rows.
+      // IsPattern decides. True leaves the exact name null, so only the pattern field narrows the rows.
       // False makes the text left in builder the exact name. The table and column blocks follow
       // the same rule.
       if (this.schemaFilter == null)
         schemaName = this.GetCriteriaValue(sqlQueryStatement, "SchemaName", queryParameterCollection);
       else
-        schemaName = StringHelper.Eb(this.schemaFilter, builder) ? (string) null : builder.ToString();
+        schemaName = StringHelper.IsPattern(this.schemaFilter, builder) ? null : builder.ToString();
       if (this.tableFilter == null)
         tableName = this.GetCriteriaValue(sqlQueryStatement, "TableName", queryParameterCollection);
       else
-        tableName = StringHelper.Eb(this.tableFilter, builder) ? (string) null : builder.ToString();
+        tableName = StringHelper.IsPattern(this.tableFilter, builder) ? null : builder.ToString();
       if (this.columnFilter == null)
         columnName = this.GetCriteriaValue(sqlQueryStatement, "ColumnName", queryParameterCollection);
       else
-        columnName = StringHelper.Eb(this.columnFilter, builder) ? (string) null : builder.ToString();
+        columnName = StringHelper.IsPattern(this.columnFilter, builder) ? null : builder.ToString();
       // The criteria are evaluated once as a whole. Rows are built only when there are no
       // criteria, or when the result is neither null nor false. A WHERE clause whose Evaluate
       // returns false gives the column layout with zero rows, and the connection is never asked
@@ -238,57 +238,57 @@ namespace MetadataCache
       StringList<FieldInfo> rows = (StringList<FieldInfo>) null;
       if (sqlQueryStatement.GetCriteria() == null || !(obj == null) && !obj.Equals((object) false))
       {
-        // Branches test the statement's table name with StringHelper.Qn in an order that mirrors
+        // Branches test the statement's table name with StringHelper.EqualsIgnoreCase in an order that mirrors
         // GetColumns. sys_tables and sys_views read tableMappings and viewMappings straight from
         // the static fields. Those were filled when binding built the column lists. If binding did
         // not run, they stay null and no extra columns are written.
-        if (StringHelper.Qn("sys_catalogs", sqlQueryStatement.GetTableName()))
+        if (StringHelper.EqualsIgnoreCase("sys_catalogs", sqlQueryStatement.GetTableName()))
           rows = this.GetCatalogRows();
-        else if (StringHelper.Qn("sys_schemas", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_schemas", sqlQueryStatement.GetTableName()))
           rows = this.GetSchemaRows(catalogName);
-        else if (StringHelper.Qn("sys_tables", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_tables", sqlQueryStatement.GetTableName()))
           rows = this.GetTableRows(catalogName, schemaName, tableName, MetadataProvider.tableMappings);
-        else if (StringHelper.Qn("sys_views", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_views", sqlQueryStatement.GetTableName()))
           rows = this.GetViewRows(catalogName, schemaName, tableName, MetadataProvider.viewMappings);
-        else if (StringHelper.Qn("sys_tablesviews", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_tablesviews", sqlQueryStatement.GetTableName()))
           rows = this.GetTablesAndViewsRows(catalogName, schemaName, tableName);
-        else if (StringHelper.Qn("sys_tablecolumns", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_tablecolumns", sqlQueryStatement.GetTableName()))
         {
-          // For sys_tablecolumns, an IsKey condition accepted by QQ selects mode 3; otherwise mode
+          // For sys_tablecolumns, an IsKey condition accepted by ParseBoolean selects mode 3; otherwise mode
           // 1 is used.
           string isKey = this.GetCriteriaValue(sqlQueryStatement, "IsKey", queryParameterCollection);
           // In mode 3 GetColumnRows keeps only columns that YR accepts and marks them as keys.
           // Mode 1 keeps every column that passes the pseudo-column and column-name checks.
-          int mode = StringHelper.QQ(isKey, false) ? 3 : 1;
+          int mode = StringHelper.ParseBoolean(isKey, false) ? 3 : 1;
           // tableColumnMappings is read directly from its field. It was filled when GetColumns
           // built the sys_tablecolumns list during binding.
           rows = this.GetColumnRows(catalogName, schemaName, tableName, columnName, mode, pseudoColumnsOnly, MetadataProvider.tableColumnMappings);
         }
-        else if (StringHelper.Qn("sys_viewcolumns", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_viewcolumns", sqlQueryStatement.GetTableName()))
         {
           // Same mode choice as for sys_tablecolumns, but with the view column mappings and the
           // view column list.
           string isKey = this.GetCriteriaValue(sqlQueryStatement, "IsKey", queryParameterCollection);
-          int mode = StringHelper.QQ(isKey, false) ? 3 : 1;
+          int mode = StringHelper.ParseBoolean(isKey, false) ? 3 : 1;
           rows = this.GetColumnRows(catalogName, schemaName, tableName, columnName, mode, pseudoColumnsOnly, MetadataProvider.viewColumnMappings);
         }
-        else if (StringHelper.Qn("sys_indexes", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_indexes", sqlQueryStatement.GetTableName()))
           rows = this.GetIndexRows(catalogName, schemaName, tableName);
-        else if (StringHelper.Qn("sys_procedures", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_procedures", sqlQueryStatement.GetTableName()))
         {
           // Catalog, schema and ProcedureName are all read again here with patterns off. The
           // schema pattern field set earlier still applies inside GetProcedureRows.
           catalogName = this.GetCriteriaValue(sqlQueryStatement, "CatalogName", queryParameterCollection);
           schemaName = this.GetCriteriaValue(sqlQueryStatement, "SchemaName", queryParameterCollection);
           string procedureName = this.GetCriteriaValue(sqlQueryStatement, "ProcedureName", queryParameterCollection);
-          // The exact procedure name becomes procedureFilter. Eb then decides, as for the other
+          // The exact procedure name becomes procedureFilter. IsPattern then decides, as for the other
           // names, whether that name is passed on or whether null is passed and only the filter
           // narrows the rows.
           this.procedureFilter = procedureName;
-          string procedurePattern = StringHelper.Eb(this.procedureFilter, builder) ? (string) null : builder.ToString();
+          string procedurePattern = StringHelper.IsPattern(this.procedureFilter, builder) ? null : builder.ToString();
           rows = this.GetProcedureRows(catalogName, schemaName, procedurePattern);
         }
-        else if (StringHelper.Qn("sys_procedureparameters", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_procedureparameters", sqlQueryStatement.GetTableName()))
         {
           // Same lookups as for sys_procedures. GetProcedureParameterRows additionally applies the
           // columnFilter read earlier to the parameter names.
@@ -296,17 +296,17 @@ namespace MetadataCache
           schemaName = this.GetCriteriaValue(sqlQueryStatement, "SchemaName", queryParameterCollection);
           string procedureName = this.GetCriteriaValue(sqlQueryStatement, "ProcedureName", queryParameterCollection);
           this.procedureFilter = procedureName;
-          string procedurePattern = StringHelper.Eb(this.procedureFilter, builder) ? (string) null : builder.ToString();
+          string procedurePattern = StringHelper.IsPattern(this.procedureFilter, builder) ? null : builder.ToString();
           rows = this.GetProcedureParameterRows(catalogName, schemaName, procedurePattern);
         }
-        else if (StringHelper.Qn("sys_keycolumns", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_keycolumns", sqlQueryStatement.GetTableName()))
         {
-          // sys_keycolumns uses mode 4 when QQ accepts IsForeignKey and mode 2 otherwise. It
+          // sys_keycolumns uses mode 4 when ParseBoolean accepts IsForeignKey and mode 2 otherwise. It
           // passes no mappings, because its column list defines no extra columns.
           string isForeignKey = this.GetCriteriaValue(sqlQueryStatement, "IsForeignKey", queryParameterCollection);
-          rows = this.GetColumnRows(catalogName, schemaName, tableName, columnName, StringHelper.QQ(isForeignKey, false) ? 4 : 2, pseudoColumnsOnly, (StringList<MetadataProvider.ColumnMapping>) null);
+          rows = this.GetColumnRows(catalogName, schemaName, tableName, columnName, StringHelper.ParseBoolean(isForeignKey, false) ? 4 : 2, pseudoColumnsOnly, (StringList<MetadataProvider.ColumnMapping>) null);
         }
-        else if (StringHelper.Qn("sys_connection_props", sqlQueryStatement.GetTableName()) || StringHelper.Qn("sys_connection_properties", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_connection_props", sqlQueryStatement.GetTableName()) || StringHelper.EqualsIgnoreCase("sys_connection_properties", sqlQueryStatement.GetTableName()))
         {
           // Starts from the property rows given by ProviderInfo.ConnectionProperties() and the names the connection lists,
           // then overlays current values and adds session rows.
@@ -318,7 +318,7 @@ namespace MetadataCache
             // A row gets the connection's current Value only when the connection lists its
             // PropertyName and that name is none of RTK, OAuthClientId or OAuthClientSecret as
             // judged by Names.AreEqual. Rows for those three names keep the Value they came with.
-            string propertyName = StringHelper.kg(propertyRow.BX("PropertyName"));
+            string propertyName = StringHelper.kg(propertyRow.Get("PropertyName"));
             if (!Names.AreEqual(propertyName, "RTK") && !Names.AreEqual(propertyName, "OAuthClientId") && !Names.AreEqual(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
               propertyRows.h(index).iq("Value", this.connection.GetConnectionProperty(propertyName));
           }
@@ -353,9 +353,9 @@ namespace MetadataCache
           propertyRows.t();
           rows = propertyRows.b();
         }
-        else if (StringHelper.Qn("sys_sqlinfo", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_sqlinfo", sqlQueryStatement.GetTableName()))
           rows = MetadataProvider.GetSqlInfoRows(sqlQueryStatement.GetCriteria(), this.connection);
-        else if (StringHelper.Qn("sys_querystats", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_querystats", sqlQueryStatement.GetTableName()))
         {
           // Both are exact lookups and stay null when the query has no such condition. They reach
           // GetQueryStatsRows with the session id first.
@@ -363,17 +363,17 @@ namespace MetadataCache
           string sessionId = this.GetCriteriaValue(sqlQueryStatement, "ConnectionId", queryParameterCollection);
           rows = this.GetQueryStatsRows(sessionId, queryId);
         }
-        else if (StringHelper.Qn("sys_syncstatus", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_syncstatus", sqlQueryStatement.GetTableName()))
         {
           // The Query condition value, possibly null, is the only input to the sync status lookup.
           string query = this.GetCriteriaValue(sqlQueryStatement, "Query", queryParameterCollection);
           rows = this.GetSyncStatusRows(query);
         }
-        else if (StringHelper.Qn("sys_identity", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_identity", sqlQueryStatement.GetTableName()))
           rows = this.GetIdentityRows();
-        else if (StringHelper.Qn("sys_options", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_options", sqlQueryStatement.GetTableName()))
           rows = MetadataProvider.GetOptionRows((SqlConditionNode) sqlQueryStatement.GetCriteria());
-        else if (StringHelper.Qn("sys_information", sqlQueryStatement.GetTableName()))
+        else if (StringHelper.EqualsIgnoreCase("sys_information", sqlQueryStatement.GetTableName()))
           rows = this.GetInformationRows();
       }
       // A null rows becomes an empty list, so every path reaching here returns a StatementResultSet over the
@@ -452,11 +452,11 @@ namespace MetadataCache
     private StringList<FieldInfo> GetTableRows(string catalog, string schema, string table, StringList<MetadataProvider.ColumnMapping> mappings)
     {
       TableListing tables = this.connection.D(catalog, schema, table);
-      // A pattern is applied only when Eb, called with no builder, holds and the field is
+      // A pattern is applied only when IsPattern, called with no builder, holds and the field is
       // non-null. The same test guards every pattern filter in the builders below.
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         tables.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
+      if (StringHelper.IsPattern(this.tableFilter, null) && this.tableFilter != null)
         tables.p(5, this.tableFilter, "TableName");
       // Rows come out in the order the listing holds them after the pattern steps; no sorting
       // happens here.
@@ -530,19 +530,19 @@ namespace MetadataCache
             {
               FieldInfo current = enumerator.get_Current();
               FieldInfo empty = RowHelper.NewRow();
-              empty.iq("Id", current.BX(StringHelper.kI(keyColumn) ? "Id" : keyColumn));
+              empty.iq("Id", current.Get(StringHelper.IsNullOrEmpty(keyColumn) ? "Id" : keyColumn));
               empty.iq("Batch", batch);
               empty.iq("Operation", operation);
-              // Message is set only when QQ does not accept Success and kI rejects ErrorMessage. A
+              // Message is set only when ParseBoolean does not accept Success and IsNullOrEmpty rejects ErrorMessage. A
               // status of 42 with the message Bad value gives 42:Bad value. A message with a blank
               // status gives just FAILED, dropping the message text.
-              if (!StringHelper.QQ(current.BX("Success"), false))
+              if (!StringHelper.ParseBoolean(current.Get("Success"), false))
               {
-                string errorMessage = current.BX("ErrorMessage");
-                string errorStatusCode = current.BX("ErrorStatusCode");
-                if (!StringHelper.kI(errorMessage))
+                string errorMessage = current.Get("ErrorMessage");
+                string errorStatusCode = current.Get("ErrorStatusCode");
+                if (!StringHelper.IsNullOrEmpty(errorMessage))
                 {
-                  string message = StringHelper.kI(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
+                  string message = StringHelper.IsNullOrEmpty(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
                   empty.iq("Message", message);
                 }
               }
@@ -552,9 +552,9 @@ namespace MetadataCache
         }
         else
         {
-          // Fallback path: the LastResultInfo source is read through connection.j(). If opening it
+          // Fallback path: the LastResultInfo source is read through connection.GetNamedResults(). If opening it
           // or reading its metadata throws, the empty list is returned instead of an error.
-          NamedResults resultSource = this.connection.j();
+          NamedResults resultSource = this.connection.GetNamedResults();
           IResultSet resultSet;
           TableMetadata metadata;
           try
@@ -573,7 +573,7 @@ namespace MetadataCache
             int successIndex = metadata.f("Success", (string) null);
             int statusCodeIndex = metadata.f("ErrorStatusCode", (string) null);
             int messageIndex = metadata.f("ErrorMessage", (string) null);
-            int idIndex = StringHelper.kI(keyColumn) ? -1 : metadata.f(keyColumn, (string) null);
+            int idIndex = StringHelper.IsNullOrEmpty(keyColumn) ? -1 : metadata.f(keyColumn, null);
             while (resultSet.Next())
             {
               FieldInfo empty = RowHelper.NewRow();
@@ -587,9 +587,9 @@ namespace MetadataCache
               {
                 string errorMessage = (string) resultSet.GetValue(messageIndex, 16);
                 string errorStatusCode = (string) resultSet.GetValue(statusCodeIndex, 16);
-                if (!StringHelper.kI(errorMessage))
+                if (!StringHelper.IsNullOrEmpty(errorMessage))
                 {
-                  string message = StringHelper.kI(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
+                  string message = StringHelper.IsNullOrEmpty(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
                   empty.iq("Message", message);
                 }
               }
@@ -624,9 +624,9 @@ namespace MetadataCache
       this.EnsureSchema(schema);
       IndexListing indexes = this.connection.Q(catalog, schema, table);
       StringList<FieldInfo> rows = new StringList<FieldInfo>();
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         indexes.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
+      if (StringHelper.IsPattern(this.tableFilter, null) && this.tableFilter != null)
         indexes.p(5, this.tableFilter, "TableName");
       for (int i = 0; i < indexes.s(); ++i)
       {
@@ -678,14 +678,14 @@ namespace MetadataCache
     /// <summary>
     /// Same shape as GetTableRows, for views from connection.N. Each row also gets IsUpdateable
     /// computed with VIEW as the type, so a view reads false unless its own IsUpdateable extra
-    /// info, read through QQ, says otherwise.
+    /// info, read through ParseBoolean, says otherwise.
     /// </summary>
     private StringList<FieldInfo> GetViewRows(string catalog, string schema, string table, StringList<MetadataProvider.ColumnMapping> mappings)
     {
       TableListing views = this.connection.N(catalog, schema, table);
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         views.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
+      if (StringHelper.IsPattern(this.tableFilter, null) && this.tableFilter != null)
         views.p(5, this.tableFilter, "TableName");
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < views.s(); ++i)
@@ -722,9 +722,9 @@ namespace MetadataCache
     private StringList<FieldInfo> GetTablesAndViewsRows(string catalog, string schema, string table)
     {
       TableListing tables = this.connection.s(catalog, schema, table, false);
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         tables.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
+      if (StringHelper.IsPattern(this.tableFilter, null) && this.tableFilter != null)
         tables.p(5, this.tableFilter, "TableName");
       // SortTables defaults to true, so sorting happens whenever the option is unset.
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SortTables, true))
@@ -750,7 +750,7 @@ namespace MetadataCache
           // Rows typed VIEW take values from viewMappings, and all other rows from tableMappings.
           // A table row therefore leaves any merged column that exists only in the view mappings
           // unset.
-          if (StringHelper.Qn("VIEW", tableInfo.GetTableType()))
+          if (StringHelper.EqualsIgnoreCase("VIEW", tableInfo.GetTableType()))
           {
             if (MetadataProvider.viewMappings != null)
             {
@@ -792,7 +792,7 @@ namespace MetadataCache
     private StringList<FieldInfo> GetColumnRows(string catalog, string schema, string table, string column, int mode, bool pseudoColumnsOnly, StringList<MetadataProvider.ColumnMapping> mappings)
     {
       // Both checks run before any metadata is fetched. Each throws a ParseException when its
-      // multiple-catalog or multiple-schema option is on, no value was given, and kI holds for the
+      // multiple-catalog or multiple-schema option is on, no value was given, and IsNullOrEmpty holds for the
       // connection's own name.
       this.EnsureCatalog(catalog);
       this.EnsureSchema(schema);
@@ -801,11 +801,11 @@ namespace MetadataCache
         metadata = this.connection.o(catalog, schema, table);
       else
         metadata = this.connection.w(catalog, schema, table);
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         metadata.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.tableFilter, (JsonWriter) null) && this.tableFilter != null)
+      if (StringHelper.IsPattern(this.tableFilter, null) && this.tableFilter != null)
         metadata.p(5, this.tableFilter, "TableName");
-      if (StringHelper.Eb(this.columnFilter, (JsonWriter) null) && this.columnFilter != null)
+      if (StringHelper.IsPattern(this.columnFilter, null) && this.columnFilter != null)
         metadata.p(5, this.columnFilter, "ColumnName");
       // The PseudoColumns connection property is read once per call and handed to TypeConverter.h
       // together with the exact table name, which may be null.
@@ -819,9 +819,9 @@ namespace MetadataCache
         FieldInfo objM = RowHelper.NewRow();
         ColumnInfo columnInfo = metadata.Y(index);
         // Pseudo-column rule. With pseudoColumnsOnly, only columns whose IsPseudoColumn extra info
-        // QQ accepts are kept. Otherwise those columns survive only when TypeConverter.L accepts
+        // ParseBoolean accepts are kept. Otherwise those columns survive only when TypeConverter.L accepts
         // their name against the parsed list. Ordinary columns always pass this step.
-        bool flag = StringHelper.QQ(columnInfo.GetExtraInfo("IsPseudoColumn"), false);
+        bool flag = StringHelper.ParseBoolean(columnInfo.GetExtraInfo("IsPseudoColumn"), false);
         if (pseudoColumnsOnly)
         {
           if (!flag)
@@ -839,8 +839,8 @@ namespace MetadataCache
         else if (mode == 4 && !((KeyedTableMetadata) metadata).c(index))
           continue;
         // A null column keeps every remaining column. An exact ColumnName is compared with
-        // StringHelper.Qn against metadata.b(index), after the pattern filter has already run.
-        if (column == null || StringHelper.Qn(column, metadata.b(index)))
+        // StringHelper.EqualsIgnoreCase against metadata.b(index), after the pattern filter has already run.
+        if (column == null || StringHelper.EqualsIgnoreCase(column, metadata.b(index)))
         {
           objM.iq("CatalogName", columnInfo.GetCatalogName());
           objM.iq("SchemaName", columnInfo.GetSchemaName());
@@ -863,7 +863,7 @@ namespace MetadataCache
           objM.iq("IsKey", columnInfo.GetIsKey().ToString());
           // IsPseudoColumn is written as lowercase true or false. The other boolean fields use
           // ToString, which gives True or False.
-          bool flag1 = StringHelper.QQ(columnInfo.GetExtraInfo("IsPseudoColumn"), false);
+          bool flag1 = StringHelper.ParseBoolean(columnInfo.GetExtraInfo("IsPseudoColumn"), false);
           objM.iq("IsPseudoColumn", flag1 ? "true" : "false");
           if (columnInfo.GetPrecision() > -1)
             objM.iq("NumericPrecision", columnInfo.GetPrecision().ToString());
@@ -901,7 +901,7 @@ namespace MetadataCache
             // expression is wrapped into a one-element SqlExpressionList, so one loop handles both
             // shapes.
             string reference = columnInfo.GetReference();
-            if (!StringHelper.kI(reference))
+            if (!StringHelper.IsNullOrEmpty(reference))
             {
               string sqlText = "(" + reference + ")";
               SqlExpression expr;
@@ -967,7 +967,7 @@ namespace MetadataCache
                 // Contacts referencing Accounts.Id, with both multiple-catalog and multiple-schema
                 // options off, gets FK_Contacts_AccountId_REF_Accounts_Id, and its primary key
                 // name is PK_Accounts_Id.
-                if (StringHelper.kI(fkName))
+                if (StringHelper.IsNullOrEmpty(fkName))
                   fkName = MetadataProvider.BuildForeignKeyName(columnInfo, refCat, refSch, refTbl, refCol);
                 fkRow.iq("IsKey", "false");
                 fkRow.iq("IsForeignKey", "true");
@@ -1000,11 +1000,11 @@ namespace MetadataCache
     private StringList<FieldInfo> GetProcedureRows(string catalog, string schema, string procedure)
     {
       ProcedureListing sps = this.connection.M(catalog, schema, procedure, false);
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         sps.p(5, this.schemaFilter, "SchemaName");
-      // procedureFilter came from an exact lookup in ExecuteQuery, but it goes through the same Eb
+      // procedureFilter came from an exact lookup in ExecuteQuery, but it goes through the same IsPattern
       // test as the pattern fields.
-      if (StringHelper.Eb(this.procedureFilter, (JsonWriter) null) && this.procedureFilter != null)
+      if (StringHelper.IsPattern(this.procedureFilter, null) && this.procedureFilter != null)
         sps.p(5, this.procedureFilter, "ProcedureName");
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < sps.s(); ++i)
@@ -1031,11 +1031,11 @@ namespace MetadataCache
       this.EnsureCatalog(catalog);
       this.EnsureSchema(schema);
       ProcedureParameterListing sPs = this.connection.x(catalog, schema, procedure);
-      if (StringHelper.Eb(this.schemaFilter, (JsonWriter) null) && this.schemaFilter != null)
+      if (StringHelper.IsPattern(this.schemaFilter, null) && this.schemaFilter != null)
         sPs.p(5, this.schemaFilter, "SchemaName");
-      if (StringHelper.Eb(this.procedureFilter, (JsonWriter) null) && this.procedureFilter != null)
+      if (StringHelper.IsPattern(this.procedureFilter, null) && this.procedureFilter != null)
         sPs.p(5, this.procedureFilter, "ProcedureName");
-      if (StringHelper.Eb(this.columnFilter, (JsonWriter) null) && this.columnFilter != null)
+      if (StringHelper.IsPattern(this.columnFilter, null) && this.columnFilter != null)
         sPs.p(5, this.columnFilter, "ColumnName");
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int i = 0; i < sPs.s(); ++i)
@@ -1078,13 +1078,13 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Gets a SyncStatus from SyncStatus.Open using the connection and its Ch() value, and passes the Query value to
+    /// Gets a SyncStatus from SyncStatus.Open using the connection and its GetSyncStatusKey() value, and passes the Query value to
     /// I. One row is then built for each time x() returns true.
     /// </summary>
     private StringList<FieldInfo> GetSyncStatusRows(string sql)
     {
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
-      SyncStatus syncStatus = SyncStatus.Open(this.connection, this.connection.Ch());
+      SyncStatus syncStatus = SyncStatus.Open(this.connection, this.connection.GetSyncStatusKey());
       syncStatus.I(sql);
       while (syncStatus.x())
       {
@@ -1627,7 +1627,7 @@ namespace MetadataCache
     /// <summary>
     /// Reads the option as a string array and turns each entry of the form Source = Target into a
     /// ColumnMapping. For example, "Owner = owner_id" gives SourceName Owner and TargetName
-    /// owner_id. A missing option gives an empty list. Entries whose source or target name kI flags
+    /// owner_id. A missing option gives an empty list. Entries whose source or target name IsNullOrEmpty flags
     /// are skipped.
     /// </summary>
     private static StringList<MetadataProvider.ColumnMapping> ParseColumnMappings(DbOptions option)
@@ -1650,7 +1650,7 @@ namespace MetadataCache
           string targetName = sqlTokenizer.NextToken().Value;
           if (!sqlTokenizer.EOF())
             throw new ParseException("ParseReference", Messages.Format("CustomizedSysTableOrViewColumns value is invalid.", new object[0]));
-          if (!StringHelper.kI(sourceName) && !StringHelper.kI(targetName))
+          if (!StringHelper.IsNullOrEmpty(sourceName) && !StringHelper.IsNullOrEmpty(targetName))
             mappings.Add(new MetadataProvider.ColumnMapping(sourceName, targetName));
         }
         catch (Exception ex)
@@ -1676,7 +1676,7 @@ namespace MetadataCache
         while (enumerator.MoveNext())
         {
           FieldInfo current = enumerator.get_Current();
-          string str = current.BX(columnName);
+          string str = current.Get(columnName);
           if (str != null)
           {
             bool flag = false;
@@ -1926,7 +1926,7 @@ namespace MetadataCache
     private static string GetStringFunctions()
     {
       string strArray = Pid.optionBuilder.GetConfigAsString(DbOptions.StringFunctions);
-      if (StringHelper.kI(strArray))
+      if (StringHelper.IsNullOrEmpty(strArray))
         return "ASCII,CHAR,CONCAT,LEFT,LTRIM,REPLACE,RIGHT,RTRIM,SOUNDEX,SPACE,SUBSTRING";
       JsonWriter builder = new JsonWriter();
       foreach (string str1 in StringHelper.Qt(strArray, ','))
@@ -1946,7 +1946,7 @@ namespace MetadataCache
     private static string GetNumericFunctions()
     {
       string strArray = Pid.optionBuilder.GetConfigAsString(DbOptions.NumericFunctions);
-      if (StringHelper.kI(strArray))
+      if (StringHelper.IsNullOrEmpty(strArray))
         return "ABS,ACOS,ASIN,ATAN,CEILING,COS,COT,DEGREES,EXP,FLOOR,LOG,LOG10,PI,POWER,RADIANS,RAND,ROUND,SIGN,SIN,SQRT,TAN";
       JsonWriter builder = new JsonWriter();
       foreach (string str1 in StringHelper.Qt(strArray, ','))
@@ -1966,7 +1966,7 @@ namespace MetadataCache
     private static string GetTimeDateFunctions()
     {
       string strArray = Pid.optionBuilder.GetConfigAsString(DbOptions.TimeDateFunctions);
-      if (StringHelper.kI(strArray))
+      if (StringHelper.IsNullOrEmpty(strArray))
         return "CURRENT_DATE,CURRENT_TIMESTAMP,MONTH,YEAR";
       JsonWriter builder = new JsonWriter();
       foreach (string str1 in StringHelper.Qt(strArray, ','))
@@ -2006,19 +2006,19 @@ namespace MetadataCache
 
     /// <summary>
     /// A blank tableType falls back to the entry's own type. The default is false for VIEW and true
-    /// otherwise, and QQ over the IsUpdateable extra info can override it. A view with no such info
+    /// otherwise, and ParseBoolean over the IsUpdateable extra info can override it. A view with no such info
     /// gives false; a table with none gives true.
     /// </summary>
     private static string GetIsUpdateable(TableInfo tableInfo, string tableType)
     {
-      if (StringHelper.kI(tableType))
+      if (StringHelper.IsNullOrEmpty(tableType))
         tableType = tableInfo.GetTableType();
       bool flag;
-      if (StringHelper.Qn("VIEW", tableType))
+      if (StringHelper.EqualsIgnoreCase("VIEW", tableType))
         flag = false;
       else
         flag = true;
-      return StringHelper.QQ(tableInfo.GetExtraInfo("IsUpdateable"), flag) ? "true" : "false";
+      return StringHelper.ParseBoolean(tableInfo.GetExtraInfo("IsUpdateable"), flag) ? "true" : "false";
     }
 
     private static string[] GetSupportedOperators() => ProviderInfo.Operators();
@@ -2026,7 +2026,7 @@ namespace MetadataCache
     /// <summary>
     /// Joins FK, the source catalog and schema, the source table and column, REF, then the
     /// referenced parts by the same rules, all separated by underscores. The catalog and schema
-    /// parts appear only when their multiple-catalog or multiple-schema option is on and kI rejects
+    /// parts appear only when their multiple-catalog or multiple-schema option is on and IsNullOrEmpty rejects
     /// the name.
     /// </summary>
     private static string BuildForeignKeyName(
@@ -2040,12 +2040,12 @@ namespace MetadataCache
       builder.BC("FK");
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleCatalogs, false))
       {
-        if (!StringHelper.kI(columnInfo.GetCatalogName()))
+        if (!StringHelper.IsNullOrEmpty(columnInfo.GetCatalogName()))
           builder.BC("_").BC(columnInfo.GetCatalogName());
       }
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas, false))
       {
-        if (!StringHelper.kI(columnInfo.GetSchemaName()))
+        if (!StringHelper.IsNullOrEmpty(columnInfo.GetSchemaName()))
           builder.BC("_").BC(columnInfo.GetSchemaName());
       }
       builder.BC("_").BC(columnInfo.GetTableName());
@@ -2053,12 +2053,12 @@ namespace MetadataCache
       builder.BC("_REF");
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleCatalogs, false))
       {
-        if (!StringHelper.kI(refCatalog))
+        if (!StringHelper.IsNullOrEmpty(refCatalog))
           builder.BC("_").BC(refCatalog);
       }
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas, false))
       {
-        if (!StringHelper.kI(refSchema))
+        if (!StringHelper.IsNullOrEmpty(refSchema))
           builder.BC("_").BC(refSchema);
       }
       builder.BC("_").BC(refTable);
@@ -2077,12 +2077,12 @@ namespace MetadataCache
       builder.BC("PK");
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleCatalogs, false))
       {
-        if (!StringHelper.kI(catalog))
+        if (!StringHelper.IsNullOrEmpty(catalog))
           builder.BC("_").BC(catalog);
       }
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas, false))
       {
-        if (!StringHelper.kI(schema))
+        if (!StringHelper.IsNullOrEmpty(schema))
           builder.BC("_").BC(schema);
       }
       builder.BC("_").BC(table);
@@ -2261,7 +2261,7 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Throws a ParseException when SupportsMultipleCatalogs is on, no catalog was given, and kI
+    /// Throws a ParseException when SupportsMultipleCatalogs is on, no catalog was given, and IsNullOrEmpty
     /// holds for the connection's own catalog name.
     /// </summary>
     private void EnsureCatalog(string catalog)
@@ -2269,13 +2269,13 @@ namespace MetadataCache
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleCatalogs) && catalog == null)
       {
         catalog = this.connection.GetCatalogName();
-        if (StringHelper.kI(catalog))
+        if (StringHelper.IsNullOrEmpty(catalog))
           throw new ParseException("CoreException", "Unable to get catalog.");
       }
     }
 
     /// <summary>
-    /// Throws a ParseException when SupportsMultipleSchemas is on, no schema was given, and kI
+    /// Throws a ParseException when SupportsMultipleSchemas is on, no schema was given, and IsNullOrEmpty
     /// holds for the connection's own schema name.
     /// </summary>
     private void EnsureSchema(string schema)
@@ -2283,7 +2283,7 @@ namespace MetadataCache
       if (Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas) && schema == null)
       {
         schema = this.connection.GetSchemaName();
-        if (StringHelper.kI(schema))
+        if (StringHelper.IsNullOrEmpty(schema))
           throw new ParseException("CoreException", "Unable to get schema.");
       }
     }
@@ -2319,12 +2319,12 @@ namespace MetadataCache
       }
 
       /// <summary>
-      /// Compares SourceName only, through StringHelper.Qn, and ignores TargetName. Merging
+      /// Compares SourceName only, through StringHelper.EqualsIgnoreCase, and ignores TargetName. Merging
       /// therefore keeps the first target for a shared column name.
       /// </summary>
       public bool MatchesName(MetadataProvider.ColumnMapping other)
       {
-        if (StringHelper.Qn(this.SourceName, other.SourceName))
+        if (StringHelper.EqualsIgnoreCase(this.SourceName, other.SourceName))
           return true;
         return false;
       }

@@ -76,7 +76,7 @@ namespace MetadataCache
             if (where == null) return rows;
             StringList<FieldInfo> kept = new StringList<FieldInfo>();
             foreach (FieldInfo row in rows)
-                if (where.IsTrue(name => metadata.w(name)?.GetDataType() == 5 ? TypeConverter.Value(row.BX(name), 5) : row.BX(name), parameters)) kept.Add(row);
+                if (where.IsTrue(name => metadata.w(name)?.GetDataType() == 5 ? TypeConverter.Value(row.Get(name), 5) : row.Get(name), parameters)) kept.Add(row);
             return kept;
         }
 
@@ -125,7 +125,7 @@ namespace MetadataCache
             IProcedureContext procedureContext = context.CreateRequest(new QueryRequest(null, null, 0, null, -1, SourceKind.Script, null), null);
             if (context.GetSchema().h(StringHelper.E(procedureContext, table)) != null) return;
             ((ProcedureContext)procedureContext).Values["tableName"] = table;
-            procedureContext.JP(new CreateSchemaProcedure());
+            procedureContext.Run(new CreateSchemaProcedure());
         }
 
         /// <summary>The statement's table and method kind: 0 SELECT, 1 INSERT, 2 UPDATE, 3 DELETE.</summary>
@@ -186,7 +186,7 @@ namespace MetadataCache
                 FieldInfo copy = new FieldInfo();
                 foreach (string name in row.Names())
                     for (int i = 0; i < fields.Length; i++)
-                        if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.iq(fields[i], row.BX(name));
+                        if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.iq(fields[i], row.Get(name));
                 matched.Add(copy);
             }
             return new RowResultSet(columns, fields, matched);

@@ -8,22 +8,22 @@ namespace MetadataCache
     internal partial interface IProcedureContext
     {
         /// <summary>The input item: the item a sub-procedure was called with, else the call's input values as text.</summary>
-        FieldInfo JC();
+        FieldInfo InputItem();
 
         /// <summary>A named value (or a connection property), null when absent.</summary>
-        object Jz(string name);
+        object GetValue(string name);
 
         /// <summary>A named value as text, "" when absent.</summary>
-        string Ja(string name);
+        string GetText(string name);
 
         /// <summary>Sets a field of the row being built.</summary>
-        void FX(string name, string value);
+        void SetField(string name, string value);
 
         /// <summary>Emits the row being built and starts a new one.</summary>
-        void Bn();
+        void EmitRow();
 
         /// <summary>Runs a procedure on this context with item as its input.</summary>
-        void FJ(IProcedure procedure, FieldInfo item);
+        void Run(IProcedure procedure, FieldInfo item);
     }
 
     internal partial class ProcedureContext
@@ -33,7 +33,7 @@ namespace MetadataCache
         private FieldInfo inputItem;
         private FieldInfo outputRow;
 
-        public FieldInfo JC()
+        public FieldInfo InputItem()
         {
             if (inputItem != null) return inputItem;
             FieldInfo item = new FieldInfo();
@@ -42,23 +42,23 @@ namespace MetadataCache
             return item;
         }
 
-        public object Jz(string name) { return Value(name); }
+        public object GetValue(string name) { return Value(name); }
 
-        public string Ja(string name) { return Text(Value(name)) ?? ""; }
+        public string GetText(string name) { return Text(Value(name)) ?? ""; }
 
-        public void FX(string name, string value)
+        public void SetField(string name, string value)
         {
             if (outputRow == null) outputRow = new FieldInfo();
             outputRow.iq(name, value);
         }
 
-        public void Bn()
+        public void EmitRow()
         {
             Rows.Add(outputRow ?? new FieldInfo());
             outputRow = null;
         }
 
-        public void FJ(IProcedure procedure, FieldInfo item)
+        public void Run(IProcedure procedure, FieldInfo item)
         {
             FieldInfo saved = inputItem;
             inputItem = item;

@@ -7,10 +7,10 @@ namespace MetadataCache
     internal partial interface IProcedureContext
     {
         /// <summary>Runs a procedure on this context; the rows it emits also go to the attached result set.</summary>
-        void JP(IProcedure procedure);
+        void Run(IProcedure procedure);
 
         /// <summary>Runs a script file: a schema file that names its module and columns.</summary>
-        void JP(string scriptPath);
+        void Run(string scriptPath);
     }
 
     /// <summary>
@@ -52,7 +52,7 @@ namespace MetadataCache
             return null;
         }
 
-        public void JP(IProcedure procedure)
+        public void Run(IProcedure procedure)
         {
             int start = Rows.Count;
             procedure.Execute(this);
@@ -60,7 +60,7 @@ namespace MetadataCache
                 for (int i = start; i < Rows.Count; i++) Sink.Add(Rows[i]);
         }
 
-        public void JP(string scriptPath)
+        public void Run(string scriptPath)
         {
             SchemaScript script = new SchemaScript(scriptPath);
             script.w();

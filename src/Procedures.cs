@@ -115,15 +115,15 @@ namespace MetadataCache
         public void Execute(IProcedureContext h)
         {
             x(h);
-            ConnectionWrapper c = (ConnectionWrapper)h.Jz("connection");
+            ConnectionWrapper c = (ConnectionWrapper)h.GetValue("connection");
             foreach (TableInfo table in c.GetTables(null, null, null))
             {
-                h.FX("TableName", table.GetTableName());
-                h.FX("CatalogName", table.GetCatalogName());
-                h.FX("SchemaName", table.GetSchemaName());
-                h.FX("TableType", table.GetTableType());
-                h.FX("Description", table.GetRemark());
-                h.Bn();
+                h.SetField("TableName", table.GetTableName());
+                h.SetField("CatalogName", table.GetCatalogName());
+                h.SetField("SchemaName", table.GetSchemaName());
+                h.SetField("TableType", table.GetTableType());
+                h.SetField("Description", table.GetRemark());
+                h.EmitRow();
             }
         }
 
@@ -150,7 +150,7 @@ namespace MetadataCache
         {
             x(h);
             ProcedureContext c = (ProcedureContext)h;
-            SugarCrmConnectionFactory conn = (SugarCrmConnectionFactory)h.Jz("connection");
+            SugarCrmConnectionFactory conn = (SugarCrmConnectionFactory)h.GetValue("connection");
             string method = (c.Argument("@x-http-method") ?? "GET").ToUpperInvariant();
             string table = c.Argument("table") ?? c.Argument("tableName");
             if (string.IsNullOrEmpty(table)) throw new ParseException("SugarCRMError", "ExecuteOperation needs the table to run on.");
@@ -201,8 +201,8 @@ namespace MetadataCache
         private static void Emit(IProcedureContext h, JToken record)
         {
             if (!(record is JObject)) return;
-            foreach (JProperty p in ((JObject)record).Properties()) h.FX(p.Name, Text(p.Value));
-            h.Bn();
+            foreach (JProperty p in ((JObject)record).Properties()) h.SetField(p.Name, Text(p.Value));
+            h.EmitRow();
         }
 
         private static JObject Values(ProcedureContext c)
@@ -241,9 +241,9 @@ namespace MetadataCache
         public void Execute(IProcedureContext h)
         {
             x(h);
-            ((SugarCrmConnectionFactory)h.Jz("connection")).Logout();
-            h.FX("Success", "true");
-            h.Bn();
+            ((SugarCrmConnectionFactory)h.GetValue("connection")).Logout();
+            h.SetField("Success", "true");
+            h.EmitRow();
         }
 
         public string Description()
@@ -266,8 +266,8 @@ namespace MetadataCache
         public void Execute(IProcedureContext h)
         {
             x(h);
-            string tableName = h.Ja("tableName");
-            ConnectionWrapper c = (ConnectionWrapper)h.Jz("connection");
+            string tableName = h.GetText("tableName");
+            ConnectionWrapper c = (ConnectionWrapper)h.GetValue("connection");
             IDataAccess metadata = c.v();
             TableInfo table = null;
             foreach (TableInfo info in metadata.GetTables(null, null, null))
@@ -286,13 +286,13 @@ namespace MetadataCache
                 });
             string text = new JObject { ["table"] = table.GetTableName(), ["operation"] = "ExecuteOperation", ["columns"] = columns }.ToString(Formatting.Indented);
             string fileName = StringHelper.E(h, table.GetTableName());
-            new QueryExecutionContext(c, h.Jz("dataaccess") as IDataAccess).GetSchema().Set(fileName, text);
-            string target = h.Ja("FileName");
+            new QueryExecutionContext(c, h.GetValue("dataaccess") as IDataAccess).GetSchema().Set(fileName, text);
+            string target = h.GetText("FileName");
             if (target.Length > 0) File.WriteAllText(target, text);
-            h.FX("TableName", table.GetTableName());
-            h.FX("FileName", fileName);
-            h.FX("Columns", columns.Count.ToString(CultureInfo.InvariantCulture));
-            h.Bn();
+            h.SetField("TableName", table.GetTableName());
+            h.SetField("FileName", fileName);
+            h.SetField("Columns", columns.Count.ToString(CultureInfo.InvariantCulture));
+            h.EmitRow();
         }
 
         public string Description()

@@ -26,7 +26,7 @@ private RowResultSet resultSet;
 public DirectQuery(QueryExecutionContext context, QueryRequest request): base(context, request)               { 
                                             }
 public override void Execute() {
-// When s() yields a procedure, it runs through JP on the context bound to resultSet, and no file
+// When s() yields a procedure, it runs through Run on the context bound to resultSet, and no file
 // or schema lookup happens.
 IProcedure procedure = s();
 this.resultSet = new RowResultSet();
@@ -35,34 +35,34 @@ SchemaStore schema = this.W.GetSchema();
 // non-null; the paged and streamed queries pass null here.
 IProcedureContext procedureContext = this.W.CreateRequest(f, this.resultSet);
 if (procedure != null) {
-procedureContext.JP(procedure);
+procedureContext.Run(procedure);
 return;
 }
 // Without a procedure, the source data is cast to string, so a non-string value throws
 // InvalidCastException here.
 string sourceName = (string)f.GetSourceData();
-string basePath = X.N(X.Oh(), false);
+string basePath = connection.ResolveFolder(connection.GetLocation(), false);
 string fileName = StringHelper.E(procedureContext, sourceName);
 string displayName = StringHelper.Z(sourceName);
 string scriptPath = StringHelper.b(basePath, fileName);
 // Lookup order: a script at scriptPath, derived from basePath and fileName, wins when
 // StringHelper.I accepts it; otherwise the schema text stored under fileName is tried, and when
-// StringHelper.kI accepts that text the name is reported as invalid.
+// StringHelper.IsNullOrEmpty accepts that text the name is reported as invalid.
 if (StringHelper.I(scriptPath)) {
-procedureContext.JP(scriptPath);
+procedureContext.Run(scriptPath);
 } else {
 string schemaText = schema.h(fileName);
-if (StringHelper.kI(schemaText)) {
+if (StringHelper.IsNullOrEmpty(schemaText)) {
 string objectName = displayName;
-string catalog = X.Os();
+string catalog = connection.GetDefaultCatalog();
 // Example: catalog "main" and displayName "Accounts" give "main.Accounts"; a null or empty catalog
 // leaves the bare name.
 if (catalog != null && catalog.Length > 0) {
 objectName = catalog + "." + objectName;
 }
-// Nothing is thrown at this point: the message goes to X.nU with code 2, Execute ends without
+// Nothing is thrown at this point: the message goes to connection.SetState with code 2, Execute ends without
 // loading anything, and GetResults still returns a list.
-X.nU((Messages.Format("Invalid object name '{0}'.", objectName)), 2);
+connection.SetState((Messages.Format("Invalid object name '{0}'.", objectName)), 2);
 } else {
 LoadSchema(procedureContext, schemaText, fileName, basePath);
 }
@@ -85,12 +85,12 @@ return results;
 }
 /// <summary>
 /// Follows the same steps as QueryExecutionContext.LoadSchema, except that A comes from this
-/// query's X rather than from a passed-in connection wrapper.
+/// query's connection rather than from a passed-in connection wrapper.
 /// </summary>
 private void LoadSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath)  { SchemaScript parser = new  SchemaScript(null);
 ProcedureStatement baseStatement = ((StatementContext)procedureContext).L();
-baseStatement.vD().N = true;
-baseStatement.vD().A = X.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connection.GetAssemblyPath();
 parser.p(basePath, fileName, schemaText, null, null);
 parser.BF(baseStatement);
 }
@@ -123,7 +123,7 @@ headers = new FieldSettings();
 }
 // Taken first and may block for up to 120 seconds. The slot number is written into headers under
 // iterator@key, and those headers are then passed to every ResultPath.Create call below.
-iteratorKey = AcquireIterator(X, queryId, headers);
+iteratorKey = AcquireIterator(connection, queryId, headers);
 try
 {
 IProcedure procedure = s();
@@ -140,7 +140,7 @@ if(f.GetContext() == 0 ||  StringHelper.I(sourceName))
 {
 resultPath = CreateFromSource(procedureContext,sourceName,headers,pageSource);
 }else{
-string basePath = X.N(X.Oh(),false);
+string basePath = connection.ResolveFolder(connection.GetLocation(),false);
 string fileName = StringHelper.E(procedureContext,sourceName);
 // Unlike DirectQuery, the display name is derived with StringHelper.x, which also receives the
 // procedure context.
@@ -151,14 +151,14 @@ if( StringHelper.I(scriptPath))
 resultPath = CreateFromScript(procedureContext,scriptPath,headers);
 }else{
 string schemaText = schema.h(fileName);
-if( StringHelper.kI(schemaText))
+if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = X.Os();
+string catalog = connection.GetDefaultCatalog();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} X.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
+} connection.SetState(Messages.Format("Invalid object name '{0}'.",objectName),2);
 // Returns with resultPath null, so GetResults yields an empty list but still releases the permit
 // and the slot.
 return;
@@ -176,7 +176,7 @@ resultPath.u((OffsetPageSource)pageSource);
 }
 }
 } catch (Exception) {
-ReleaseIterator(X,queryId,iteratorKey);
+ReleaseIterator(connection,queryId,iteratorKey);
 throw;
 }
 }
@@ -196,7 +196,7 @@ rows.Add(resultPath.w());
 }
 return rows;
 } finally {
-ReleaseIterator(X,queryId,iteratorKey);
+ReleaseIterator(connection,queryId,iteratorKey);
 }}
 /// <summary>
 /// Builds the path from a script file: the parser is created with scriptPath and w() is called on
@@ -207,8 +207,8 @@ private ResultPath CreateFromScript(IProcedureContext procedureContext, string s
 StatementContext statement = (StatementContext)procedureContext;
 ProcedureStatement baseStatement = statement.L();
 SchemaScript parser = new  SchemaScript(scriptPath);
-baseStatement.vD().N = true;
-baseStatement.vD().A = X.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connection.GetAssemblyPath();
 parser.w();
 ResultPath path = ResultPath.Create(statement,parser,null,headers,null,true);
 return path;
@@ -222,8 +222,8 @@ private ResultPath CreateFromSchema(IProcedureContext procedureContext, string s
 StatementContext statement = (StatementContext)procedureContext;
 ProcedureStatement baseStatement = statement.L();
 SchemaScript parser = new  SchemaScript(null);
-baseStatement.vD().N = true;
-baseStatement.vD().A = X.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connection.GetAssemblyPath();
 parser.p(basePath,fileName,schemaText,null,null);
 ResultPath path = ResultPath.Create(statement,parser,null,headers,sourceNode,true);
 return path;
@@ -244,14 +244,14 @@ maxThreads = 5;
 return maxThreads;
 }
 /// <summary>
-/// A _userconnection property that StringHelper.kI accepts throws before any shared table is
+/// A _userconnection property that StringHelper.IsNullOrEmpty accepts throws before any shared table is
 /// touched.
 /// </summary>
 private static int AcquireIterator(IDataConnection connection, string id, FieldSettings headers)  { 
 int slot = 0;
 System.Threading.Semaphore semaphore = null;
 string userConnection = connection.GetConnectionProperty("_userconnection");
-if( StringHelper.kI(userConnection))
+if( StringHelper.IsNullOrEmpty(userConnection))
 {
 throw Messages.ParseError("rsb:pageresult:acquire page","Unknown connection: _userconnection is not defined",new object[]{});
 }
@@ -466,7 +466,7 @@ if(base.f.GetContext() == 0 ||  StringHelper.I(sourceName))
 {
 this.resultPath = this.CreateFromSource(procedureContext,sourceName,headers,pageSource);
 }else{
-string basePath = X.N(X.Oh(),false);
+string basePath = connection.ResolveFolder(connection.GetLocation(),false);
 string fileName = StringHelper.E(procedureContext,sourceName);
 string displayName = StringHelper.x(procedureContext,sourceName);
 string scriptPath = StringHelper.b(basePath,fileName);
@@ -475,14 +475,14 @@ if( StringHelper.I(scriptPath))
 this.resultPath = CreateFromScript(procedureContext,scriptPath,headers);
 }else{
 string schemaText = schema.h(fileName);
-if( StringHelper.kI(schemaText))
+if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = X.Os();
+string catalog = connection.GetDefaultCatalog();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} X.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
+} connection.SetState(Messages.Format("Invalid object name '{0}'.",objectName),2);
 return;
 }else{
 this.resultPath = CreateFromSchema(procedureContext,schemaText,fileName,basePath,headers,pageSource);
@@ -513,8 +513,8 @@ private ResultPath CreateFromScript(IProcedureContext procedureContext, string s
 StatementContext statement = (StatementContext)procedureContext;
 ProcedureStatement baseStatement = statement.L();
 SchemaScript parser = new  SchemaScript(scriptPath);
-baseStatement.vD().N = true;
-baseStatement.vD().A = X.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connection.GetAssemblyPath();
 parser.w();
 ResultPath path = ResultPath.Create(statement,parser,null,headers,null,true);
 return path;
@@ -528,8 +528,8 @@ private ResultPath CreateFromSchema(IProcedureContext procedureContext, string s
 StatementContext statement = (StatementContext)procedureContext;
 ProcedureStatement baseStatement = statement.L();
 SchemaScript parser = new  SchemaScript(null);
-baseStatement.vD().N = true;
-baseStatement.vD().A = X.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connection.GetAssemblyPath();
 parser.p(basePath,fileName,schemaText,null,null);
 ResultPath path = ResultPath.Create(statement,parser,null,headers,sourceNode,true);
 return path;
@@ -651,7 +651,7 @@ return (StatementNode)node;
 }return null;
 }
 /// <summary>
-/// The fixed default name is used when multiple schemas are disabled, or when StringHelper.kI
+/// The fixed default name is used when multiple schemas are disabled, or when StringHelper.IsNullOrEmpty
 /// accepts the connection's schema name. The resolved schema is then kept for the life of this
 /// context.
 /// </summary>
@@ -667,7 +667,7 @@ if( ! Pid.optionBuilder.GetConfigAsBoolean(DbOptions.SupportsMultipleSchemas))
 schemaName = "SugarCRM";
 }else{
 schemaName = GetConnection().GetSchemaName();
-if( StringHelper.kI(schemaName))
+if( StringHelper.IsNullOrEmpty(schemaName))
 {
 schemaName = "SugarCRM";
 }}
@@ -686,23 +686,23 @@ RowResultSet result = new RowResultSet();
 SchemaStore currentSchema = GetSchema();
 IProcedureContext procedureContext = this.CreateRequest(request, result);
 string sourceName = (string)request.GetSourceData();
-string basePath = connectionWrapper.N(connectionWrapper.Oh(),false);
+string basePath = connectionWrapper.ResolveFolder(connectionWrapper.GetLocation(),false);
 string fileName = StringHelper.E(procedureContext,sourceName);
 string displayName = StringHelper.Z(sourceName);
 string scriptPath = StringHelper.b(basePath,fileName);
 if( StringHelper.I(scriptPath))
 {
-procedureContext.JP(scriptPath);
+procedureContext.Run(scriptPath);
 }else{
 string schemaText = currentSchema.h(fileName);
-if( StringHelper.kI(schemaText))
+if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = connectionWrapper.Os();
+string catalog = connectionWrapper.GetDefaultCatalog();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
-} connectionWrapper.nU(Messages.Format("Invalid object name '{0}'.",objectName),2);
+} connectionWrapper.SetState(Messages.Format("Invalid object name '{0}'.",objectName),2);
 return null;
 }
 LoadSchema(procedureContext,schemaText,fileName,basePath,connectionWrapper);
@@ -712,13 +712,13 @@ return result;
 private static void LoadSchema(IProcedureContext procedureContext, string schemaText, string fileName, string basePath, ConnectionWrapper connectionWrapper)  { 
 SchemaScript parser = new  SchemaScript(null);
 ProcedureStatement baseStatement = ((StatementContext)procedureContext).L();
-baseStatement.vD().N = true;
-baseStatement.vD().A = connectionWrapper.OR();
+baseStatement.Paths().Relative = true;
+baseStatement.Paths().BaseFile = connectionWrapper.GetAssemblyPath();
 parser.p(basePath,fileName,schemaText,null,null);
 parser.BF(baseStatement);
 }
 /// <summary>
-/// Chooses a library folder from the directory derived from OR(): the directory itself when
+/// Chooses a library folder from the directory derived from GetAssemblyPath(): the directory itself when
 /// StringHelper.t with *.dll returns entries, otherwise its bin subfolder under the same test. Any
 /// exception is swallowed and leaves libraryPath null, which ProcedureEngine then receives.
 /// </summary>
@@ -726,8 +726,8 @@ private static ProcedureEngine CreateEngine(ConnectionWrapper connectionWrapper)
 string libraryPath = null;
 try 
 {
-string baseDirectory = StringHelper.kP(connectionWrapper.OR());
-if( ! StringHelper.kI(baseDirectory))
+string baseDirectory = StringHelper.kP(connectionWrapper.GetAssemblyPath());
+if( ! StringHelper.IsNullOrEmpty(baseDirectory))
 {
 string binDirectory = StringHelper.b(baseDirectory,"bin");
 if(StringHelper.t(baseDirectory,"*.dll").Length != 0)

@@ -150,7 +150,7 @@ namespace MetadataCache
                     value = d.GetValueAsString("");
 
                     // If it is a date, format properly; LIKE patterns are left as written.
-                    if (queryColl.w(columnName)?.GetDataType() == 5 && !StringHelper.kI(value) && !op.Equals("LIKE"))
+                    if (queryColl.w(columnName)?.GetDataType() == 5 && !StringHelper.IsNullOrEmpty(value) && !op.Equals("LIKE"))
                     {
                         value = ageDateTimeFiltersForAPI(value, 6);
                     }
@@ -224,7 +224,7 @@ namespace MetadataCache
                     }
                 }
 
-                if (StringHelper.kI(value))
+                if (StringHelper.IsNullOrEmpty(value))
                 {
                     value = "\"\"";
                     wasQuoted = false;
@@ -235,7 +235,7 @@ namespace MetadataCache
                 {
                     if (queryColl.b(c) != null && queryColl.b(c).ToLower().Equals(columnName.ToLower()))
                     {
-                        if (!StringHelper.kI(queryColl.nO(c, "other:relatedId")))
+                        if (!StringHelper.IsNullOrEmpty(queryColl.nO(c, "other:relatedId")))
                         {
                             if (enhanced)
                             {
@@ -414,18 +414,18 @@ namespace MetadataCache
                 Int32 dataType = DataTypeMapper.EE(columnInfo.GetDataType(), TypeMapConstants<TypeMapTarget>.n);
                 
                 // If this is an aggregate column, send it as an aggregate value.
-                if (!StringHelper.kI(columnInfo.GetExtraInfo("other:aggregate")))
+                if (!StringHelper.IsNullOrEmpty(columnInfo.GetExtraInfo("other:aggregate")))
                 {
                     dataType = TypeMapConstants<TypeMapTarget>.r;
                 }
 
-                if (insert && StringHelper.kI(value))
+                if (insert && StringHelper.IsNullOrEmpty(value))
                 {
                     // If it was empty and this is an "insert", just skip it
                     continue;
                 }
                 else if (d.GetValueType().Equals(SqlValueType.NULL) ||
-                    StringHelper.kI(value))
+                    StringHelper.IsNullOrEmpty(value))
                 {
                     values.s("/json/" + name.ToLower(), "");
                 }
@@ -465,7 +465,7 @@ namespace MetadataCache
             }
             else if (type == 8)
             {
-                if (!StringHelper.kI(cultureName))
+                if (!StringHelper.IsNullOrEmpty(cultureName))
                 {
                     ret = Double.Parse(ret, System.Globalization.CultureInfo.GetCultureInfo(cultureName)).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
@@ -479,7 +479,7 @@ namespace MetadataCache
                 // Convert boolean into proper true/false.
                 try
                 {
-                    Boolean s = StringHelper.QQ(input, false);
+                    Boolean s = StringHelper.ParseBoolean(input, false);
                     ret = s ? "true" : "false";
                 }
                 catch (Exception e)

@@ -17,7 +17,7 @@ namespace MetadataCache
             this.context = h;
             x(this.context);
 
-            ConnectionWrapper c = (ConnectionWrapper)h.Jz("connection");
+            ConnectionWrapper c = (ConnectionWrapper)h.GetValue("connection");
 
             try
             {

@@ -65,15 +65,15 @@ public class SqlRulesTests
     public void HelperRulesForPatternsBooleansAndNames()
     {
         var exact = new JsonWriter();
-        Assert.False(StringHelper.Eb("Accounts", exact));
+        Assert.False(StringHelper.IsPattern("Accounts", exact));
         Assert.Equal("Accounts", exact.ToString());
-        Assert.True(StringHelper.Eb("Acc%", exact));
-        Assert.True(StringHelper.Eb("sys_tables", null));
-        Assert.True(StringHelper.Eb(null, null));
-        Assert.True(StringHelper.QQ("YES", false));
-        Assert.False(StringHelper.QQ("0", true));
-        Assert.True(StringHelper.QQ("maybe", true));
-        Assert.True(StringHelper.Qn("SYS_Tables", "sys_tables"));
+        Assert.True(StringHelper.IsPattern("Acc%", exact));
+        Assert.True(StringHelper.IsPattern("sys_tables", null));
+        Assert.True(StringHelper.IsPattern(null, null));
+        Assert.True(StringHelper.ParseBoolean("YES", false));
+        Assert.False(StringHelper.ParseBoolean("0", true));
+        Assert.True(StringHelper.ParseBoolean("maybe", true));
+        Assert.True(StringHelper.EqualsIgnoreCase("SYS_Tables", "sys_tables"));
         Assert.Equal(7, StringHelper.v(null, 7));
         Assert.Throws<ParseException>(() => StringHelper.v("seven", 7));
     }

@@ -67,10 +67,10 @@ namespace EvdeFen.Sql
 
         public void SetLastResult(LastResult result) { lastResult = result; }
 
-        public NamedResults j() { return new NamedResults(this); }
+        public NamedResults GetNamedResults() { return new NamedResults(this); }
 
         /// <summary>The key under which this connection's sync status is kept: its server address.</summary>
-        public string Ch() { return GetConnectionProperty("URL") ?? ""; }
+        public string GetSyncStatusKey() { return GetConnectionProperty("URL") ?? ""; }
 
         private static List<TableInfo> Named(TableInfo[] items, string table)
         {

@@ -48,7 +48,7 @@ namespace EvdeFen.Sql
         {
             object value = GetConnectionPropertyValue(name);
             if (value is bool) return (bool)value;
-            return StringHelper.QQ(value as string ?? (value == null ? null : Convert.ToString(value)), defaultValue);
+            return StringHelper.ParseBoolean(value as string ?? (value == null ? null : Convert.ToString(value)), defaultValue);
         }
 
         public StringList<string> ListConnectionPropertyNames()
@@ -84,16 +84,16 @@ namespace EvdeFen.Sql
         public abstract DbOption GetDbOption();
 
         /// <summary>The catalog named in messages about objects.</summary>
-        public string Os() { return GetCatalogName(); }
+        public string GetDefaultCatalog() { return GetCatalogName(); }
 
         /// <summary>The folder that holds schema and script files: the "Location" property.</summary>
-        public string Oh() { return GetConnectionProperty("Location"); }
+        public string GetLocation() { return GetConnectionProperty("Location"); }
 
         /// <summary>
         /// Resolves a folder against the application's base folder; an empty one is the base folder
         /// itself. With create set, the folder is created when missing.
         /// </summary>
-        public string N(string path, bool create)
+        public string ResolveFolder(string path, bool create)
         {
             string full = Path.GetFullPath(string.IsNullOrEmpty(path) ? AppDomain.CurrentDomain.BaseDirectory : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, path));
             if (create) Directory.CreateDirectory(full);
@@ -101,7 +101,7 @@ namespace EvdeFen.Sql
         }
 
         /// <summary>The file of this provider's assembly.</summary>
-        public string OR() { return typeof(ConnectionWrapper).Assembly.Location; }
+        public string GetAssemblyPath() { return typeof(ConnectionWrapper).Assembly.Location; }
 
         /// <summary>Records a message with its code (2 a warning, 3 an error) and logs it.</summary>
         public void SetState(string message, int code)
@@ -110,8 +110,6 @@ namespace EvdeFen.Sql
             StateCode = code;
             GetLogger().Log(code >= 3 ? 1 : 2, "state " + code + ": " + message);
         }
-
-        public void nU(string message, int code) { SetState(message, code); }
 
         public ConnectionLogger GetLogger()
         {

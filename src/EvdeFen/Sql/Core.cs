@@ -45,7 +45,7 @@ namespace EvdeFen.Sql
         public bool GetConfigAsBoolean(DbOptions option, bool defaultValue = false)
         {
             object value = GetConfigAsObject(option);
-            return value is bool ? (bool)value : StringHelper.QQ(value as string, defaultValue);
+            return value is bool ? (bool)value : StringHelper.ParseBoolean(value as string, defaultValue);
         }
 
         public string GetConfigAsString(DbOptions option, string defaultValue = null)
@@ -90,7 +90,7 @@ namespace EvdeFen.Sql
             values[name] = value;
         }
 
-        public string BX(string name)
+        public string Get(string name)
         {
             string value;
             return name != null && values.TryGetValue(name, out value) ? value : null;
@@ -101,19 +101,18 @@ namespace EvdeFen.Sql
 
     public static class StringHelper
     {
-        public static bool kI(string value) { return string.IsNullOrEmpty(value); }
         public static bool IsNullOrEmpty(string value) { return string.IsNullOrEmpty(value); }
         public static string DD(string value) { return value ?? ""; }
         public static string kg(string value) { return value == null ? null : value.Trim(); }
         public static string kV(string value) { return value ?? ""; }
         public static string Pk(Exception ex) { return ex.Message; }
-        public static bool Qn(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
+        public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static string EE(string format, string[] args) { return Messages.Format(format, args); }
 
         public static string[] Qt(string value, char separator) { return value == null ? new string[0] : value.Split(separator); }
 
         /// <summary>true, yes, on and 1 read as true; false, no, off and 0 as false; anything else gives the fallback.</summary>
-        public static bool QQ(string value, bool fallback)
+        public static bool ParseBoolean(string value, bool fallback)
         {
             switch ((value ?? "").Trim().ToLowerInvariant())
             {
@@ -126,7 +125,7 @@ namespace EvdeFen.Sql
         /// <summary>An empty value gives the default; text that is not a whole number is a ParseException.</summary>
         public static int v(string value, int defaultValue)
         {
-            if (kI(value)) return defaultValue;
+            if (IsNullOrEmpty(value)) return defaultValue;
             int result;
             if (!int.TryParse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
                 throw new ParseException("", Messages.Format("The value [{0}] is not a valid number.", value));
@@ -139,7 +138,7 @@ namespace EvdeFen.Sql
         /// True when the value is null or holds a LIKE wildcard (% or _). Otherwise false, and the
         /// builder, when given, is left holding the value as an exact name.
         /// </summary>
-        public static bool Eb(string value, JsonWriter builder)
+        public static bool IsPattern(string value, JsonWriter builder)
         {
             if (value == null) return true;
             if (value.IndexOf('%') >= 0 || value.IndexOf('_') >= 0) return true;
@@ -177,7 +176,7 @@ namespace EvdeFen.Sql
         public static void yT(FieldInfo source, FieldInfo target, bool overwrite)
         {
             foreach (string name in source.Names())
-                if (overwrite || target.BX(name) == null) target.iq(name, source.BX(name));
+                if (overwrite || target.Get(name) == null) target.iq(name, source.Get(name));
         }
 
         /// <summary>The name under which a table's schema is stored.</summary>
@@ -185,16 +184,16 @@ namespace EvdeFen.Sql
         public static string Z(string name) { return name; }
         public static string x(object context, string name) { return Z(name); }
 
-        public static bool I(string path) { return !kI(path) && File.Exists(path); }
+        public static bool I(string path) { return !IsNullOrEmpty(path) && File.Exists(path); }
         public static string b(string a, string b) { return Path.Combine(a ?? "", b ?? ""); }
-        public static string kP(string path) { return kI(path) ? null : Path.GetDirectoryName(path); }
-        public static bool kD(string path) { return !kI(path) && Directory.Exists(path); }
+        public static string kP(string path) { return IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path); }
+        public static bool kD(string path) { return !IsNullOrEmpty(path) && Directory.Exists(path); }
         public static string[] t(string directory, string pattern) { return Directory.GetFiles(directory, pattern); }
     }
 
     public static class Names
     {
-        public static bool AreEqual(string a, string b) { return StringHelper.Qn(a, b); }
+        public static bool AreEqual(string a, string b) { return StringHelper.EqualsIgnoreCase(a, b); }
     }
 
     public static class Messages
@@ -285,7 +284,7 @@ namespace EvdeFen.Sql
                 int eq = pair.IndexOf('=');
                 if (eq < 0) continue;
                 string t = pair.Substring(0, eq).Trim(), column = pair.Substring(eq + 1).Trim();
-                if (table == null || t == "*" || StringHelper.Qn(t, table)) list.Add(new PseudoColumn(t, column));
+                if (table == null || t == "*" || StringHelper.EqualsIgnoreCase(t, table)) list.Add(new PseudoColumn(t, column));
             }
             return list;
         }
@@ -293,7 +292,7 @@ namespace EvdeFen.Sql
         internal static bool L(StringList<PseudoColumn> pseudoColumns, string column)
         {
             foreach (PseudoColumn entry in pseudoColumns)
-                if (entry.Column == "*" || StringHelper.Qn(entry.Column, column)) return true;
+                if (entry.Column == "*" || StringHelper.EqualsIgnoreCase(entry.Column, column)) return true;
             return false;
         }
     }

@@ -14,13 +14,13 @@ namespace EvdeFen.Sql
     {
         protected readonly QueryExecutionContext W;
         protected readonly QueryRequest f;
-        protected readonly ConnectionWrapper X;
+        protected readonly ConnectionWrapper connection;
 
         protected QueryBase(QueryExecutionContext context, QueryRequest request)
         {
             W = context;
             f = request;
-            X = context.GetConnection();
+            connection = context.GetConnection();
         }
 
         public abstract void Execute();
@@ -81,7 +81,7 @@ namespace EvdeFen.Sql
         public object GetValue(int index, int type)
         {
             if (position < 0 || position >= rows.b()) throw new InvalidOperationException("No current row.");
-            string text = rows.id(position).BX(fields[index]);
+            string text = rows.id(position).Get(fields[index]);
             return TypeConverter.Value(text, type);
         }
 
@@ -108,11 +108,11 @@ namespace EvdeFen.Sql
         public bool G;
     }
 
-    /// <summary>Where relative script paths are resolved: N turns it on, A is the file they are relative to.</summary>
+    /// <summary>Where relative script paths are resolved: Relative turns it on, BaseFile is the file they are relative to.</summary>
     internal sealed partial class ProcedureStatementPaths
     {
-        public bool N;
-        public string A;
+        public bool Relative;
+        public string BaseFile;
     }
 
     /// <summary>The statement of a procedure context: its named values, flags and result sink.</summary>
@@ -126,7 +126,7 @@ namespace EvdeFen.Sql
 
         public void v(string name, object value) { Context.Values[name] = value; }
         public void sy(ResultSink sink) { Context.Sink = sink; }
-        public ProcedureStatementPaths vD() { return paths; }
+        public ProcedureStatementPaths Paths() { return paths; }
     }
 
     internal static partial class StatementHeaders
@@ -294,7 +294,7 @@ namespace EvdeFen.Sql
             if (!context.Headers.ContainsKey("table")) context.Headers["table"] = table;
             Type type = ProcedureDataAccess.FindProcedureType(operation);
             if (type == null) throw new ParseException("ProcedureNotFound", "Procedure '" + operation + "' does not exist.");
-            context.JP((IProcedure)Activator.CreateInstance(type, true));
+            context.Run((IProcedure)Activator.CreateInstance(type, true));
         }
     }
 
@@ -425,9 +425,9 @@ namespace EvdeFen.Sql
                 if (pageSize > 0) context.Headers["max_num"] = pageSize.ToString(CultureInfo.InvariantCulture);
                 else context.Headers.Remove("max_num");
                 context.Headers.Remove("next_offset");
-                if (source is IProcedure) context.JP((IProcedure)source);
+                if (source is IProcedure) context.Run((IProcedure)source);
                 else if (source is SchemaScript) ((SchemaScript)source).Run(context);
-                else context.JP((string)source);
+                else context.Run((string)source);
                 List<FieldInfo> rows = new List<FieldInfo>(context.Rows);
                 string nextText;
                 if (pageSize <= 0 || rows.Count == 0 || !context.Headers.TryGetValue("next_offset", out nextText) || !int.TryParse(nextText, out next)) next = -1;

@@ -87,7 +87,7 @@ namespace EvdeFen.Sql
             if (position < 0 || position >= rows.b()) throw new InvalidOperationException("No current row.");
             BoundColumn column = columns[index];
             FieldInfo row = rows.id(position);
-            string text = column.Field != null || column.Expression == null ? row.BX(column.Field ?? column.Name)
+            string text = column.Field != null || column.Expression == null ? row.Get(column.Field ?? column.Name)
                 : column.Expression.Evaluate(name => Lookup(row, name), null).GetValueAsString(null);
             return TypeConverter.Value(text, type);
         }
@@ -97,8 +97,8 @@ namespace EvdeFen.Sql
         private object Lookup(FieldInfo row, string name)
         {
             foreach (BoundColumn c in columns)
-                if (c.Field != null && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)) return row.BX(c.Field);
-            return row.BX(name);
+                if (c.Field != null && string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase)) return row.Get(c.Field);
+            return row.Get(name);
         }
 
         private static List<BoundColumn> RowColumns(StringList<FieldInfo> rows)

@@ -203,7 +203,7 @@ namespace EvdeFen.Sql
         public void t()
         {
             List<FieldInfo> sorted = new List<FieldInfo>(rows);
-            sorted.Sort((x, y) => string.Compare(x.BX("Name"), y.BX("Name"), StringComparison.OrdinalIgnoreCase));
+            sorted.Sort((x, y) => string.Compare(x.Get("Name"), y.Get("Name"), StringComparison.OrdinalIgnoreCase));
             for (int i = 0; i < sorted.Count; i++) rows.N(i, sorted[i]);
         }
 
@@ -311,7 +311,7 @@ namespace EvdeFen.Sql
     {
         public KeyedTableMetadata(ColumnInfo[] columns) : base(columns) { }
         public bool YR(int index) { return Y(index).GetIsKey(); }
-        public bool c(int index) { return !StringHelper.kI(Y(index).GetReference()); }
+        public bool c(int index) { return !StringHelper.IsNullOrEmpty(Y(index).GetReference()); }
     }
 
     /// <summary>A listing of metadata items that can be narrowed by a LIKE pattern on a named field and sorted.</summary>
