@@ -25,7 +25,7 @@ namespace MetadataCache
             if (!StringHelper.IsNullOrEmpty(this.tableName))
             {
                 // Asked for a single table.
-                L.iq("tablename", this.tableName);
+                L.Set("tablename", this.tableName);
             }
 
             try

@@ -320,7 +320,7 @@ namespace MetadataCache
             // judged by Names.AreEqual. Rows for those three names keep the Value they came with.
             string propertyName = StringHelper.kg(propertyRow.Get("PropertyName"));
             if (!Names.AreEqual(propertyName, "RTK") && !Names.AreEqual(propertyName, "OAuthClientId") && !Names.AreEqual(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
-              propertyRows.h(index).iq("Value", this.connection.GetConnectionProperty(propertyName));
+              propertyRows.h(index).Set("Value", this.connection.GetConnectionProperty(propertyName));
           }
           // Each listed name whose lowercase form starts with _persist_ and contains rtk,
           // oauthclientid or oauthclientsecret gets an extra Session row. For example, a listed
@@ -407,7 +407,7 @@ namespace MetadataCache
         foreach (string str in stringArray)
         {
           FieldInfo empty = RowHelper.NewRow();
-          empty.iq("CatalogName", str);
+          empty.Set("CatalogName", str);
           rows.Add(empty);
         }
       }
@@ -436,8 +436,8 @@ namespace MetadataCache
         foreach (SchemaInfo schemaInfo in schemaInfoArray)
         {
           FieldInfo empty = RowHelper.NewRow();
-          empty.iq("CatalogName", schemaInfo.GetCatalogName());
-          empty.iq("SchemaName", schemaInfo.GetSchemaName());
+          empty.Set("CatalogName", schemaInfo.GetCatalogName());
+          empty.Set("SchemaName", schemaInfo.GetSchemaName());
           objList.Add(empty);
         }
       }
@@ -465,11 +465,11 @@ namespace MetadataCache
       {
         FieldInfo empty = RowHelper.NewRow();
         TableInfo tableInfo = tables.A(i);
-        empty.iq("CatalogName", tableInfo.GetCatalogName());
-        empty.iq("SchemaName", tableInfo.GetSchemaName());
-        empty.iq("TableName", tableInfo.GetTableName());
-        empty.iq("TableType", tableInfo.GetTableType());
-        empty.iq("Description", tableInfo.GetRemark());
+        empty.Set("CatalogName", tableInfo.GetCatalogName());
+        empty.Set("SchemaName", tableInfo.GetSchemaName());
+        empty.Set("TableName", tableInfo.GetTableName());
+        empty.Set("TableType", tableInfo.GetTableType());
+        empty.Set("Description", tableInfo.GetRemark());
         // Each mapping writes, under its SourceName, the extra info stored under its TargetName.
         // With the mapping Owner=owner_id, the row's Owner column carries
         // GetExtraInfo("owner_id").
@@ -480,7 +480,7 @@ namespace MetadataCache
             while (enumerator.MoveNext())
             {
               MetadataProvider.ColumnMapping current = enumerator.get_Current();
-              empty.iq(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
+              empty.Set(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
             }
           }
         }
@@ -530,9 +530,9 @@ namespace MetadataCache
             {
               FieldInfo current = enumerator.get_Current();
               FieldInfo empty = RowHelper.NewRow();
-              empty.iq("Id", current.Get(StringHelper.IsNullOrEmpty(keyColumn) ? "Id" : keyColumn));
-              empty.iq("Batch", batch);
-              empty.iq("Operation", operation);
+              empty.Set("Id", current.Get(StringHelper.IsNullOrEmpty(keyColumn) ? "Id" : keyColumn));
+              empty.Set("Batch", batch);
+              empty.Set("Operation", operation);
               // Message is set only when ParseBoolean does not accept Success and IsNullOrEmpty rejects ErrorMessage. A
               // status of 42 with the message Bad value gives 42:Bad value. A message with a blank
               // status gives just FAILED, dropping the message text.
@@ -543,7 +543,7 @@ namespace MetadataCache
                 if (!StringHelper.IsNullOrEmpty(errorMessage))
                 {
                   string message = StringHelper.IsNullOrEmpty(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
-                  empty.iq("Message", message);
+                  empty.Set("Message", message);
                 }
               }
               objList.Add(empty);
@@ -578,9 +578,9 @@ namespace MetadataCache
             {
               FieldInfo empty = RowHelper.NewRow();
               if (idIndex > -1)
-                empty.iq("Id", (string) resultSet.GetValue(idIndex, 16));
-              empty.iq("Batch", batch);
-              empty.iq("Operation", operation);
+                empty.Set("Id", (string) resultSet.GetValue(idIndex, 16));
+              empty.Set("Batch", batch);
+              empty.Set("Operation", operation);
               // Success is cast directly to bool, and ErrorMessage and ErrorStatusCode to string.
               // The same message rule as the first path then applies.
               if (!(bool) resultSet.GetValue(successIndex, 3))
@@ -590,7 +590,7 @@ namespace MetadataCache
                 if (!StringHelper.IsNullOrEmpty(errorMessage))
                 {
                   string message = StringHelper.IsNullOrEmpty(errorStatusCode) ? "FAILED" : errorStatusCode + ":" + errorMessage;
-                  empty.iq("Message", message);
+                  empty.Set("Message", message);
                 }
               }
               objList.Add(empty);
@@ -632,16 +632,16 @@ namespace MetadataCache
       {
         IndexInfo indexInfo = indexes.x(i);
         FieldInfo empty = RowHelper.NewRow();
-        empty.iq("CatalogName", indexInfo.GetCatalogName());
-        empty.iq("SchemaName", indexInfo.GetSchemaName());
-        empty.iq("TableName", indexInfo.GetTableName());
-        empty.iq("IndexName", indexInfo.GetIndexName());
-        empty.iq("ColumnName", indexInfo.GetColumnName());
-        empty.iq("IsUnique", indexInfo.GetIsUnique().ToString());
-        empty.iq("IsPrimary", indexInfo.GetIsprimary().ToString());
-        empty.iq("Type", indexInfo.GetType().ToString());
-        empty.iq("SortOrder", indexInfo.GetSortOrder());
-        empty.iq("OrdinalPosition", indexInfo.GetOrdinal().ToString());
+        empty.Set("CatalogName", indexInfo.GetCatalogName());
+        empty.Set("SchemaName", indexInfo.GetSchemaName());
+        empty.Set("TableName", indexInfo.GetTableName());
+        empty.Set("IndexName", indexInfo.GetIndexName());
+        empty.Set("ColumnName", indexInfo.GetColumnName());
+        empty.Set("IsUnique", indexInfo.GetIsUnique().ToString());
+        empty.Set("IsPrimary", indexInfo.GetIsprimary().ToString());
+        empty.Set("Type", indexInfo.GetType().ToString());
+        empty.Set("SortOrder", indexInfo.GetSortOrder());
+        empty.Set("OrdinalPosition", indexInfo.GetOrdinal().ToString());
         rows.Add(empty);
       }
       return rows;
@@ -692,12 +692,12 @@ namespace MetadataCache
       {
         FieldInfo empty = RowHelper.NewRow();
         TableInfo tableInfo = views.A(i);
-        empty.iq("CatalogName", tableInfo.GetCatalogName());
-        empty.iq("SchemaName", tableInfo.GetSchemaName());
-        empty.iq("TableName", tableInfo.GetTableName());
-        empty.iq("TableType", tableInfo.GetTableType());
-        empty.iq("Description", tableInfo.GetRemark());
-        empty.iq("IsUpdateable", MetadataProvider.GetIsUpdateable(tableInfo, "VIEW"));
+        empty.Set("CatalogName", tableInfo.GetCatalogName());
+        empty.Set("SchemaName", tableInfo.GetSchemaName());
+        empty.Set("TableName", tableInfo.GetTableName());
+        empty.Set("TableType", tableInfo.GetTableType());
+        empty.Set("Description", tableInfo.GetRemark());
+        empty.Set("IsUpdateable", MetadataProvider.GetIsUpdateable(tableInfo, "VIEW"));
         if (mappings != null)
         {
           using (FieldEnumerator<MetadataProvider.ColumnMapping> enumerator = mappings.I())
@@ -705,7 +705,7 @@ namespace MetadataCache
             while (enumerator.MoveNext())
             {
               MetadataProvider.ColumnMapping current = enumerator.get_Current();
-              empty.iq(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
+              empty.Set(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
             }
           }
         }
@@ -739,14 +739,14 @@ namespace MetadataCache
         TableInfo tableInfo = tables.A(i);
         if (!seenTables.Contains(tableInfo))
         {
-          empty.iq("CatalogName", tableInfo.GetCatalogName());
-          empty.iq("SchemaName", tableInfo.GetSchemaName());
-          empty.iq("TableName", tableInfo.GetTableName());
-          empty.iq("TableType", tableInfo.GetTableType());
-          empty.iq("Description", tableInfo.GetRemark());
+          empty.Set("CatalogName", tableInfo.GetCatalogName());
+          empty.Set("SchemaName", tableInfo.GetSchemaName());
+          empty.Set("TableName", tableInfo.GetTableName());
+          empty.Set("TableType", tableInfo.GetTableType());
+          empty.Set("Description", tableInfo.GetRemark());
           // IsUpdateable is computed with a null type, so GetIsUpdateable reads each entry's own
           // TableType.
-          empty.iq("IsUpdateable", MetadataProvider.GetIsUpdateable(tableInfo, (string) null));
+          empty.Set("IsUpdateable", MetadataProvider.GetIsUpdateable(tableInfo, null));
           // Rows typed VIEW take values from viewMappings, and all other rows from tableMappings.
           // A table row therefore leaves any merged column that exists only in the view mappings
           // unset.
@@ -759,7 +759,7 @@ namespace MetadataCache
                 while (enumerator.MoveNext())
                 {
                   MetadataProvider.ColumnMapping current = enumerator.get_Current();
-                  empty.iq(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
+                  empty.Set(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
                 }
               }
             }
@@ -771,7 +771,7 @@ namespace MetadataCache
               while (enumerator.MoveNext())
               {
                 MetadataProvider.ColumnMapping current = enumerator.get_Current();
-                empty.iq(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
+                empty.Set(current.SourceName, tableInfo.GetExtraInfo(current.TargetName));
               }
             }
           }
@@ -816,7 +816,7 @@ namespace MetadataCache
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       for (int index = 0; index < metadata.s(); ++index)
       {
-        FieldInfo objM = RowHelper.NewRow();
+        FieldInfo columnRow = RowHelper.NewRow();
         ColumnInfo columnInfo = metadata.Y(index);
         // Pseudo-column rule. With pseudoColumnsOnly, only columns whose IsPseudoColumn extra info
         // ParseBoolean accepts are kept. Otherwise those columns survive only when TypeConverter.L accepts
@@ -842,31 +842,31 @@ namespace MetadataCache
         // StringHelper.EqualsIgnoreCase against metadata.b(index), after the pattern filter has already run.
         if (column == null || StringHelper.EqualsIgnoreCase(column, metadata.b(index)))
         {
-          objM.iq("CatalogName", columnInfo.GetCatalogName());
-          objM.iq("SchemaName", columnInfo.GetSchemaName());
-          objM.iq("TableName", columnInfo.GetTableName());
-          objM.iq("ColumnName", columnInfo.GetColumnName());
-          objM.iq("DataType", columnInfo.GetDataType().ToString());
-          objM.iq("DataTypeName", columnInfo.GetDataTypeName());
+          columnRow.Set("CatalogName", columnInfo.GetCatalogName());
+          columnRow.Set("SchemaName", columnInfo.GetSchemaName());
+          columnRow.Set("TableName", columnInfo.GetTableName());
+          columnRow.Set("ColumnName", columnInfo.GetColumnName());
+          columnRow.Set("DataType", columnInfo.GetDataType().ToString());
+          columnRow.Set("DataTypeName", columnInfo.GetDataTypeName());
           // Length, NumericScale and NumericPrecision are written only when they are not negative.
           // A value of -1 leaves the field unset, while 0 is written as 0.
           if (columnInfo.GetColumnSize() > -1)
-            objM.iq("Length", columnInfo.GetColumnSize().ToString());
+            columnRow.Set("Length", columnInfo.GetColumnSize().ToString());
           if (columnInfo.GetScale() > -1)
-            objM.iq("NumericScale", columnInfo.GetScale().ToString());
-          objM.iq("IsNullable", columnInfo.GetIsNullable().ToString());
-          objM.iq("Description", columnInfo.GetDescription());
-          objM.iq("Ordinal", columnInfo.GetOrdinal().ToString());
-          objM.iq("IsAutoIncrement", columnInfo.GetIsAutoIncrement().ToString());
-          objM.iq("IsGeneratedColumn", columnInfo.GetIsDbGenerated().ToString());
-          objM.iq("IsReadOnly", columnInfo.GetIsReadonly().ToString());
-          objM.iq("IsKey", columnInfo.GetIsKey().ToString());
+            columnRow.Set("NumericScale", columnInfo.GetScale().ToString());
+          columnRow.Set("IsNullable", columnInfo.GetIsNullable().ToString());
+          columnRow.Set("Description", columnInfo.GetDescription());
+          columnRow.Set("Ordinal", columnInfo.GetOrdinal().ToString());
+          columnRow.Set("IsAutoIncrement", columnInfo.GetIsAutoIncrement().ToString());
+          columnRow.Set("IsGeneratedColumn", columnInfo.GetIsDbGenerated().ToString());
+          columnRow.Set("IsReadOnly", columnInfo.GetIsReadonly().ToString());
+          columnRow.Set("IsKey", columnInfo.GetIsKey().ToString());
           // IsPseudoColumn is written as lowercase true or false. The other boolean fields use
           // ToString, which gives True or False.
           bool flag1 = StringHelper.ParseBoolean(columnInfo.GetExtraInfo("IsPseudoColumn"), false);
-          objM.iq("IsPseudoColumn", flag1 ? "true" : "false");
+          columnRow.Set("IsPseudoColumn", flag1 ? "true" : "false");
           if (columnInfo.GetPrecision() > -1)
-            objM.iq("NumericPrecision", columnInfo.GetPrecision().ToString());
+            columnRow.Set("NumericPrecision", columnInfo.GetPrecision().ToString());
           if (mappings != null)
           {
             using (FieldEnumerator<MetadataProvider.ColumnMapping> enumerator = mappings.I())
@@ -874,17 +874,17 @@ namespace MetadataCache
               while (enumerator.MoveNext())
               {
                 MetadataProvider.ColumnMapping current = enumerator.get_Current();
-                objM.iq(current.SourceName, columnInfo.GetExtraInfo(current.TargetName));
+                columnRow.Set(current.SourceName, columnInfo.GetExtraInfo(current.TargetName));
               }
             }
           }
           // IsHidden is written after the mapped values, for every mode.
-          objM.iq("IsHidden", columnInfo.GetIsHidden().ToString());
+          columnRow.Set("IsHidden", columnInfo.GetIsHidden().ToString());
           // Mode 3 sets IsKey to true and IsForeignKey to false on every row it keeps.
           if (mode == 3)
           {
-            objM.iq("IsKey", "true");
-            objM.iq("IsForeignKey", "false");
+            columnRow.Set("IsKey", "true");
+            columnRow.Set("IsForeignKey", "false");
           }
           // In mode 2 the base row is added only for key columns; in mode 4 it is never added.
           // Every reference then adds a row of its own. A key column that also references another
@@ -893,8 +893,8 @@ namespace MetadataCache
           {
             if (mode == 2 && columnInfo.GetIsKey())
             {
-              objM.iq("IsForeignKey", "false");
-              objList.Add(objM);
+              columnRow.Set("IsForeignKey", "false");
+              objList.Add(columnRow);
             }
             // The reference text is wrapped in parentheses and parsed as an expression; a parse
             // failure becomes a ParseException saying the reference is invalid. A single
@@ -923,11 +923,11 @@ namespace MetadataCache
                 });
               foreach (SqlExpression rawExpr in sqlExpressionList.GetExprList())
               {
-                // Each element yields one foreign-key row, started from RowHelper.Copy(objM). An element
+                // Each element yields one foreign-key row, started from RowHelper.Copy(columnRow). An element
                 // such as FK_X = Accounts.Id takes its left column name as the key name and its
                 // right column as the target. A bare Accounts.Id supplies only the target. A
                 // target column without a table throws.
-                FieldInfo fkRow = RowHelper.Copy(objM);
+                FieldInfo fkRow = RowHelper.Copy(columnRow);
                 string refCat = "";
                 string refSch = "";
                 string refTbl = "";
@@ -969,23 +969,23 @@ namespace MetadataCache
                 // name is PK_Accounts_Id.
                 if (StringHelper.IsNullOrEmpty(fkName))
                   fkName = MetadataProvider.BuildForeignKeyName(columnInfo, refCat, refSch, refTbl, refCol);
-                fkRow.iq("IsKey", "false");
-                fkRow.iq("IsForeignKey", "true");
-                fkRow.iq("PrimaryKeyName", MetadataProvider.BuildPrimaryKeyName(refCat, refSch, refTbl, refCol));
-                fkRow.iq("ForeignKeyName", fkName);
+                fkRow.Set("IsKey", "false");
+                fkRow.Set("IsForeignKey", "true");
+                fkRow.Set("PrimaryKeyName", MetadataProvider.BuildPrimaryKeyName(refCat, refSch, refTbl, refCol));
+                fkRow.Set("ForeignKeyName", fkName);
                 // The referenced catalog and schema start as empty strings. The connection's own
                 // names are therefore used only when the parsed table returned null for them.
-                fkRow.iq("ReferencedCatalogName", refCat != null ? refCat : this.connection.GetCatalogName());
-                fkRow.iq("ReferencedSchemaName", refSch != null ? refSch : this.connection.GetSchemaName());
-                fkRow.iq("ReferencedTableName", refTbl);
-                fkRow.iq("ReferencedColumnName", refCol);
+                fkRow.Set("ReferencedCatalogName", refCat != null ? refCat : this.connection.GetCatalogName());
+                fkRow.Set("ReferencedSchemaName", refSch != null ? refSch : this.connection.GetSchemaName());
+                fkRow.Set("ReferencedTableName", refTbl);
+                fkRow.Set("ReferencedColumnName", refCol);
                 objList.Add(fkRow);
               }
             }
           }
           else
           {
-            objList.Add(objM);
+            objList.Add(columnRow);
           }
         }
       }
@@ -1011,11 +1011,11 @@ namespace MetadataCache
       {
         FieldInfo empty = RowHelper.NewRow();
         SpInfo spInfo = sps.u(i);
-        empty.iq("CatalogName", spInfo.GetCatalogName());
-        empty.iq("SchemaName", spInfo.GetSchemaName());
-        empty.iq("ProcedureName", spInfo.GetProcedureName());
-        empty.iq("Description", spInfo.GetDescription());
-        empty.iq("ProcedureType", spInfo.GetProcedureType());
+        empty.Set("CatalogName", spInfo.GetCatalogName());
+        empty.Set("SchemaName", spInfo.GetSchemaName());
+        empty.Set("ProcedureName", spInfo.GetProcedureName());
+        empty.Set("Description", spInfo.GetDescription());
+        empty.Set("ProcedureType", spInfo.GetProcedureType());
         objList.Add(empty);
       }
       return objList;
@@ -1042,23 +1042,23 @@ namespace MetadataCache
       {
         FieldInfo empty = RowHelper.NewRow();
         SpParameterInfo spParameterInfo = sPs.D(i);
-        empty.iq("CatalogName", spParameterInfo.GetCatalogName());
-        empty.iq("SchemaName", spParameterInfo.GetSchemaName());
-        empty.iq("ProcedureName", spParameterInfo.GetProcedureName());
-        empty.iq("ColumnName", spParameterInfo.GetParameterName());
+        empty.Set("CatalogName", spParameterInfo.GetCatalogName());
+        empty.Set("SchemaName", spParameterInfo.GetSchemaName());
+        empty.Set("ProcedureName", spParameterInfo.GetProcedureName());
+        empty.Set("ColumnName", spParameterInfo.GetParameterName());
         // Direction, type codes, precision, length, scale and the flags are written with ToString
         // even when negative, unlike in GetColumnRows. Every row therefore has all fourteen
         // values.
-        empty.iq("Direction", spParameterInfo.GetParamType().ToString());
-        empty.iq("DataType", spParameterInfo.GetDataType().ToString());
-        empty.iq("DataTypeName", spParameterInfo.GetDataTypeName());
-        empty.iq("NumericPrecision", spParameterInfo.GetPrecision().ToString());
-        empty.iq("Length", spParameterInfo.GetColumnSize().ToString());
-        empty.iq("NumbericScale", spParameterInfo.GetScale().ToString());
-        empty.iq("IsNullable", spParameterInfo.GetIsNullable().ToString());
-        empty.iq("IsRequired", spParameterInfo.GetIsRequired().ToString());
-        empty.iq("Description", spParameterInfo.GetDescription());
-        empty.iq("Ordinal", spParameterInfo.GetOrdinal().ToString());
+        empty.Set("Direction", spParameterInfo.GetParamType().ToString());
+        empty.Set("DataType", spParameterInfo.GetDataType().ToString());
+        empty.Set("DataTypeName", spParameterInfo.GetDataTypeName());
+        empty.Set("NumericPrecision", spParameterInfo.GetPrecision().ToString());
+        empty.Set("Length", spParameterInfo.GetColumnSize().ToString());
+        empty.Set("NumbericScale", spParameterInfo.GetScale().ToString());
+        empty.Set("IsNullable", spParameterInfo.GetIsNullable().ToString());
+        empty.Set("IsRequired", spParameterInfo.GetIsRequired().ToString());
+        empty.Set("Description", spParameterInfo.GetDescription());
+        empty.Set("Ordinal", spParameterInfo.GetOrdinal().ToString());
         objList.Add(empty);
       }
       return objList;
@@ -1089,22 +1089,22 @@ namespace MetadataCache
       while (syncStatus.x())
       {
         FieldInfo empty = RowHelper.NewRow();
-        empty.iq("Query", syncStatus.L());
-        empty.iq("Source", syncStatus.w());
-        empty.iq("Destination", syncStatus.D());
-        empty.iq("Other", syncStatus.o());
+        empty.Set("Query", syncStatus.L());
+        empty.Set("Source", syncStatus.w());
+        empty.Set("Destination", syncStatus.D());
+        empty.Set("Other", syncStatus.o());
         // The two times go to Z with the pattern yyyy-MM-dd'T'HH:mm:ssZ and are written only when
         // present. Info and Status are likewise written only when non-null, while AffectedRows is
         // always written.
         if (syncStatus.M() != null)
-          empty.iq("LastModTime", syncStatus.M().Z("yyyy-MM-dd'T'HH:mm:ssZ"));
+          empty.Set("LastModTime", syncStatus.M().Format("yyyy-MM-dd'T'HH:mm:ssZ"));
         if (syncStatus.Q() != null)
-          empty.iq("LastRunTime", syncStatus.Q().Z("yyyy-MM-dd'T'HH:mm:ssZ"));
-        empty.iq("AffectedRows", syncStatus.Y().ToString());
+          empty.Set("LastRunTime", syncStatus.Q().Format("yyyy-MM-dd'T'HH:mm:ssZ"));
+        empty.Set("AffectedRows", syncStatus.Y().ToString());
         if (syncStatus.E() != null)
-          empty.iq("Info", syncStatus.E());
+          empty.Set("Info", syncStatus.E());
         if (syncStatus.h() != null)
-          empty.iq("Status", syncStatus.h());
+          empty.Set("Status", syncStatus.h());
         objList.Add(empty);
       }
       return objList;
@@ -1117,12 +1117,12 @@ namespace MetadataCache
     private static FieldInfo CreateQueryStatsRow(QueryStats stats)
     {
       FieldInfo empty = RowHelper.NewRow();
-      empty.iq("Id", stats.e);
-      empty.iq("ConnectionId", stats.W);
-      empty.iq("Sql", stats.C);
-      empty.iq("IsRunning", stats.aza ? "true" : "false");
-      empty.iq("StartTime", stats.ayz == null ? (string) null : stats.ayz.Z("yyyy-MM-dd HH:mm:ss"));
-      empty.iq("AffectedRows", stats.G.ToString());
+      empty.Set("Id", stats.Id);
+      empty.Set("ConnectionId", stats.ConnectionId);
+      empty.Set("Sql", stats.Sql);
+      empty.Set("IsRunning", stats.IsRunning ? "true" : "false");
+      empty.Set("StartTime", stats.StartTime == null ? null : stats.StartTime.Format("yyyy-MM-dd HH:mm:ss"));
+      empty.Set("AffectedRows", stats.AffectedRows.ToString());
       return empty;
     }
 
@@ -1755,11 +1755,11 @@ namespace MetadataCache
     {
       StringList<FieldInfo> objList = new StringList<FieldInfo>();
       FieldInfo empty = RowHelper.NewRow();
-      empty.iq("Version", "18.0.6883.0");
-      empty.iq("Datasource", ProviderInfo.ProductName);
-      empty.iq("NodeId", NodeInfo.Id());
-      empty.iq("Location", System.Reflection.Assembly.GetExecutingAssembly().Location);
-      empty.iq("Environment", Environment.Version.ToString());
+      empty.Set("Version", "18.0.6883.0");
+      empty.Set("Datasource", ProviderInfo.ProductName);
+      empty.Set("NodeId", NodeInfo.Id());
+      empty.Set("Location", System.Reflection.Assembly.GetExecutingAssembly().Location);
+      empty.Set("Environment", Environment.Version.ToString());
       objList.Add(empty);
       return objList;
     }
@@ -1986,8 +1986,8 @@ namespace MetadataCache
     private static FieldInfo CreateSqlInfoRow(string name, string value)
     {
       FieldInfo empty = RowHelper.NewRow();
-      empty.iq("NAME", name);
-      empty.iq("VALUE", value);
+      empty.Set("NAME", name);
+      empty.Set("VALUE", value);
       return empty;
     }
 
@@ -1997,8 +1997,8 @@ namespace MetadataCache
     private static FieldInfo CreateOptionRow(string name, string value)
     {
       FieldInfo empty = RowHelper.NewRow();
-      empty.iq("Name", name);
-      empty.iq("Value", value);
+      empty.Set("Name", name);
+      empty.Set("Value", value);
       return empty;
     }
 

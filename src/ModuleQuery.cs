@@ -186,7 +186,7 @@ namespace MetadataCache
                 FieldInfo copy = new FieldInfo();
                 foreach (string name in row.Names())
                     for (int i = 0; i < fields.Length; i++)
-                        if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.iq(fields[i], row.Get(name));
+                        if (string.Equals(fields[i], name, StringComparison.OrdinalIgnoreCase)) copy.Set(fields[i], row.Get(name));
                 matched.Add(copy);
             }
             return new RowResultSet(columns, fields, matched);

@@ -38,7 +38,7 @@ namespace MetadataCache
             if (inputItem != null) return inputItem;
             FieldInfo item = new FieldInfo();
             foreach (KeyValuePair<string, object> value in Values)
-                if (!fixedNames.Contains(value.Key)) item.iq(value.Key, Text(value.Value));
+                if (!fixedNames.Contains(value.Key)) item.Set(value.Key, Text(value.Value));
             return item;
         }
 
@@ -49,7 +49,7 @@ namespace MetadataCache
         public void SetField(string name, string value)
         {
             if (outputRow == null) outputRow = new FieldInfo();
-            outputRow.iq(name, value);
+            outputRow.Set(name, value);
         }
 
         public void EmitRow()

@@ -75,7 +75,7 @@ namespace MetadataCache
             while (keys.BP())
             {
                 object key = keys.Bd();
-                record.iq(Convert.ToString(key, CultureInfo.InvariantCulture), Convert.ToString(body.Y(key), CultureInfo.InvariantCulture));
+                record.Set(Convert.ToString(key, CultureInfo.InvariantCulture), Convert.ToString(body.Y(key), CultureInfo.InvariantCulture));
             }
             Flatten(record, item, "", path);
             records.Add(record);
@@ -90,12 +90,12 @@ namespace MetadataCache
                 string value = ProcedureBase.Text(p.Value);
                 switch (prefix.Length == 0 ? p.Name.ToLowerInvariant() : "")
                 {
-                    case "type": record.iq("datatype", value); break;
-                    case "comment": record.iq("description", value); break;
-                    case "readonly": record.iq("isReadonly", value); break;
-                    case "required": record.iq("isNullable", "true".Equals(value, StringComparison.OrdinalIgnoreCase) ? "false" : "true"); break;
-                    case "len": record.iq("columnsize", value); break;
-                    default: record.iq(prefix + p.Name, value); break;
+                    case "type": record.Set("datatype", value); break;
+                    case "comment": record.Set("description", value); break;
+                    case "readonly": record.Set("isReadonly", value); break;
+                    case "required": record.Set("isNullable", "true".Equals(value, StringComparison.OrdinalIgnoreCase) ? "false" : "true"); break;
+                    case "len": record.Set("columnsize", value); break;
+                    default: record.Set(prefix + p.Name, value); break;
                 }
             }
         }

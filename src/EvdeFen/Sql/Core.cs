@@ -84,7 +84,7 @@ namespace EvdeFen.Sql
         private readonly List<string> names = new List<string>();
         private readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public void iq(string name, string value)
+        public void Set(string name, string value)
         {
             if (!values.ContainsKey(name)) names.Add(name);
             values[name] = value;
@@ -176,7 +176,7 @@ namespace EvdeFen.Sql
         public static void yT(FieldInfo source, FieldInfo target, bool overwrite)
         {
             foreach (string name in source.Names())
-                if (overwrite || target.Get(name) == null) target.iq(name, source.Get(name));
+                if (overwrite || target.Get(name) == null) target.Set(name, source.Get(name));
         }
 
         /// <summary>The name under which a table's schema is stored.</summary>

@@ -196,7 +196,7 @@ namespace EvdeFen.Sql
         public void b(string[] values, string[] names)
         {
             FieldInfo row = RowHelper.NewRow();
-            for (int i = 0; i < names.Length && i < values.Length; i++) row.iq(names[i], values[i]);
+            for (int i = 0; i < names.Length && i < values.Length; i++) row.Set(names[i], values[i]);
             rows.Add(row);
         }
 
@@ -430,7 +430,7 @@ namespace EvdeFen.Sql
         public Timestamp(DateTime value) { this.value = value; }
         public DateTime Value { get { return value; } }
 
-        public string Z(string format)
+        public string Format(string format)
         {
             DateTime utc = value.ToUniversalTime();
             return utc.ToString(format.EndsWith("Z") ? format.Substring(0, format.Length - 1) : format, System.Globalization.CultureInfo.InvariantCulture) + (format.EndsWith("Z") ? "+0000" : "");
@@ -440,12 +440,12 @@ namespace EvdeFen.Sql
     /// <summary>Statistics of one query: id, connection id, SQL text, running flag, start time and affected rows.</summary>
     internal partial class QueryStats
     {
-        public string e;
-        public string W;
-        public string C;
-        public bool aza;
-        public Timestamp ayz;
-        public long G;
+        public string Id;
+        public string ConnectionId;
+        public string Sql;
+        public bool IsRunning;
+        public Timestamp StartTime;
+        public long AffectedRows;
     }
 
     /// <summary>The process-wide record of queries run, kept for sys_querystats (the latest 1000).</summary>
@@ -455,7 +455,7 @@ namespace EvdeFen.Sql
 
         public static QueryStats Start(string connectionId, string queryId, string sql)
         {
-            QueryStats stat = new QueryStats { e = queryId ?? Guid.NewGuid().ToString("N"), W = connectionId, C = sql, aza = true, ayz = new Timestamp(DateTime.Now) };
+            QueryStats stat = new QueryStats { Id = queryId ?? Guid.NewGuid().ToString("N"), ConnectionId = connectionId, Sql = sql, IsRunning = true, StartTime = new Timestamp(DateTime.Now) };
             lock (stats)
             {
                 stats.Add(stat);
@@ -466,14 +466,14 @@ namespace EvdeFen.Sql
 
         public static void End(QueryStats stat, long affectedRows)
         {
-            lock (stats) { stat.G = affectedRows; stat.aza = false; }
+            lock (stats) { stat.AffectedRows = affectedRows; stat.IsRunning = false; }
         }
 
         public static QueryStats[] Find(string connectionId, string queryId)
         {
             lock (stats)
-                return stats.FindAll(s => (connectionId == null || string.Equals(s.W, connectionId, StringComparison.OrdinalIgnoreCase))
-                    && (queryId == null || string.Equals(s.e, queryId, StringComparison.OrdinalIgnoreCase))).ToArray();
+                return stats.FindAll(s => (connectionId == null || string.Equals(s.ConnectionId, connectionId, StringComparison.OrdinalIgnoreCase))
+                    && (queryId == null || string.Equals(s.Id, queryId, StringComparison.OrdinalIgnoreCase))).ToArray();
         }
     }
 
