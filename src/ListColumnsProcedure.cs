@@ -83,9 +83,9 @@ namespace MetadataCache
                         while (records.MoveNext())
                         {
                             FieldInfo record = records.Current;
-                            string colName = StringHelper.DD(record.Get("name"));
-                            string typeName = StringHelper.DD(record.Get("datatype")).ToLower();
-                            string desc = StringHelper.DD(record.Get("description"));
+                            string colName = StringHelper.EmptyIfNull(record.Get("name"));
+                            string typeName = StringHelper.EmptyIfNull(record.Get("datatype")).ToLower();
+                            string desc = StringHelper.EmptyIfNull(record.Get("description"));
                             bool readOnly = StringHelper.ParseBoolean(record.Get("isReadonly"), false);
                             bool nullable = StringHelper.ParseBoolean(record.Get("isNullable"), true);
                             int colSize = StringHelper.v(record.Get("columnsize"), 255);

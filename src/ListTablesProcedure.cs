@@ -7,7 +7,7 @@ namespace MetadataCache
         public void Execute(IProcedureContext h)
         {
             x(h);
-            StringHelper.yT(h.InputItem(), L, false);
+            StringHelper.CopyFields(h.InputItem(), L, false);
             h.Run(new ListTablesFieldProcedure(), L);
         }
 

@@ -318,7 +318,7 @@ namespace MetadataCache
             // A row gets the connection's current Value only when the connection lists its
             // PropertyName and that name is none of RTK, OAuthClientId or OAuthClientSecret as
             // judged by Names.AreEqual. Rows for those three names keep the Value they came with.
-            string propertyName = StringHelper.kg(propertyRow.Get("PropertyName"));
+            string propertyName = StringHelper.TrimOrNull(propertyRow.Get("PropertyName"));
             if (!Names.AreEqual(propertyName, "RTK") && !Names.AreEqual(propertyName, "OAuthClientId") && !Names.AreEqual(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
               propertyRows.h(index).Set("Value", this.connection.GetConnectionProperty(propertyName));
           }
@@ -1093,7 +1093,7 @@ namespace MetadataCache
         empty.Set("Source", syncStatus.w());
         empty.Set("Destination", syncStatus.D());
         empty.Set("Other", syncStatus.o());
-        // The two times go to Z with the pattern yyyy-MM-dd'T'HH:mm:ssZ and are written only when
+        // The two times go to Format with the pattern yyyy-MM-dd'T'HH:mm:ssZ and are written only when
         // present. Info and Status are likewise written only when non-null, while AffectedRows is
         // always written.
         if (syncStatus.M() != null)
@@ -1111,8 +1111,8 @@ namespace MetadataCache
     }
 
     /// <summary>
-    /// Builds one sys_querystats row. StartTime is produced by Z with the pattern yyyy-MM-dd
-    /// HH:mm:ss and stays null when ayz is null. IsRunning is lowercase text derived from aza.
+    /// Builds one sys_querystats row. StartTime is produced by Format with the pattern yyyy-MM-dd
+    /// HH:mm:ss and stays null when the start time is null. IsRunning is lowercase text derived from the running flag.
     /// </summary>
     private static FieldInfo CreateQueryStatsRow(QueryStats stats)
     {
@@ -1663,7 +1663,7 @@ namespace MetadataCache
 
     /// <summary>
     /// Keeps rows whose value in the named column is non-null and matches. For LIKE, chosen by
-    /// Names.AreEqual on the operator, PatternMatch.Like is called with the value passed through StringHelper.kV. For =,
+    /// Names.AreEqual on the operator, PatternMatch.Like is called with the value passed through StringHelper.EmptyIfNull. For =,
     /// Names.AreEqual compares the strings. Any other operator, such as &lt;&gt;, matches nothing and gives
     /// an empty result.
     /// </summary>
@@ -1681,7 +1681,7 @@ namespace MetadataCache
           {
             bool flag = false;
             if (Names.AreEqual(operatorName, "LIKE"))
-              flag = PatternMatch.Like(str, StringHelper.kV(value));
+              flag = PatternMatch.Like(str, StringHelper.EmptyIfNull(value));
             else if (operatorName.Equals("="))
               flag = Names.AreEqual(str, value);
             if (flag)

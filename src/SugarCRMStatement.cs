@@ -593,7 +593,7 @@ handlers[1] = new ArgumentHandler(parser,request.GetParameters(),request.GetBeha
 ProcedureEngine.Register(baseStatement,handlers);
 if(resultSet != null)
 {
-baseStatement.sy(new ResultSink(resultSet));
+baseStatement.SetSink(new ResultSink(resultSet));
 }
 FieldSettings headers = request.GetHeaders();
 if(headers == null)
@@ -726,7 +726,7 @@ private static ProcedureEngine CreateEngine(ConnectionWrapper connectionWrapper)
 string libraryPath = null;
 try 
 {
-string baseDirectory = StringHelper.kP(connectionWrapper.GetAssemblyPath());
+string baseDirectory = StringHelper.GetDirectory(connectionWrapper.GetAssemblyPath());
 if( ! StringHelper.IsNullOrEmpty(baseDirectory))
 {
 string binDirectory = StringHelper.b(baseDirectory,"bin");

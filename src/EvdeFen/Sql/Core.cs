@@ -102,9 +102,8 @@ namespace EvdeFen.Sql
     public static class StringHelper
     {
         public static bool IsNullOrEmpty(string value) { return string.IsNullOrEmpty(value); }
-        public static string DD(string value) { return value ?? ""; }
-        public static string kg(string value) { return value == null ? null : value.Trim(); }
-        public static string kV(string value) { return value ?? ""; }
+        public static string EmptyIfNull(string value) { return value ?? ""; }
+        public static string TrimOrNull(string value) { return value == null ? null : value.Trim(); }
         public static string Pk(Exception ex) { return ex.Message; }
         public static bool EqualsIgnoreCase(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
         public static string EE(string format, string[] args) { return Messages.Format(format, args); }
@@ -173,7 +172,7 @@ namespace EvdeFen.Sql
         }
 
         /// <summary>Copies the fields of source into target; existing target fields are replaced only when overwrite is set.</summary>
-        public static void yT(FieldInfo source, FieldInfo target, bool overwrite)
+        public static void CopyFields(FieldInfo source, FieldInfo target, bool overwrite)
         {
             foreach (string name in source.Names())
                 if (overwrite || target.Get(name) == null) target.Set(name, source.Get(name));
@@ -186,7 +185,7 @@ namespace EvdeFen.Sql
 
         public static bool I(string path) { return !IsNullOrEmpty(path) && File.Exists(path); }
         public static string b(string a, string b) { return Path.Combine(a ?? "", b ?? ""); }
-        public static string kP(string path) { return IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path); }
+        public static string GetDirectory(string path) { return IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path); }
         public static bool kD(string path) { return !IsNullOrEmpty(path) && Directory.Exists(path); }
         public static string[] t(string directory, string pattern) { return Directory.GetFiles(directory, pattern); }
     }

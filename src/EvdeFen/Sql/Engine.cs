@@ -125,7 +125,7 @@ namespace EvdeFen.Sql
         public ProcedureStatement(ProcedureContext context) { Context = context; }
 
         public void v(string name, object value) { Context.Values[name] = value; }
-        public void sy(ResultSink sink) { Context.Sink = sink; }
+        public void SetSink(ResultSink sink) { Context.Sink = sink; }
         public ProcedureStatementPaths Paths() { return paths; }
     }
 

@@ -271,7 +271,7 @@ namespace EvdeFen.Sql
         public static FieldInfo Copy(FieldInfo source)
         {
             FieldInfo copy = new FieldInfo();
-            StringHelper.yT(source, copy, true);
+            StringHelper.CopyFields(source, copy, true);
             return copy;
         }
 
