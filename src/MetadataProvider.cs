@@ -317,9 +317,9 @@ namespace MetadataCache
             FieldInfo propertyRow = propertyRows.h(index);
             // A row gets the connection's current Value only when the connection lists its
             // PropertyName and that name is none of RTK, OAuthClientId or OAuthClientSecret as
-            // judged by Names.AreEqual. Rows for those three names keep the Value they came with.
+            // judged by StringHelper.EqualsIgnoreCase. Rows for those three names keep the Value they came with.
             string propertyName = StringHelper.TrimOrNull(propertyRow.Get("PropertyName"));
-            if (!Names.AreEqual(propertyName, "RTK") && !Names.AreEqual(propertyName, "OAuthClientId") && !Names.AreEqual(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
+            if (!StringHelper.EqualsIgnoreCase(propertyName, "RTK") && !StringHelper.EqualsIgnoreCase(propertyName, "OAuthClientId") && !StringHelper.EqualsIgnoreCase(propertyName, "OAuthClientSecret") && propertyNames.Contains(propertyName))
               propertyRows.h(index).Set("Value", this.connection.GetConnectionProperty(propertyName));
           }
           // Each listed name whose lowercase form starts with _persist_ and contains rtk,
@@ -1663,8 +1663,8 @@ namespace MetadataCache
 
     /// <summary>
     /// Keeps rows whose value in the named column is non-null and matches. For LIKE, chosen by
-    /// Names.AreEqual on the operator, PatternMatch.Like is called with the value passed through StringHelper.EmptyIfNull. For =,
-    /// Names.AreEqual compares the strings. Any other operator, such as &lt;&gt;, matches nothing and gives
+    /// StringHelper.EqualsIgnoreCase on the operator, PatternMatch.Like is called with the value passed through StringHelper.EmptyIfNull. For =,
+    /// StringHelper.EqualsIgnoreCase compares the strings. Any other operator, such as &lt;&gt;, matches nothing and gives
     /// an empty result.
     /// </summary>
     private static StringList<FieldInfo> FilterRows(string columnName, string operatorName, string value, StringList<FieldInfo> source)
@@ -1680,10 +1680,10 @@ namespace MetadataCache
           if (str != null)
           {
             bool flag = false;
-            if (Names.AreEqual(operatorName, "LIKE"))
+            if (StringHelper.EqualsIgnoreCase(operatorName, "LIKE"))
               flag = PatternMatch.Like(str, StringHelper.EmptyIfNull(value));
             else if (operatorName.Equals("="))
-              flag = Names.AreEqual(str, value);
+              flag = StringHelper.EqualsIgnoreCase(str, value);
             if (flag)
               objList.Add(current);
           }
@@ -2189,7 +2189,7 @@ namespace MetadataCache
     private string GetCriteriaValue(SqlQueryStatement statement, string name, QueryParameterCollection parameters) => this.FindCriteriaValue(statement, name, parameters, false);
 
     /// <summary>
-    /// Finds the select-list column whose alias or column name matches name through Names.AreEqual. It then
+    /// Finds the select-list column whose alias or column name matches name through StringHelper.EqualsIgnoreCase. It then
     /// looks up the criteria under that column name and, if nothing is found and the alias differs,
     /// under the alias. With SELECT TableName AS tn, a request for TableName tries TableName, then
     /// tn. With no matching column, only name itself is tried.
@@ -2203,7 +2203,7 @@ namespace MetadataCache
         while (enumerator.MoveNext())
         {
           SqlColumn current = enumerator.Current;
-          if (Names.AreEqual(name, current.GetAlias()) || Names.AreEqual(name, current.GetColumnName()))
+          if (StringHelper.EqualsIgnoreCase(name, current.GetAlias()) || StringHelper.EqualsIgnoreCase(name, current.GetColumnName()))
           {
             sqlNamedExpression = current.GetColumnName();
             index = current.GetAlias();
@@ -2215,7 +2215,7 @@ namespace MetadataCache
       string str2;
       // The second lookup runs only after the first returned null, so a value under the column
       // name always wins over one under the alias.
-      if (str1 == null && !Names.AreEqual(sqlNamedExpression, index))
+      if (str1 == null && !StringHelper.EqualsIgnoreCase(sqlNamedExpression, index))
         str2 = this.ResolveCriteriaValue(statement, index, parameters, allowPattern);
       else
         str2 = str1;

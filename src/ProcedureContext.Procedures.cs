@@ -42,9 +42,7 @@ namespace MetadataCache
             return item;
         }
 
-        public object GetValue(string name) { return Value(name); }
-
-        public string GetText(string name) { return Text(Value(name)) ?? ""; }
+        public string GetText(string name) { return Text(GetValue(name)) ?? ""; }
 
         public void SetField(string name, string value)
         {
@@ -71,7 +69,7 @@ namespace MetadataCache
         {
             string header;
             if (Headers.TryGetValue(name, out header) && header != null) return header;
-            return Text(Value(name));
+            return Text(GetValue(name));
         }
 
         private static string Text(object value)

@@ -40,7 +40,7 @@ namespace MetadataCache
         public override ProcedureStatement L() { return statement; }
 
         /// <summary>A named value, else the first handler that knows the name.</summary>
-        public object Value(string name)
+        public object GetValue(string name)
         {
             object value;
             if (Values.TryGetValue(name, out value)) return value;

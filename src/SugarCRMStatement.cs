@@ -54,7 +54,7 @@ procedureContext.Run(scriptPath);
 string schemaText = schema.h(fileName);
 if (StringHelper.IsNullOrEmpty(schemaText)) {
 string objectName = displayName;
-string catalog = connection.GetDefaultCatalog();
+string catalog = connection.GetCatalogName();
 // Example: catalog "main" and displayName "Accounts" give "main.Accounts"; a null or empty catalog
 // leaves the bare name.
 if (catalog != null && catalog.Length > 0) {
@@ -154,7 +154,7 @@ string schemaText = schema.h(fileName);
 if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = connection.GetDefaultCatalog();
+string catalog = connection.GetCatalogName();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
@@ -478,7 +478,7 @@ string schemaText = schema.h(fileName);
 if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = connection.GetDefaultCatalog();
+string catalog = connection.GetCatalogName();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;
@@ -698,7 +698,7 @@ string schemaText = currentSchema.h(fileName);
 if( StringHelper.IsNullOrEmpty(schemaText))
 {
 string objectName = displayName;
-string catalog = connectionWrapper.GetDefaultCatalog();
+string catalog = connectionWrapper.GetCatalogName();
 if(catalog != null && catalog.Length > 0)
 {
 objectName = catalog+"."+objectName;

@@ -83,9 +83,6 @@ namespace EvdeFen.Sql
 
         public abstract DbOption GetDbOption();
 
-        /// <summary>The catalog named in messages about objects.</summary>
-        public string GetDefaultCatalog() { return GetCatalogName(); }
-
         /// <summary>The folder that holds schema and script files: the "Location" property.</summary>
         public string GetLocation() { return GetConnectionProperty("Location"); }
 

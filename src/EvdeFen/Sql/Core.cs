@@ -190,11 +190,6 @@ namespace EvdeFen.Sql
         public static string[] t(string directory, string pattern) { return Directory.GetFiles(directory, pattern); }
     }
 
-    public static class Names
-    {
-        public static bool AreEqual(string a, string b) { return StringHelper.EqualsIgnoreCase(a, b); }
-    }
-
     public static class Messages
     {
         public static string Format(string format, params object[] args)
