@@ -150,7 +150,7 @@ namespace MetadataCache
                     value = d.GetValueAsString("");
 
                     // If it is a date, format properly; LIKE patterns are left as written.
-                    if (queryColl.w(columnName)?.GetDataType() == 5 && !StringHelper.IsNullOrEmpty(value) && !op.Equals("LIKE"))
+                    if (queryColl.w(columnName)?.GetDataType() == 5 && !StringHelper.IsNullOrEmpty(value) && !op.EndsWith("LIKE"))
                     {
                         value = ageDateTimeFiltersForAPI(value, 6);
                     }

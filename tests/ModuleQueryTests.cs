@@ -27,9 +27,11 @@ public class ModuleQueryTests
         Assert.Equal(new[] { "Alpha Energy", "Apex Solutions", "Atlas Holdings", "Aurora Power" }, Query(crm.Connected(), "SELECT name FROM Accounts WHERE name <> 'Acme Corp' AND name LIKE 'A%'").Select(r => r[0]));
         Assert.Equal(new[] { "Peter" }, Query(crm.Connected(), "SELECT first_name FROM Contacts WHERE birthdate = '1990-01-25'").Select(r => r[0]));
         Assert.Equal(new[] { "John", "Mary" }, Query(crm.Connected(), "SELECT first_name FROM Contacts WHERE birthdate < '1/1/1985'").Select(r => r[0]));
+        Assert.Equal(new[] { "Peter" }, Query(crm.Connected(), "SELECT first_name FROM Contacts WHERE birthdate LIKE '%-25'").Select(r => r[0]));
         IDataAccess enhanced = crm.Chain(DataAccessOptions.EnhancedQuery);
         enhanced.Connect();
         Assert.Equal(new[] { "Zephyr Textiles" }, Query(enhanced, "SELECT name FROM Accounts WHERE name = industry OR name LIKE 'Z%'").Select(r => r[0]));
+        Assert.Equal(new[] { "John", "Mary", "Omar" }, Query(enhanced, "SELECT first_name FROM Contacts WHERE birthdate NOT LIKE '%-25'").Select(r => r[0]));
         Assert.Contains("Complex filters", Assert.ThrowsAny<Exception>(() => Query(crm.Connected(), "SELECT name FROM Accounts WHERE name = industry")).Message);
     }
 

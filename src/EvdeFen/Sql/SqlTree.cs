@@ -281,7 +281,8 @@ namespace EvdeFen.Sql
                         if (SqlValue.Compare(l, item.Evaluate(row, parameters)) == 0) return !negate;
                     return negate;
                 case "LIKE":
-                    string s = l.GetValueAsString(null), p = right.Evaluate(row, parameters).GetValueAsString(null);
+                    string s = l.GetValueType() == SqlValueType.DATETIME ? ((DateTime)l.GetValue()).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : l.GetValueAsString(null);
+                    string p = right.Evaluate(row, parameters).GetValueAsString(null);
                     if (s == null || p == null) return false;
                     return Like(s, p) != negate;
             }
